@@ -1,0 +1,108 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using LongshotLauncher.Controls;
+
+namespace LongshotLauncher.Views;
+
+public sealed partial class HomeView : UserControl
+{
+    private static readonly FuncDataTemplate<object> HeaderTemplate = new((_, _) => BuildHeader());
+    /// <summary>
+    /// Each template builds new controls for every row; the two item templates differ only in
+    /// whether the update chip is added.
+    /// </summary>
+    private static readonly FuncDataTemplate<object> ItemTemplate = new((_, _) => BuildItem(false));
+    private static readonly FuncDataTemplate<object> UpdatableItemTemplate = new((_, _) => BuildItem(true));
+
+    private static Control BuildHeader()
+    {
+        var header = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        header.Bind(TextBlock.TextProperty, new Binding("Title"));
+        return header;
+    }
+
+    private static Control BuildItem(bool showUpdateChip)
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(new GridLength(16, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(0, GridUnitType.Auto))
+            },
+            ColumnSpacing = 8
+        };
+
+        var icon = new Icon
+        {
+            Kind = "check",
+            Width = 14,
+            Height = 14,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        // Bound as a dynamic resource so the colour follows theme changes.
+        icon.Bind(Icon.ForegroundProperty, new DynamicResourceExtension("Go"));
+        icon.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
+        SetTranslated(icon, ToolTip.TipProperty, "Installed");
+        grid.Children.Add(icon);
+
+        var name = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(name, 1);
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        grid.Children.Add(name);
+
+        var version = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(version, 2);
+        version.Classes.Add("faint");
+        version.Bind(TextBlock.TextProperty, new Binding("Version"));
+        // Hidden when HasUpdate, so it never overlaps the chip in column 2; rows built without the
+        // chip show nothing there while an update is pending.
+        version.Bind(Visual.IsVisibleProperty, new Binding("!HasUpdate"));
+        grid.Children.Add(version);
+
+        if (showUpdateChip)
+        {
+            var chip = new Border();
+            Grid.SetColumn(chip, 2);
+            chip.Classes.Add("chip");
+            chip.Classes.Add("small");
+            chip.Classes.Add("update");
+            chip.Bind(Visual.IsVisibleProperty, new Binding("HasUpdate"));
+
+            var label = new TextBlock();
+            chip.Child = label;
+            SetTranslated(label, TextBlock.TextProperty, "Update available");
+            grid.Children.Add(chip);
+        }
+
+        return grid;
+    }
+
+    private static void SetTranslated(Control target, AvaloniaProperty property, string key)
+    {
+        // The result may be a binding or a plain value, so both cases are handled below.
+        var value = new TExtension(key).ProvideValue(null!);
+        if (value is IBinding binding)
+            target.Bind(property, binding);
+        else
+            target.SetValue(property, value);
+    }
+}

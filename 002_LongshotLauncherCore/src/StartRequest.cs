@@ -1,0 +1,58 @@
+namespace LongshotLauncher.Core;
+
+/// <summary>
+/// How the window was started: all of it, or just to start one thing.
+///
+/// A folder follows --launch, and may follow --play; without either it is the
+/// window.
+/// </summary>
+public sealed record StartRequest(StartKind Kind, string? Folder,
+    IReadOnlyList<string> Ignored, string? Problem)
+{
+    /// <summary>
+    /// Reads the arguments. --launch needs a folder, --play may have one;
+    /// anything else is kept in Ignored.
+    /// </summary>
+    public static StartRequest Parse(IReadOnlyList<string> args)
+    {
+        var kind = StartKind.Window;
+        string? folder = null;
+        string? problem = null;
+        void Want(StartKind k, string? h)
+        {
+            // Launch and Play do different things; asking for both at once is refused.
+            if (kind != StartKind.Window && kind != k) problem ??= "--launch and --play go one at a time.";
+            else kind = k;
+            folder = h ?? folder;
+        }
+        var ignored = new List<string>();
+        for (var i = 0; i < args.Count; i++)
+        {
+            var a = args[i];
+            // An argument starting with "--" is never taken as a folder.
+            static bool IsFolder(string? h) => h != null && !h.StartsWith("--", StringComparison.Ordinal);
+            var h = i + 1 < args.Count ? args[i + 1] : null;
+            switch (a)
+            {
+                case "--launch":
+                    // The next argument is not consumed, so "--launch --play" still reads --play.
+                    if (!IsFolder(h)) { problem ??= a + " needs a game folder."; continue; }
+                    Want(StartKind.Launch, h);
+                    i++;
+                    continue;
+                case "--play":
+                    var follows = IsFolder(h);
+                    // --play without a folder keeps any folder given earlier.
+                    Want(StartKind.Play, follows ? h : null);
+                    if (!follows) continue;
+                    i++;
+                    continue;
+                default:
+                    // Unknown arguments, including stray folders, are kept in their order.
+                    ignored.Add(a);
+                    continue;
+            }
+        }
+        return new(kind, folder, ignored, problem);
+    }
+}
