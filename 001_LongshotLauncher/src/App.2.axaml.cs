@@ -1,5 +1,4 @@
 using System;
-using System.Net.Http;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -8,13 +7,10 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Data.Core.Plugins;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using LongshotLauncher.Models;
-using LongshotLauncher.Services;
 using LongshotLauncher.ViewModels;
 using LongshotLauncher.Views;
 
@@ -41,76 +37,49 @@ public sealed partial class App : Application
         0xFF3357D0, 0xFF539C7A, 0xFFEC8B80, 0xFFD2685C, 0xFFC42B1C, 0xFFA8261A, 0xFF93AAFF,
     };
 
-    public override void Initialize() => AvaloniaXamlLoader.Load(this);
-
-    public override void OnFrameworkInitializationCompleted()
+    /// <summary>
+    /// The key of each brush in <see cref="BrushColors"/>, at the same place: the views and the
+    /// code look the brushes up by these names.
+    /// </summary>
+    internal static readonly string[] BrushKeys =
     {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            // Runs before the main window and its bindings are created, so those bindings never
-            // pick up the removed validator.
-            DisableAvaloniaDataAnnotationValidation();
+        "Page", "Surface", "Raised", "Field", "FieldHover",
+        "Ink", "InkSoft", "InkFaint",
+        "Brand", "BrandHover", "OnBrand",
+        "Go", "GoHover", "OnGo",
+        "Warn", "Bad", "Ok",
+        "Glass", "GlassLine", "Divider", "GlassLineStrong",
+        "GoSoft", "BadSoft", "WarnSoft", "BrandSoft",
+        "InkFaintText",
+        "SoftFill", "SoftFillHover", "RowFill", "SoftFillPressed", "SoftLineHover", "TickLine",
+        "QuietFill", "FieldFocusLine", "TagFill", "QuietLine", "FocusRing",
+        "InfoInk", "Selected", "RowHover", "Wash",
+        "BrandPressed", "GoPressed", "BadHover", "DangerHover", "Danger", "DangerPressed", "Link",
+    };
 
-            LauncherPaths paths = ResolvePaths();
-            SettingsStore settingsStore = new(paths);
-            RegionConfig region = settingsStore.LoadOrCreate();
-            HttpClient http = new();
-
-            desktop.MainWindow = new MainWindow
-            {
-                DataContext = new MainViewModel(paths, region, settingsStore, http),
-            };
-
-            desktop.Startup += OnDesktopStartup;
-            // Runs on every shutdown request and disposes the one HttpClient shared with the view
-            // model. The view model itself is disposed later on Exit, so its Dispose must not rely
-            // on that client.
-            desktop.ShutdownRequested += (_, _) =>
-            {
-                Services.LaunchGuardian.Clear();
-                http.Dispose();
-            };
-        }
-
-        base.OnFrameworkInitializationCompleted();
-    }
-
-    private void OnDesktopStartup(object? sender, ControlledApplicationLifetimeStartupEventArgs e)
+    /// <summary>
+    /// App.axaml's resources that are made in code: the brushes from <see cref="BrushColors"/>,
+    /// the fonts, the control templates and the focus rings. They are in place before App.axaml
+    /// is loaded, so its styles find them.
+    /// </summary>
+    public App()
     {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop
-            && desktop.MainWindow?.DataContext is MainViewModel vm)
-        {
-            // Hooked only when the main window's DataContext is still a MainViewModel at startup;
-            // otherwise nothing disposes it.
-            desktop.Exit += (_, _) => vm.Dispose();
-        }
-    }
-
-    private static void DisableAvaloniaDataAnnotationValidation()
-    {
-        // Walks backwards so each RemoveAt leaves the indexes still to be visited unchanged, and
-        // every DataAnnotations validator is removed, not just the first.
-        for (int i = BindingPlugins.DataValidators.Count - 1; i >= 0; i--)
-        {
-            if (BindingPlugins.DataValidators[i] is DataAnnotationsValidationPlugin)
-            {
-                BindingPlugins.DataValidators.RemoveAt(i);
-            }
-        }
-    }
-
-    private static LauncherPaths ResolvePaths()
-    {
-        string baseDirectory = AppContext.BaseDirectory;
-        string probedRepo = LauncherPaths.ResolveRepoRoot(baseDirectory);
-
-        // The environment override wins only when set and non-empty. The repo probe above still
-        // runs even when the override is used.
-        string root = System.Environment.GetEnvironmentVariable(LauncherPaths.RootOverrideEnvironmentVariable) is { Length: > 0 } override_
-            ? override_
-            : probedRepo;
-
-        return LauncherPaths.FromRepoRoot(root);
+        for (var i = 0; i < BrushColors.Length; i++)
+            Resources[BrushKeys[i]] = CreateBrush(BrushColors[i]);
+        Resources["Ui"] = CreateDefaultFontFamily();
+        Resources["Mono"] = CreateMonospaceFontFamily();
+        Resources["TabularNumbers"] = CreateTabularNumberFeatures();
+        Resources["BorderedTemplate"] = CreateBorderedContentTemplate();
+        Resources["BusyTemplate"] = CreateBusyContentTemplate();
+        Resources["SwitchTemplate"] = CreateSwitchTemplate();
+        Resources["TickTemplate"] = new FuncControlTemplate((_, scope) => Templates.BuildTickTemplate(scope));
+        Resources["OptionTemplate"] = new FuncControlTemplate((_, scope) => Templates.BuildOptionTemplate(scope));
+        Resources["QuietTemplate"] = new FuncControlTemplate((_, scope) => Templates.BuildQuietTemplate(scope));
+        Resources["FocusRingOutset"] = FocusRingOutset;
+        Resources["FocusRingLoose"] = FocusRingLoose;
+        Resources["FocusRingInset"] = FocusRingInset;
+        Resources["FocusRingWide"] = FocusRingWide;
+        Resources["FocusRingField"] = FocusRingField;
     }
 
     /// <summary>

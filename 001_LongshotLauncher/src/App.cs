@@ -30,7 +30,7 @@ namespace LongshotLauncher
                 target.SetValue(property, value, BindingPriority.Template);
 
             static void TemplateBind(AvaloniaObject target, AvaloniaProperty property, AvaloniaProperty source) =>
-                target.Bind(property, (IBinding)new TemplateBinding(source));
+                target.Bind(property, (BindingBase)new TemplateBinding(source));
 
             // Tick box: a rounded square with a check mark, the content beside it.
             public static Control BuildTickTemplate(INameScope scope)

@@ -236,7 +236,7 @@ public sealed class LauncherService
             added.Add(build);
         }
         if (added.Count > 0) { remeasure = true; Registry.Save(); }
-        return new OtherTaken(added);
+        return new OtherTaken(added, false, null);
     }
 
     /// <summary>Whether the folder offers anything, so an empty one can be said to be empty before the question.</summary>
@@ -299,7 +299,7 @@ public sealed class LauncherService
     /// </summary>
     public void PrefetchLikely()
     {
-        if (!ToolsPrefetch.EnabledBy()) return;
+        if (!ToolsPrefetch.EnabledBy(Environment.GetEnvironmentVariable)) return;
         // Pull request builds get no update target here, so their next toolchain is not
         // prefetched.
         var likely = ToolsPrefetch.Likely(Registry.Builds, NewestOf(DefaultChannel),
@@ -472,8 +472,29 @@ public sealed class LauncherService
         // The Intel settings go only where they apply; otherwise Unknown and false. Disposing
         // releases the handle only; the game keeps running.
         using var process = Process.Start(GamePlay.StartInfo(folder, Platform, null, user,
-            IntelCompilesApply ? Settings.IntelCompiles : GamePlay.Intel.Unknown, Settings.IntelLongerLimits && IntelCompilesApply));
+            IntelCompilesApply ? Settings.IntelCompiles : GamePlay.IntelCompilesAuto, Settings.IntelLongerLimits && IntelCompilesApply));
         return said;
+    }
+
+    /// <summary>
+    /// Runs one of the build's tools for <see cref="MakeGameRun.Async"/>, its output handed on line by line. Stop and
+    /// SIGTERM end it through <paramref name="cancel"/>, which kills it with its own children. The launcher log keeps
+    /// what ran and how it ended, for a report.
+    /// </summary>
+    public async Task<int> RunChild(ProcessStartInfo start, Action<string> stdout, Action<string> stderr, CancellationToken cancel)
+    {
+        LauncherLog.Add("build tools: started " + start.FileName + " " + string.Join(" ", start.ArgumentList));
+        try
+        {
+            int code = await MakeGameRun.RunAsync(start, stdout, stderr, cancel).ConfigureAwait(false);
+            LauncherLog.Add($"build tools: exited with code {code}");
+            return code;
+        }
+        catch (OperationCanceledException)
+        {
+            LauncherLog.Add("build tools: stopped");
+            throw;
+        }
     }
 
     /// <summary>
@@ -764,7 +785,7 @@ public sealed class LauncherService
         // An override answers before the saves folder is looked up.
         if (SaveEditorOverride is { } replaced) return replaced();
         var root = SaveFolder();
-        if (root is null) return (null, SaveEditorWhy.NoSaveFolder);
+        if (root is null) return (null, SaveEditorWhy.NoSave);
         // The reason is returned even when a tool is found.
         var (tool, why) = SaveEditing.Find(Registry.Default, Tools);
         if (tool is null) return (null, why);

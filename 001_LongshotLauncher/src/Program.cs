@@ -207,7 +207,7 @@ internal static class Program
     public static StartRequest Start { get; private set; } = StartRequest.Parse([]);
     public static IReadOnlyList<string> Args { get; private set; } = [];
     /// <summary>Where the running launcher is and what kind of copy it is.</summary>
-    public static LauncherLayout Layout { get; private set; } = new(Platforms.Current, null, LauncherKind.NotInstalled);
+    public static LauncherLayout Layout { get; private set; } = new(Platforms.Current, null, LauncherKind.Plain);
     public static LauncherHome Home { get; private set; } = LauncherHome.Resolve(Platforms.Current, null, null);
 
     /// <summary>True when the launcher was started to uninstall itself.</summary>
@@ -534,7 +534,6 @@ internal static class Program
             .UsePlatformDetect()
             .With(App.Fonts())
             .UseWaylandWithFallback()
-            .With(new WaylandPlatformOptions { AppId = "longshot-launcher" })
             .With(new X11PlatformOptions { WmClass = "longshot-launcher" })
             .LogToTrace();
         return builder;

@@ -518,7 +518,7 @@ public sealed class BuildRegistry
         string? notGathered = null;
         // A failed gather is only recorded: deletion still goes ahead, and DeleteFolder then backs
         // up any save left in the folder, or refuses without a save environment.
-        if (saves.Platform == SavePlatform.Windows && Saves.SaveIn(folder) is not null)
+        if (saves.Platform == Platform.Windows && Saves.SaveIn(folder) is not null)
             try { gathered = Saves.GatherAlone(saves, [Path.Combine(Path.GetFullPath(folder), "user")], running, now); }
             catch (Exception e) when (e is SaveFailure or IOException or UnauthorizedAccessException)
             {

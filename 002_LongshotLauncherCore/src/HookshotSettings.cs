@@ -314,7 +314,7 @@ public static class HookshotSettings
             }
             var state = result.Backup is null ? $"New, incomplete settings may remain in {target}. Remove those imported files before retrying."
                 : "Restore them from the backup.";
-            throw new SaveFailure((restored ? "The settings could not be imported (" : "The settings could not be imported or fully restored (") + e.Message + "). " + (restored ? "Longshot's settings are as they were." : state), SaveRefusal.Other, Backup: result.Backup);
+            throw new SaveFailure((restored ? "The settings could not be imported (" : "The settings could not be imported or fully restored (") + e.Message + "). " + (restored ? "Longshot's settings are as they were." : state), SaveRefusal.Other, backup: result.Backup);
         }
         return result;
     }

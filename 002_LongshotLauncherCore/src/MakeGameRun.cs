@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 
 namespace LongshotLauncher.Core;
 
@@ -70,6 +71,25 @@ public static class MakeGameRun
 		// Copied under the lock, because after the drain timeout output callbacks may still be
 		// adding lines.
 		lock (lines) snapshot = [..lines];
-		return GameCheck.Read(exitCode, snapshot, lastError);
+		return GameCheck.Read(snapshot, lastError, exitCode);
+	}
+
+	// The mark a build from an installer file leaves in the game folder, naming the file (BuildRegistry.UnpackStamp).
+	private const string UnpackMark = ".longshot_romfs";
+
+	// Runs the build through run (the app's child runner, which keeps hold of the process). A build that
+	// unpacks the installer file nup into folder first drops the folder's old mark, as its files are
+	// about to change, and on success writes the file's stamp, so a later build can tell where they came from.
+	public static async Task<int> Async(MakeGameCommand command, string folder, string? nup, bool unpacks,
+		Func<ProcessStartInfo, Action<string>, Action<string>, CancellationToken, Task<int>> run,
+		CancellationToken cancel, Action<string> stdout, Action<string> stderr)
+	{
+		var mark = Path.Combine(folder, UnpackMark);
+		// Taken before the run, so it names the file as the build read it.
+		var stamp = unpacks && nup is not null ? BuildRegistry.UnpackStamp(nup) : null;
+		if (unpacks && File.Exists(mark)) File.Delete(mark);
+		var code = await run(command.Start(command.Arguments, command.Windows), stdout, stderr, cancel).ConfigureAwait(false);
+		if (code == 0 && stamp is not null && Directory.Exists(folder)) File.WriteAllText(mark, stamp);
+		return code;
 	}
 }

@@ -5,13 +5,6 @@ namespace LongshotLauncher.Core;
 /// </summary>
 public delegate byte[] NfcExchange(byte[] command);
 
-public enum NfcReaderProblem
-{
-    NoController,
-    InUse,
-    Failed,
-}
-
 public enum NfcScanOutcome
 {
     Read,

@@ -4,7 +4,7 @@ namespace LongshotLauncher.Core;
 public sealed record NfcTagAdded(string Source, NfcTagOutcome Outcome, string FileName, string Reason)
 {
     /// <summary>True when this file was written into the collection, under the name asked for or under another.</summary>
-    public bool Copied => Outcome is NfcTagOutcome.Copied or NfcTagOutcome.Renamed;
+    public bool Copied => Outcome is NfcTagOutcome.Added or NfcTagOutcome.Numbered;
 }
 
 /// <summary>NFC tags and dumps: their names, checking them, and the folder they live in.</summary>
@@ -401,7 +401,7 @@ public static class NfcTags
 
             // When WriteNew returns false, the name is checked the same way as a taken one.
             if (AtomicFile.WriteNew(path, file))
-                return (copies == 1 ? NfcTagOutcome.Copied : NfcTagOutcome.Renamed, candidate);
+                return (copies == 1 ? NfcTagOutcome.Added : NfcTagOutcome.Numbered, candidate);
 
             if (Same(path, file))
                 return (NfcTagOutcome.Same, candidate);

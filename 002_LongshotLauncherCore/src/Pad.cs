@@ -8,7 +8,7 @@ namespace LongshotLauncher.Core;
 /// </summary>
 public interface IPadSource : IDisposable
 {
-    IReadOnlyList<(string, PadState)> Read();
+    IReadOnlyList<(string Id, PadState State)> Read();
 }
 
 public enum PadAction

@@ -77,6 +77,40 @@ public static class PerfReports
         return (set, on && waiting);
     }
 
+    /// <summary>
+    /// Before the game starts: writes the instance's choice when it differs from the settings, and sends what
+    /// an earlier run left waiting with the instance's own tools, without waiting for the send. A send that
+    /// can't start is logged and the game starts all the same.
+    /// </summary>
+    public static void BeforePlay(string folder, bool on, bool keep, Toolchains tools)
+    {
+        var (set, send) = Plan(on, keep, Ticked(folder), KeptSent(folder), Waiting(folder));
+        if (set is { } write)
+        {
+            SetSending(folder, write, keep);
+        }
+
+        if (!send)
+        {
+            return;
+        }
+
+        if (ToolsFor(folder, tools) is not { } chain)
+        {
+            LauncherLog.Add("performance reports: not sent, this version's tools are not here: " + folder);
+            return;
+        }
+
+        try
+        {
+            using var process = System.Diagnostics.Process.Start(SendCommand(chain, folder));
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or System.IO.IOException)
+        {
+            LauncherLog.Add("performance reports: not sent: " + e.Message);
+        }
+    }
+
     public static System.Diagnostics.ProcessStartInfo SendCommand(Toolchain tools, string folder)
         => Command(tools, folder, "--send");
 

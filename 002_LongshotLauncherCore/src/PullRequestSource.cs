@@ -1,4 +1,6 @@
+using System.Formats.Tar;
 using System.IO;
+using System.IO.Compression;
 
 namespace LongshotLauncher.Core;
 
@@ -80,5 +82,40 @@ public static partial class PullRequestSource
         // The final total counts the archive's bytes on top of the tools' bytes.
         progress?.Invoke(new ToolsDownloadProgress(1, total + archive.Length));
         return installed;
+    }
+
+    /// <summary>
+    /// The files a pull request changes in a toolchain: the regular files of its source's tools folder, by their
+    /// path inside it. The archive holds the repository in one top folder, whatever it is called; a name
+    /// that would lead out of the tools folder makes the whole archive refused.
+    /// </summary>
+    public static IReadOnlyList<SourceFile> Files(byte[] archive, string head)
+    {
+        const string tools = "tools/";
+        var files = new List<SourceFile>();
+        try
+        {
+            using var tar = new TarReader(new GZipStream(new MemoryStream(archive), CompressionMode.Decompress));
+            while (tar.GetNextEntry() is { } entry)
+            {
+                if (entry.EntryType is not (TarEntryType.RegularFile or TarEntryType.V7RegularFile)) continue;
+                var name = entry.Name;
+                var top = name.IndexOf('/');
+                if (top < 0 || !name.AsSpan(top + 1).StartsWith(tools, StringComparison.Ordinal)) continue;
+                var path = name[(top + 1 + tools.Length)..];
+                if (!ToolsLock.SafeName(path) || path.Contains('\\'))
+                    throw new InvalidDataException(Tr.F("A file name the launcher does not accept: {0}", name));
+                using var bytes = new MemoryStream();
+                entry.DataStream?.CopyTo(bytes);
+                files.Add(new SourceFile(path, bytes.ToArray(), (entry.Mode & UnixFileMode.UserExecute) != 0));
+            }
+        }
+        catch (Exception e) when (e is InvalidDataException or FormatException or EndOfStreamException)
+        {
+            throw new InvalidDataException(Tr.F("The source of {0} could not be read: {1}", head[..8], e.Message), e);
+        }
+        if (files.Count == 0)
+            throw new InvalidDataException(Tr.F("The source of {0} has no tools folder.", head[..8]));
+        return files;
     }
 }

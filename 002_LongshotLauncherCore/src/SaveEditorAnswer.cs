@@ -107,7 +107,7 @@ internal static class SaveEditorAnswer
     // Only these two codes get a kind of their own. Every other code is Other, and the code itself
     // is still kept on the failure.
     var kind = code == "running" ? SaveRefusal.Running
-      : code == "nx2navi_pending" ? SaveRefusal.NX2naviPending
+      : code == "nx2navi_pending" ? SaveRefusal.Waiting
       : SaveRefusal.Other;
     return new SaveFailure(Say(code, message, games), kind, games, backup, code);
   }

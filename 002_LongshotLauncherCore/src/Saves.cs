@@ -3,6 +3,30 @@ using System.Text.Json.Serialization;
 
 namespace LongshotLauncher.Core;
 
+/// <summary>One slot_NN folder of a profile, and when its progress was last saved: null while it holds no
+/// progress.sav.</summary>
+public sealed record SaveSlot(string Name, DateTime? Saved);
+
+/// <summary>One profile folder: an account's saves, named by the account's hash.</summary>
+public sealed record SaveProfile(string Id, string Path);
+
+/// <summary>A program whose saves are copied to or from: its folders are templates, filled by
+/// <see cref="SaveEnvironment.FoldersOf"/>, and its processes are the names that tell it is running.</summary>
+public sealed record SaveProgram(string Name, string Display, IReadOnlyDictionary<Platform, string[]> Folders,
+    IReadOnlyList<string> Exes, IReadOnlyList<string> Processes);
+
+/// <summary>What a save copy did, or in a dry run would do: the slots it brought, what of the source it left out
+/// (links, files that are no save's), and the backup of what it replaced, when there was anything.</summary>
+public sealed record SaveCopy(string From, string To, string? Backup, IReadOnlyList<string> Slots,
+    IReadOnlyList<string> Skipped, bool KeepSettings, bool DryRun);
+
+/// <summary>The versions' own saves brought together into the shared set: the user folder played last, the backup of
+/// everything as it was, whether a shared set held saves already, and what became of each slot.</summary>
+public sealed record SaveGathered(string From, string Backup, bool WasShared, IReadOnlyList<GatheredSlot> Slots);
+
+/// <summary>Where one program keeps its saves on this PC, if anywhere, and the profiles found there.</summary>
+public sealed record SaveSet(string Owner, string Display, string? Folder, bool Found, IReadOnlyList<SaveProfile> Profiles);
+
 /// <summary>A slot of a profile that carries the same save, what it is called now, and how it got there.</summary>
 public sealed record GatheredSlot(string Profile, string Slot, string From, bool Shared,
     string? MovedTo = null, bool Left = false, bool Older = false)

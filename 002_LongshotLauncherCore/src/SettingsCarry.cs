@@ -43,6 +43,27 @@ public static class SettingsCarry
     }
 
     /// <summary>
+    /// The player's settings from his other builds, carried into this folder's settings file when neither it nor the
+    /// shared user folder's has any: the newest settings file among the other folders is taken, with this folder's
+    /// own compile_shaders flag. Returns the file carried from, or null when nothing was carried.
+    /// </summary>
+    public static string? Fill(string folder, string user, IEnumerable<string> folders)
+    {
+        var target = Path.Combine(folder, FileName);
+        var own = Read(target, out var usable);
+        if (!usable || own is not null && HasSettings(own)) return null;
+        if (Read(Path.Combine(user, FileName), out _) is { } shared && HasSettings(shared)) return null;
+        foreach (var path in folders.Where(f => !Same(f, folder)).Select(f => Path.Combine(f, FileName))
+                     .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc))
+        {
+            if (Read(path, out var readable) is not { } text || !readable || !HasSettings(text)) continue;
+            AtomicFile.Write(target, Merge(own, text));
+            return path;
+        }
+        return null;
+    }
+
+    /// <summary>
     /// Whether the text sets any key but the compile_shaders flag.
     /// </summary>
     public static bool HasSettings(string text) => text.Split('\n').Select(l => Line(l).Key).Any(k => k is not null and not Build);

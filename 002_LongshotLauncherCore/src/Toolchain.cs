@@ -4,7 +4,7 @@ namespace LongshotLauncher.Core;
 public sealed record Toolchain(string Tag, string Folder, ListKind Kind, string? Run)
 {
     /// tools/ root whichever family.
-    public string ToolsRoot => Kind == ListKind.LongshotEarly
+    public string ToolsRoot => Kind == ListKind.Linux
         ? Path.Combine(Folder, "usr", "share", "longshot")
         : Path.Combine(Folder, Path.GetDirectoryName(Run ?? "LongshotBuilder/x")!.Replace('/', Path.DirectorySeparatorChar), "tools");
 
@@ -15,7 +15,7 @@ public sealed record Toolchain(string Tag, string Folder, ListKind Kind, string?
 
     /// The interpreter the family is bound to: one family bundles its own
     /// python3, the other has python.exe in python/.
-    public string Python => Kind == ListKind.LongshotEarly
+    public string Python => Kind == ListKind.Linux
         ? Path.Combine(Folder, "usr", "python", "bin", "python3")
         : Path.Combine(ToolsRoot, "python", "python.exe");
 

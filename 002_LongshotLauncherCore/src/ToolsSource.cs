@@ -23,7 +23,7 @@ public static class ToolsSource
         if (Versions.IsPullRequest(tag))
             return await PullRequestSource.EnsureAsync(chains, releases, tag, pullRequest ?? (static (_, _) => Task.FromResult<PullRequest?>(null)), progress, cancel, extract).ConfigureAwait(false);
 
-        if (releases.Platform != Platform.compiled)
+        if (releases.Platform != Platform.Windows)
         {
             var image = await releases.BuilderAsync(tag, cancel).ConfigureAwait(false);
             // Reported before installing so watchers learn the size at once; the installer's own

@@ -39,7 +39,7 @@ public static class Versions
     /// <summary>Whether a track is one the version picker offers - the <see cref="Channels"/> plus the pull requests.</summary>
     public static bool IsTrack(string? track)
     {
-        return IsChannel(track) || track is PullRequest;
+        return IsChannel(track) || track == PullRequest;
     }
 
     /// <summary>

@@ -362,10 +362,10 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
             said = kept.What switch
             {
                 CachesKept.Kept => $"shader caches: {(kept.Moved ? "moved" : "copied")} from {old.Version} ({kept.Files} files, {kept.Bytes >> 20} MB)",
-                CachesKept.NoneToKeep => "shader caches: " + old.Version + " has none to keep",
-                CachesKept.OwnAlready => "shader caches: this build's folder has its own already",
-                CachesKept.Different => "shader caches: not kept, " + old.Version + " translates or compiles shaders differently (or its tools are gone)",
-                CachesKept.GameRunning => "shader caches: not kept, Longshot is running",
+                CachesKept.NoCaches => "shader caches: " + old.Version + " has none to keep",
+                CachesKept.HasCaches => "shader caches: this build's folder has its own already",
+                CachesKept.OtherTranslator => "shader caches: not kept, " + old.Version + " translates or compiles shaders differently (or its tools are gone)",
+                CachesKept.Running => "shader caches: not kept, Longshot is running",
                 _ => $"shader caches: not kept, no room for a copy ({kept.Bytes >> 20} MB) and the build",
             };
         }

@@ -286,14 +286,14 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
         });
         BackCommand = new Command(() =>
             build.Job.Main.Navigate(build.Job.Settings ?? new SettingsStepViewModel(build.Job)));
-        // Retry starts a new build step on the same job, marked as a retry.
-        RetryCommand = new Command(() => build.Job.Main.Navigate(new BuildStepViewModel(build.Job, retrying: true)));
+        // Retry starts a new build step on the same job.
+        RetryCommand = new Command(() => build.Job.Main.Navigate(new BuildStepViewModel(build.Job, start: true)));
 
         Problem = Problems.FromBuild(why);
         // Only these three kinds get a button; any other fix the problem lists is not offered, and
         // OfferCommand stays off when none of them matches.
         Offer = Problem.Fixes.FirstOrDefault(f =>
-            f.Kind is FixKind.SeeFiles or FixKind.PickPython or FixKind.ExtraTools);
+            f.Kind is FixKind.PickOtherFiles or FixKind.ChooseOtherFolder or FixKind.LowerBuildMemory);
 
         OfferCommand = new Command(TakeOffer, () => Offer != null);
         // CanCold reads Job.Cold, so the button is off once this job has built cold.
@@ -397,17 +397,17 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
         var job = build.Job;
         switch (Offer?.Kind)
         {
-            case FixKind.SeeFiles:
-                // Reuses the job's Files page when there is one; a new one is made with jump and
-                // locate on.
-                job.Main.Navigate(job.Files ?? new FilesStepViewModel(job, jump: true, locate: true));
+            case FixKind.PickOtherFiles:
+                // Reuses the job's Files page when there is one; a new one is made with the tools
+                // and the search on.
+                job.Main.Navigate(job.Files ?? new FilesStepViewModel(job, tools: true, search: true));
                 break;
 
-            case FixKind.PickPython:
+            case FixKind.ChooseOtherFolder:
                 job.Main.Navigate(job.Settings ?? new SettingsStepViewModel(job));
                 break;
 
-            case FixKind.ExtraTools:
+            case FixKind.LowerBuildMemory:
                 // Settings, with the advanced panel open.
                 var settings = job.Settings ?? new SettingsStepViewModel(job);
                 settings.AdvancedOpen = true;
@@ -429,7 +429,7 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
     /// Exactly what the post will carry, made once.
     /// </summary>
     public string SentText => sentText ??=
-        BuildReports.Json(build.Failure(Why, outcome, isDev: false));
+        BuildReports.Json(build.Failure(Why, outcome, auto: false));
 
     public bool ShowSent
     {

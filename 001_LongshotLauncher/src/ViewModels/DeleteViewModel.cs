@@ -77,7 +77,7 @@ public sealed class DeleteViewModel : ViewModelBase
             {
                 Main.ShowToast(Tr.F("Deleting {0}…", build.Version));
                 // The deleting mark is cleared in the finally block, even when DeleteGame throws.
-                Main.Home.Deleting(entry);
+                Main.Home.Deleting(entry, true);
                 DeletedGame removed;
                 string? said;
                 try
@@ -100,7 +100,7 @@ public sealed class DeleteViewModel : ViewModelBase
 
             // Read before Remove, which can change what IsDefault reports.
             bool wasDefault = build.IsDefault;
-            Main.Service.Remove(entry);
+            Main.Service.Remove(entry, false);
             // The default followed the version out: Play needs another one.
             if (wasDefault && Main.Service.Registry.Builds
                 .FirstOrDefault(b => UpdatePolicy.ChannelOf(b.Channel, b.Version) == "stable") is { } next)

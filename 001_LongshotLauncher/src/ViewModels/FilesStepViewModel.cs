@@ -17,7 +17,7 @@ public sealed class FilesStepViewModel : ViewModelBase, IWizardPage
     private readonly Stopwatch toolsClock = new();
 
     /// <remarks>The check runs off the UI thread; the page never waits on it.</remarks>
-    private RequirementResult requirements = new(RequirementStatus.Neutral, Tr.T("Checking this PC…"),
+    private RequirementResult requirements = new(RequirementStatus.Gray, Tr.T("Checking this PC…"),
         Tr.T("Checking OS, memory, storage and Vulkan support."));
 
     public FilesStepViewModel(BuildJob job, bool tools = true, bool search = true)
@@ -37,7 +37,7 @@ public sealed class FilesStepViewModel : ViewModelBase, IWizardPage
         _ = Task.Run(() => SystemRequirements.Check(job.InstallDir)).ContinueWith(task => Ui.Post(() =>
         {
             requirements = task.IsCompletedSuccessfully ? task.Result
-                : new RequirementResult(RequirementStatus.Neutral, Tr.T("This PC could not be checked"), Tr.T("See the system requirements before building."));
+                : new RequirementResult(RequirementStatus.Gray, Tr.T("This PC could not be checked"), Tr.T("See the system requirements before building."));
             RaiseAll(nameof(RequirementsSummary), nameof(RequirementsDetail), nameof(RequirementsGreen),
                 nameof(RequirementsYellow), nameof(RequirementsRed), nameof(RequirementsGray));
         }));
@@ -66,13 +66,13 @@ public sealed class FilesStepViewModel : ViewModelBase, IWizardPage
 
     public string RequirementsDetail => requirements.Detail;
 
-    public bool RequirementsGray => requirements.Status == RequirementStatus.Neutral;
+    public bool RequirementsGray => requirements.Status == RequirementStatus.Gray;
 
-    public bool RequirementsGreen => requirements.Status == RequirementStatus.Suitable;
+    public bool RequirementsGreen => requirements.Status == RequirementStatus.Green;
 
-    public bool RequirementsYellow => requirements.Status == RequirementStatus.Possible;
+    public bool RequirementsYellow => requirements.Status == RequirementStatus.Yellow;
 
-    public bool RequirementsRed => requirements.Status == RequirementStatus.TooLow;
+    public bool RequirementsRed => requirements.Status == RequirementStatus.Red;
 
     public Command RequirementsCommand { get; }
 

@@ -42,18 +42,18 @@ public sealed class GameFileViewModel : ViewModelBase {
         CheckAgainCommand.Changed();
     } }
     public bool Checking => check == null;
-    public bool Ok => check?.Status == GameCheckStatus.Ok;
-    public bool Old => check?.Status == GameCheckStatus.Old;
+    public bool Ok => check?.Status == GameCheckStatus.Supported;
+    public bool Old => check?.Status == GameCheckStatus.OtherVersion;
     /// <summary>
     /// NotChecked counts as bad; Old is neither Ok nor Bad, yet still dims.
     /// </summary>
-    public bool Bad => check?.Status is GameCheckStatus.ChainBad or GameCheckStatus.NotChecked;
+    public bool Bad => check?.Status is GameCheckStatus.Unreadable or GameCheckStatus.CheckFailed;
 
     public string ChipText => check?.Status switch {
-        GameCheckStatus.Ok => Tr.T("Supported version"),
-        GameCheckStatus.Old => Tr.T("Not the supported version"),
-        GameCheckStatus.ChainBad => Tr.T("Can't be read"),
-        GameCheckStatus.NotChecked => Tr.T("Not checked"),
+        GameCheckStatus.Supported => Tr.T("Supported version"),
+        GameCheckStatus.OtherVersion => Tr.T("Not the supported version"),
+        GameCheckStatus.Unreadable => Tr.T("Can't be read"),
+        GameCheckStatus.CheckFailed => Tr.T("Not checked"),
         _ => Tr.T("Checking…")
     };
 

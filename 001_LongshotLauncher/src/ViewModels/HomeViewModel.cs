@@ -310,9 +310,9 @@ public sealed class HomeViewModel : ViewModelBase
     public string GoText => Plan switch
     {
         { Action: PickAction.Play } => Tr.T("Play"),
-        { Action: PickAction.Update } p when IsPullRequestTrack =>
+        { Action: PickAction.Replace } p when IsPullRequestTrack =>
             Tr.F("Switch to #{0}", Versions.PullRequestOf(p.Version)!.Value.Number),
-        { Action: PickAction.Update } p =>
+        { Action: PickAction.Replace } p =>
             Tr.F(p.Older ? "Go back to {0}" : "Update to {0}", Versions.Shown(p.Version)),
         { Action: PickAction.Build } p when IsPullRequestTrack =>
             Tr.F("Build #{0}", Versions.PullRequestOf(p.Version)!.Value.Number),
@@ -329,11 +329,11 @@ public sealed class HomeViewModel : ViewModelBase
                 : Tr.T("No pull request a BigBean wrote or approved is open. Find one by its number."),
         { Action: PickAction.Play } when HeroItem is { } d =>
             Tr.F(d.IsDefault ? "Your default version. {0}." : "Installed. {0}.", BuildLine(d)),
-        { Action: PickAction.Update, Build: { } replaceBuild } p when IsPullRequestTrack =>
+        { Action: PickAction.Replace, Build: { } replaceBuild } p when IsPullRequestTrack =>
             Tr.F(
                 "{0} is built from its source on this PC, in place of {1}, in its folder.",
                 Versions.Shown(p.Version), replaceBuild.Version is { } pv ? Versions.Shown(pv) : replaceBuild.Name),
-        { Action: PickAction.Update, Build: { } replaceBuild } p =>
+        { Action: PickAction.Replace, Build: { } replaceBuild } p =>
             Tr.F(
                 p.Older
                     ? "{0} is built in place of {1}, in its folder. Update brings the newest back whenever you want it."
@@ -413,7 +413,7 @@ public sealed class HomeViewModel : ViewModelBase
         TrackUpdateItem?.Update is not { } update
             ? ""
             : Versions.PullRequestOf(update) is { } pr
-                ? Tr.F("#{0} has a newer push: {1}", pr.Number, pr.Title)
+                ? Tr.F("#{0} has a newer push: {1}", pr.Number, pr.Branch)
                 : Tr.F("{0} is out", Versions.Shown(update));
 
     public bool TrackUpdateIsPullRequest => TrackUpdateItem?.IsPullRequest ?? false;
@@ -638,6 +638,7 @@ public sealed class HomeViewModel : ViewModelBase
         ChannelCommand.Changed();
         UpdateDefaultCommand.Changed();
         GoCommand.Changed();
+        FindPullRequestCommand.Changed();
 
         AddFolderCommand.Changed();
         UseInstalledCommand.Changed();
@@ -1073,7 +1074,7 @@ public sealed class HomeViewModel : ViewModelBase
         }
 
         // Double-clicked into a folder that never got its record: it is the build.
-        if (start.Folder is not null && start.Kind == StartKind.Builds)
+        if (start.Folder is not null && start.Kind == StartKind.Launch)
         {
             Service.Ensure(start.Folder);
         }
@@ -1650,7 +1651,7 @@ public sealed class HomeViewModel : ViewModelBase
     private bool CanGo() => Plan switch
     {
         { Action: PickAction.Play } => HeroItem is { IsBuilt: true } d && !d.IsDeleting,
-        { Action: PickAction.Update, Build: { } b } => CanStartBuild && !deleting.Contains(b.Id),
+        { Action: PickAction.Replace, Build: { } b } => CanStartBuild && !deleting.Contains(b.Id),
         { Action: PickAction.Build } => CanStartBuild,
         _ => false,
     };
@@ -1662,10 +1663,10 @@ public sealed class HomeViewModel : ViewModelBase
             case { Action: PickAction.Play } when HeroItem is { } hero:
                 Play(hero);
                 break;
-            case { Action: PickAction.Update, Build: { } replaced } p when IsPullRequestTrack:
+            case { Action: PickAction.Replace, Build: { } replaced } p when IsPullRequestTrack:
                 AskPullRequest(p.Version, JobKind.Update, replaced);
                 break;
-            case { Action: PickAction.Update, Build: { } b } p:
+            case { Action: PickAction.Replace, Build: { } b } p:
                 // pickTrack is non-null whenever Plan is, so the ! holds in every branch here.
                 Main.StartWizard(JobKind.Update, pickTrack!, p.Version, b);
                 break;

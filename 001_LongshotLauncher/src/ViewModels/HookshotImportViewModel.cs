@@ -130,7 +130,7 @@ public sealed class HookshotImportViewModel : ViewModelBase
             // The target is read again, so a replace the player confirmed never lands in a folder
             // other than the one shown.
             if (Saves.ImportTarget(Env) != target)
-                throw new SaveFailure(Tr.T("Longshot's save location changed. Choose the Hookshot save again and review the import."), SaveRefusal.InvalidSource);
+                throw new SaveFailure(Tr.T("Longshot's save location changed. Choose the Hookshot save again and review the import."), SaveRefusal.Other);
             var copy = HookshotSaves.Import(chosen, target, Env.BackupRoot, overwrite);
             // The player decided about Hookshot: every later start offers nothing about it.
             Main.Service.Settings.HookshotSavesAsked = true;

@@ -145,8 +145,8 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
                 files = HookshotSettings.FilesIn(sourceFolder);
                 if (Target != null)
                     preview = HookshotSettings.Import(sourceFolder, Target.Folder,
-                        Main.Service.SaveEnv.BackupRoot, referenced: false, preflightOnly: true,
-                        options: Main.Service.OptionsFileOf(Target.Folder));
+                        Main.Service.SaveEnv.BackupRoot, overwrite: false, dryRun: true,
+                        optionsFile: Main.Service.OptionsFileOf(Target.Folder));
             }
         }
         catch (Exception e) when (e is SaveFailure or IOException or UnauthorizedAccessException)
@@ -171,13 +171,13 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
             // so this is checked again before importing.
             if (!Main.Service.IsBuilt(Target))
                 throw new SaveFailure(Tr.T("This Longshot version is no longer built. Build it before importing settings."),
-                    SaveRefusal.NotBuilt);
+                    SaveRefusal.Other);
             // Hookshot's game language becomes the launcher's too, so updating
             // this version later keeps it.
             var adopt = LanguageChange;
             var copy = HookshotSettings.Import(sourceFolder, Target.Folder,
-                Main.Service.SaveEnv.BackupRoot, referenced: true, preflightOnly: false,
-                options: Main.Service.OptionsFileOf(Target.Folder));
+                Main.Service.SaveEnv.BackupRoot, overwrite: true, dryRun: false,
+                optionsFile: Main.Service.OptionsFileOf(Target.Folder));
             // The language is adopted only when the import really carried the one the preview
             // showed.
             if (adopt != null && copy.Language == adopt)

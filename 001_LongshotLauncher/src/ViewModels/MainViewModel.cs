@@ -39,8 +39,8 @@ public sealed class MainViewModel : ViewModelBase
         MinimizeCommand = new Command(() => Host?.Minimize());
         CloseCommand = new Command(() => Host?.Close());
         SettingsCommand = new Command(ShowSettings);
-        // Crash advice is only offered when the launcher was started to build.
-        if (start.Kind == StartKind.Build) OfferCrash();
+        // Crash advice is only offered when the launcher was started as its plain window.
+        if (start.Kind == StartKind.Window) OfferCrash();
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ public sealed class MainViewModel : ViewModelBase
             SaveSettingsQuietly();
             // This sets the field rather than Page, so no change is raised. Its only caller here
             // is the constructor.
-            page = new ProblemPageViewModel(this, f.Problem, ShowHome, fromCrash: true);
+            page = new ProblemPageViewModel(this, f.Problem, ShowHome, crashed: true);
             // Only the first build with a new crash is offered. The others keep their seen times
             // and can be offered on a later check.
             return;

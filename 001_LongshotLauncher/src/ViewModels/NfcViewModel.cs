@@ -261,9 +261,9 @@ public sealed class NfcViewModel : ViewModelBase
         Report = [.. done.Where(d => d.Outcome != NfcTagOutcome.Added).Select(d =>
         {
             var name = Path.GetFileName(d.Source);
-            return d.Outcome == NfcTagOutcome.Renamed
+            return d.Outcome == NfcTagOutcome.Numbered
                 ? name + ": added as " + d.FileName + " (another tag has its name)"
-                : d.Outcome == NfcTagOutcome.Exists
+                : d.Outcome == NfcTagOutcome.Same
                     ? name + ": already there"
                     : name + ": skipped, not an NFC tag dump (" + d.Reason + ")";
         })];
@@ -292,7 +292,7 @@ public sealed class NfcViewModel : ViewModelBase
             {
                 // Compared by reference so that late posts from a scan that has ended do not
                 // change the text.
-                if (ReferenceEquals(scanning, stop)) ScanText = step == NfcScanStep.WaitingForTag
+                if (ReferenceEquals(scanning, stop)) ScanText = step == NfcScanStep.Looking
                     ? "Hold the tag on the controller's logo… up to 10 s"
                     : "Reading the tag… keep it still";
             })));
@@ -303,9 +303,9 @@ public sealed class NfcViewModel : ViewModelBase
         {
             var problem = failure.Problem switch
             {
-                NfcReaderProblem.NotFound
+                NfcReaderProblem.NoController
                     => "No controller found over USB. Plug in a Switch 2 Pro Controller with its cable, then scan again.",
-                NfcReaderProblem.Busy
+                NfcReaderProblem.InUse
                     => "The controller is in use by another program. Close Steam, Longshot and any controller bridge, then scan again.",
                 _ => failure.Message,
             };
@@ -347,12 +347,12 @@ public sealed class NfcViewModel : ViewModelBase
                 return;
         }
         var saved = NfcReader.Save(Folder, scan.Tag);
-        if (saved.Outcome == NfcTagOutcome.Skipped)
+        if (saved.Outcome == NfcTagOutcome.Refused)
         {
             Report = ["The tag was read, but it is not a figure's tag (" + saved.Reason + "). Nothing was saved."];
             return;
         }
-        if (saved.Outcome == NfcTagOutcome.Exists)
+        if (saved.Outcome == NfcTagOutcome.Same)
         {
             Report = ["This tag is already there, as " + saved.FileName + "."];
         }

@@ -15,7 +15,7 @@ public sealed class ProblemPageViewModel : ViewModelBase
         Problem = problem;
         Crashed = crashed;
         // Only the first OpenLink fix is used. With none, FixCommand is off and FixLabel is empty.
-        Fix = problem.Fixes.FirstOrDefault(f => f.Kind == FixKind.OpenLink);
+        Fix = problem.Fixes.FirstOrDefault(f => f.Kind == FixKind.DriverPage);
         FixCommand = new Command(() =>
         {
             if (Fix?.Link is { } link) main.Host?.Open(link);

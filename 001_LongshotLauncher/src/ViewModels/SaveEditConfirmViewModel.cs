@@ -205,12 +205,12 @@ public sealed class SaveEditConfirmViewModel : ViewModelBase
         {
             // The names carried by the refusal are used when there are any. Otherwise the running
             // games are read again.
-            busy = e.Reason == SaveRefusal.GameRunning && e.Who.Count > 0 ? e.Who : Page.Editing.Busy();
+            busy = e.Reason == SaveRefusal.Running && e.Who.Count > 0 ? e.Who : Page.Editing.Busy();
             RaiseAll(["CloseFirst", "IsBusy", "NotBusy"]);
             BackupMade = e.Backup;
             // A refusal that names running games leaves Problem null. CloseFirst already says why,
             // and Apply stays enabled for a retry once the game is closed.
-            if (e.Reason != SaveRefusal.GameRunning || busy.Count == 0)
+            if (e.Reason != SaveRefusal.Running || busy.Count == 0)
                 Problem = e.Message;
         }
         catch (IOException e)

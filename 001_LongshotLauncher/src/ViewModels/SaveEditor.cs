@@ -365,7 +365,7 @@ public sealed class SaveEditorViewModel : ViewModelBase
         }
     }
 
-    private void Confirm(SaveEditPlan plan) => Main.Modal = new SaveEditConfirmViewModel(this, plan);
+    private void Confirm(SaveEditPlan plan) => Main.Modal = new SaveEditConfirmViewModel(this, plan, null);
 
     public async Task LoadAsync()
     {

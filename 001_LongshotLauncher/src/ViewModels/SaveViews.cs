@@ -236,7 +236,7 @@ namespace LongshotLauncher.ViewModels
 	}
 
 	// One side of a copy, as much as either place can be told about it.
-	public sealed record SaveSide(string Name, string Where, IReadOnlyList<SaveSlot> Slots, string Path, bool Emulator);
+	public sealed record SaveSide(string Name, string Where, IReadOnlyList<SaveSlot> Slots, string? Path, bool ChoosesProfile = false);
 
 	public sealed class SaveOp
 	{

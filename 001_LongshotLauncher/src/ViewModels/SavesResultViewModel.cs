@@ -12,7 +12,7 @@ namespace LongshotLauncher.ViewModels;
 public sealed class SavesResultViewModel : ViewModelBase
 {
     public SavesResultViewModel(SavesConfirmViewModel confirm, SaveResult kind, string? backup,
-        string? message, IReadOnlyList<string>? who = null)
+        string? message = null, IReadOnlyList<string>? who = null)
     {
         Confirm = confirm;
         Kind = kind;
@@ -165,20 +165,20 @@ public sealed class BackupsViewModel : ViewModelBase
     /// <summary>What a kind of backup is, as a person would say it.</summary>
     public static string What(BackupSave b) => b.Kind switch
     {
-        BackupKind.ImportReplaced => Tr.F("Before an import from {0}", OtherOf(b)),
-        BackupKind.ExportHandback => Tr.F("The save of {0} before an export to it, to restore into Longshot", OtherOf(b)),
-        BackupKind.SoftwareImport => Tr.T("Before an import from Hookshot"),
-        BackupKind.Restored       => Tr.T("Before a backup was restored"),
-        BackupKind.SeparateOwn    => b.Part switch
+        BackupKind.Import => Tr.F("Before an import from {0}", OtherOf(b)),
+        BackupKind.Export => Tr.F("The save of {0} before an export to it, to restore into Longshot", OtherOf(b)),
+        BackupKind.Hookshot => Tr.T("Before an import from Hookshot"),
+        BackupKind.Restore       => Tr.T("Before a backup was restored"),
+        BackupKind.Gather    => b.Part switch
         {
             "shared" or "shared (set aside)" => Tr.T("The shared save, before the versions' saves were brought together"),
             { } name                         => Tr.F("{0}'s own save, before the versions' saves were brought together", name),
             _                                => Tr.T("Before the versions' saves were brought together"),
         },
-        BackupKind.ProfileDeleted => b.Part is { } name
+        BackupKind.Delete => b.Part is { } name
             ? Tr.F("{0}'s own save, before it was deleted", name)
             : Tr.T("A version's own save, before it was deleted"),
-        BackupKind.Memory => Tr.T("Before an edit in Progress"),
+        BackupKind.Edit => Tr.T("Before an edit in Progress"),
         _ => Path.GetFileName(b.Folder),
     } + (b.Profile is { } p
         ? Tr.F(" (profile {0}…)", p[..Math.Min(8, p.Length)]) : "");

@@ -276,7 +276,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
     public string Title => Op.Mode switch
     {
         SaveMode.Import => F("Import saves from {0}", From.Name),
-        SaveMode.Restore when Op.Backup is { Kind: BackupKind.PreMigration }
+        SaveMode.Restore when Op.Backup is { Kind: BackupKind.Export }
             => F("Restore {0}'s old save into Longshot", BackupsViewModel.OtherOf(Op.Backup)),
         SaveMode.Restore => T("Restore saves from a backup"),
         _ => F("Export saves to {0}", To.Name),
@@ -490,7 +490,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
             // reviewed.
             if (Op.IntoLongshot && Saves.ImportTarget(Page.Env) != To.Path)
                 throw new SaveFailure(T("Longshot's save location changed. Go back and review the import again."),
-                    SaveRefusal.VanishedMeanwhile);
+                    SaveRefusal.Other);
             if (Op.Backup is { } restoring)
             {
                 var back = SaveBackups.Restore(restoring, Page.Env, Op.KeepSettings, false);
@@ -522,7 +522,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
             var state = ex.Reason switch
             {
                 SaveRefusal.Running => SaveResult.Running,
-                SaveRefusal.StillWriting => SaveResult.Waiting,
+                SaveRefusal.Waiting => SaveResult.Waiting,
                 _ => SaveResult.Failed,
             };
             main.Navigate(new SavesResultViewModel(this, state, ex.Backup, ex.Message, ex.Who));

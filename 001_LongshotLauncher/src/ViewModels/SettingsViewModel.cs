@@ -32,7 +32,7 @@ public sealed class SettingsViewModel : ViewModelBase
         // Null means the default working folder. Its size is measured again because the folder may
         // have changed.
         DefaultWorkCommand = new Command(() => { s.Work = null; Save(); RaiseAll(nameof(Work)); MeasureWork(); });
-        FreeingCommand = new BusyCommand(FreeSpaceAsync, onError:
+        FreeingCommand = new BusyCommand(FreeSpaceAsync, failed:
             e => Main.ShowToast(F("The build files could not all be deleted: {0}", e.Message)));
         // Enabled only once a measurement found something above zero. While workBytes and
         // cacheBytes are still null, both comparisons are false.

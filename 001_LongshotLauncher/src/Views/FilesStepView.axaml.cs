@@ -5,7 +5,7 @@ namespace LongshotLauncher.Views;
 public sealed partial class FilesStepView : UserControl
 {
     /// <summary>
-    /// Compiled bindings assume the DataContext is an OnboardingViewModel.
+    /// Compiled bindings assume the DataContext is a FilesStepViewModel.
     /// </summary>
     public FilesStepView() => InitializeComponent();
 

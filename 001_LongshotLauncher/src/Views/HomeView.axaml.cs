@@ -6,15 +6,36 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using LongshotLauncher.Controls;
+using LongshotLauncher.ViewModels;
 
 namespace LongshotLauncher.Views;
 
+/// <summary>
+/// The home page: HomeView.axaml lays it out, and the code builds the parts it repeats: the
+/// builds list's rows (BuildVersionRow, in MorePanel.axaml.cs) and the version picker's items.
+/// </summary>
 public sealed partial class HomeView : UserControl
 {
+    /// <summary>The builds list's row, one per BuildItemViewModel.</summary>
+    private static readonly FuncDataTemplate<BuildItemViewModel> RowTemplate = new((_, _) => BuildVersionRow());
+
+    public HomeView()
+    {
+        InitializeComponent();
+
+        // The templates are the code's own, so they are handed over here rather than named in XAML.
+        BuildList.ItemTemplate = RowTemplate;
+        TrackBox.ItemTemplate = HeaderTemplate;
+        VersionBox.ItemTemplate = UpdatableItemTemplate;
+        // The closed box shows the pick without its chip: the card's update line says it instead.
+        VersionBox.SelectionBoxItemTemplate = ItemTemplate;
+    }
+
+    /// <summary>A track's name (TrackChoice), in the track picker.</summary>
     private static readonly FuncDataTemplate<object> HeaderTemplate = new((_, _) => BuildHeader());
     /// <summary>
     /// Each template builds new controls for every row; the two item templates differ only in
-    /// whether the update chip is added.
+    /// whether the update chip is added. They show a VersionChoice.
     /// </summary>
     private static readonly FuncDataTemplate<object> ItemTemplate = new((_, _) => BuildItem(false));
     private static readonly FuncDataTemplate<object> UpdatableItemTemplate = new((_, _) => BuildItem(true));
@@ -26,7 +47,7 @@ public sealed partial class HomeView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        header.Bind(TextBlock.TextProperty, new Binding("Title"));
+        header.Bind(TextBlock.TextProperty, new Binding("Name"));
         return header;
     }
 
@@ -52,7 +73,7 @@ public sealed partial class HomeView : UserControl
         };
         // Bound as a dynamic resource so the colour follows theme changes.
         icon.Bind(Icon.ForegroundProperty, new DynamicResourceExtension("Go"));
-        icon.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
+        icon.Bind(Visual.IsVisibleProperty, new Binding("Installed"));
         SetTranslated(icon, ToolTip.TipProperty, "Installed");
         grid.Children.Add(icon);
 
@@ -63,7 +84,7 @@ public sealed partial class HomeView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(name, 1);
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Shown"));
         grid.Children.Add(name);
 
         var version = new TextBlock
@@ -72,7 +93,7 @@ public sealed partial class HomeView : UserControl
         };
         Grid.SetColumn(version, 2);
         version.Classes.Add("faint");
-        version.Bind(TextBlock.TextProperty, new Binding("Version"));
+        version.Bind(TextBlock.TextProperty, new Binding("Note"));
         // Hidden when HasUpdate, so it never overlaps the chip in column 2; rows built without the
         // chip show nothing there while an update is pending.
         version.Bind(Visual.IsVisibleProperty, new Binding("!HasUpdate"));
@@ -100,7 +121,7 @@ public sealed partial class HomeView : UserControl
     {
         // The result may be a binding or a plain value, so both cases are handled below.
         var value = new TExtension(key).ProvideValue(null!);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

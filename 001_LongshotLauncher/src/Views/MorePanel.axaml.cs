@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using LongshotLauncher.Controls;
-using LongshotLauncher.Services;
 using LongshotLauncher.ViewModels;
 
 namespace LongshotLauncher.Views;
@@ -25,7 +24,7 @@ public sealed partial class HomeView : UserControl
         row.Classes.Add("vrow");
         row.BindClass("selected", new Binding("IsSelected"), null!);
         row.SetValue(Border.BorderBrushProperty, Resource("GlassLine"));
-        row.Bind(Border.BorderThicknessProperty, new Binding("RowBorderThickness"));
+        row.Bind(Border.BorderThicknessProperty, new Binding("Separator"));
 
         // A Panel stacks its children, so the stripe is drawn first and the body lies over it at
         // the left edge.
@@ -67,7 +66,7 @@ public sealed partial class HomeView : UserControl
         };
         select.Content = summary;
 
-        // Star and ring overlap in one cell; IsDefault and IsNotDefault choose which marker shows.
+        // Star and ring overlap in one cell; IsDefault and ShowRing choose which marker shows.
         var marker = new Panel { VerticalAlignment = VerticalAlignment.Center };
         summary.Children.Add(marker);
 
@@ -78,7 +77,7 @@ public sealed partial class HomeView : UserControl
 
         var ring = new Ellipse { Width = 14, Height = 14, StrokeThickness = 1.5 };
         ring.SetValue(Shape.StrokeProperty, Resource("InkFaint"));
-        ring.Bind(Visual.IsVisibleProperty, new Binding("IsNotDefault"));
+        ring.Bind(Visual.IsVisibleProperty, new Binding("ShowRing"));
         marker.Children.Add(ring);
 
         var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -90,18 +89,18 @@ public sealed partial class HomeView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Version"));
         texts.Children.Add(title);
 
-        // HasDetail hides the line entirely, so an empty detail takes no height in the stack.
+        // ShowMeta hides the line entirely while the row is being deleted, so it takes no height.
         var detail = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         detail.Classes.Add("faint");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-        detail.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Meta"));
+        detail.Bind(Visual.IsVisibleProperty, new Binding("ShowMeta"));
         texts.Children.Add(detail);
 
         var busy = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        busy.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
+        busy.Bind(Visual.IsVisibleProperty, new Binding("IsDeleting"));
         texts.Children.Add(busy);
 
         busy.Children.Add(new Spinner
@@ -113,7 +112,7 @@ public sealed partial class HomeView : UserControl
 
         var busyText = new TextBlock();
         busyText.Classes.Add("faint");
-        busyText.Bind(TextBlock.TextProperty, new Binding("BusyText"));
+        busyText.Bind(TextBlock.TextProperty, new Binding("DeletingText"));
         busy.Children.Add(busyText);
 
         var tags = new StackPanel
@@ -129,7 +128,7 @@ public sealed partial class HomeView : UserControl
         update.Classes.Add("chip");
         update.Classes.Add("small");
         update.Classes.Add("update");
-        update.Bind(Visual.IsVisibleProperty, new Binding("HasUpdate"));
+        update.Bind(Visual.IsVisibleProperty, new Binding("ShowUpdateBadge"));
         var updateText = new TextBlock();
         SetTranslated(updateText, TextBlock.TextProperty, "Update available");
         update.Child = updateText;
@@ -166,7 +165,7 @@ public sealed partial class HomeView : UserControl
         Grid.SetRow(actions, 1);
         Grid.SetColumnSpan(actions, 2);
         // Spans both body columns so the buttons can use the full row width.
-        actions.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
+        actions.Bind(Visual.IsVisibleProperty, new Binding("ShowActions"));
         body.Children.Add(actions);
 
         var defaultNote = new Grid
@@ -177,7 +176,7 @@ public sealed partial class HomeView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         defaultNote.Bind(Visual.IsVisibleProperty, new Binding("ShowDefaultNote"));
-        // The note and the launch buttons share column 0, so ShowDefaultNote and CanSetDefault
+        // The note and the launch buttons share column 0, so ShowDefaultNote and ShowOtherActions
         // decide which of them fills that cell.
         actions.Children.Add(defaultNote);
 
@@ -207,7 +206,7 @@ public sealed partial class HomeView : UserControl
             LineSpacing = 8,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        launch.Bind(Visual.IsVisibleProperty, new Binding("CanSetDefault"));
+        launch.Bind(Visual.IsVisibleProperty, new Binding("ShowOtherActions"));
         actions.Children.Add(launch);
 
         launch.Children.Add(LabelledButton("PlayCommand", "play", "Play this version"));
@@ -230,7 +229,7 @@ public sealed partial class HomeView : UserControl
 
         var openFolder = new Button { Content = new Icon { Kind = "folder" } };
         openFolder.Classes.Add("icon");
-        openFolder.Bind(Button.CommandProperty, new Binding("OpenFolderCommand"));
+        openFolder.Bind(Button.CommandProperty, new Binding("FolderCommand"));
         SetTranslated(openFolder, ToolTip.TipProperty, "Open folder");
         manage.Children.Add(openFolder);
 

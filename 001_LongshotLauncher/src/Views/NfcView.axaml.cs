@@ -10,7 +10,7 @@ public sealed partial class NfcView : UserControl
 {
     public NfcView()
     {
-        // Loads NfcView.axaml, whose bindings are typed against an AppViewModel DataContext.
+        // Loads NfcView.axaml, whose bindings are typed against an NfcViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -7,7 +7,7 @@ namespace LongshotLauncher.Views
 	{
 		public SaveEditAskView()
 		{
-			// Loads the markup; its bindings expect a SaveEditAskFlow DataContext.
+			// Loads the markup; its bindings expect a SaveEditAskViewModel DataContext.
 			InitializeComponent();
 		}
 	}

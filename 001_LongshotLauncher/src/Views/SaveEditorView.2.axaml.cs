@@ -73,15 +73,15 @@ public sealed partial class SaveEditorView : UserControl
                                 new TextBlock
                                 {
                                     Classes = { "sub" },
-                                    [!TextBlock.TextProperty] = new Binding("Summary"),
-                                    [!Visual.IsVisibleProperty] = new Binding("IsReady"),
+                                    [!TextBlock.TextProperty] = new Binding("Facts"),
+                                    [!Visual.IsVisibleProperty] = new Binding("Showing"),
                                     [TextBlock.ForegroundProperty] = Res("Ink"),
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "faint" },
-                                    [!TextBlock.TextProperty] = new Binding("FilePath"),
-                                    [!Visual.IsVisibleProperty] = new Binding("IsReady"),
+                                    [!TextBlock.TextProperty] = new Binding("Where"),
+                                    [!Visual.IsVisibleProperty] = new Binding("Showing"),
                                     Margin = new Thickness(0, 3, 0, 0),
                                 },
                                 new TextBlock
@@ -96,8 +96,7 @@ public sealed partial class SaveEditorView : UserControl
                                 new TextBlock
                                 {
                                     Classes = { "sub" },
-                                    [!TextBlock.TextProperty] = new Binding("Notice"),
-                                    [!Visual.IsVisibleProperty] = new Binding("HasNotice"),
+                                    [!TextBlock.TextProperty] = new Binding("Sub"),
                                 },
                             }
                         },
@@ -108,13 +107,13 @@ public sealed partial class SaveEditorView : UserControl
                             VerticalAlignment = VerticalAlignment.Top,
                             HorizontalAlignment = HorizontalAlignment.Right,
                             MinWidth = 190,
-                            [!Visual.IsVisibleProperty] = new Binding("IsReady"),
+                            [!Visual.IsVisibleProperty] = new Binding("Showing"),
                             Children =
                             {
                                 new Border
                                 {
                                     Classes = { "chip", "go" },
-                                    [!Visual.IsVisibleProperty] = new Binding("IsComplete"),
+                                    [!Visual.IsVisibleProperty] = new Binding("Complete"),
                                     HorizontalAlignment = HorizontalAlignment.Right,
                                     Child = new StackPanel
                                     {
@@ -131,30 +130,30 @@ public sealed partial class SaveEditorView : UserControl
                                             },
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("ProgressText"),
+                                                [!TextBlock.TextProperty] = new Binding("Verdict"),
                                             },
                                         }
                                     }
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("ProgressText"),
-                                    [!Visual.IsVisibleProperty] = new Binding("IsWorking"),
+                                    [!TextBlock.TextProperty] = new Binding("Verdict"),
+                                    [!Visual.IsVisibleProperty] = new Binding("Incomplete"),
                                     FontWeight = FontWeight.SemiBold,
                                     HorizontalAlignment = HorizontalAlignment.Right,
                                 },
                                 new Bar
                                 {
                                     Height = 6,
-                                    [!Bar.ValueProperty] = new Binding("Progress"),
+                                    [!Bar.ValueProperty] = new Binding("Overall"),
                                     [Bar.FillProperty] = Res("Brand"),
-                                    [!Visual.IsVisibleProperty] = new Binding("IsWorking"),
+                                    [!Visual.IsVisibleProperty] = new Binding("Incomplete"),
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "faint" },
-                                    [!TextBlock.TextProperty] = new Binding("ProgressDetail"),
-                                    [!Visual.IsVisibleProperty] = new Binding("HasProgressDetail"),
+                                    [!TextBlock.TextProperty] = new Binding("Via"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasVia"),
                                     HorizontalAlignment = HorizontalAlignment.Right,
                                 },
                             }
@@ -168,7 +167,7 @@ public sealed partial class SaveEditorView : UserControl
                     {
                         new StackPanel
                         {
-                            [!Visual.IsVisibleProperty] = new Binding("IsLoading"),
+                            [!Visual.IsVisibleProperty] = new Binding("Loading"),
                             HorizontalAlignment = HorizontalAlignment.Center,
                             VerticalAlignment = VerticalAlignment.Center,
                             Spacing = 14,
@@ -185,7 +184,7 @@ public sealed partial class SaveEditorView : UserControl
                         },
                         new StackPanel
                         {
-                            [!Visual.IsVisibleProperty] = new Binding("HasError"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasProblem"),
                             VerticalAlignment = VerticalAlignment.Center,
                             HorizontalAlignment = HorizontalAlignment.Center,
                             MaxWidth = 560,
@@ -220,7 +219,7 @@ public sealed partial class SaveEditorView : UserControl
                                             new TextBlock
                                             {
                                                 [Grid.ColumnProperty] = 1,
-                                                [!TextBlock.TextProperty] = new Binding("Error"),
+                                                [!TextBlock.TextProperty] = new Binding("Problem"),
                                                 TextWrapping = TextWrapping.Wrap,
                                             },
                                         }
@@ -235,12 +234,12 @@ public sealed partial class SaveEditorView : UserControl
                                     {
                                         Localized(new Button
                                         {
-                                            [!Button.CommandProperty] = new Binding("RetryCommand"),
+                                            [!Button.CommandProperty] = new Binding("ReloadCommand"),
                                         }, ContentControl.ContentProperty, "Try again"),
                                         Localized(new Button
                                         {
                                             Classes = { "link", "soft" },
-                                            [!Button.CommandProperty] = new Binding("CopyErrorCommand"),
+                                            [!Button.CommandProperty] = new Binding("ReportCommand"),
                                         }, ContentControl.ContentProperty, "Copy for a bug report"),
                                     }
                                 },
@@ -250,7 +249,7 @@ public sealed partial class SaveEditorView : UserControl
                         {
                             ColumnDefinitions = new ColumnDefinitions("300,*"),
                             ColumnSpacing = 18,
-                            [!Visual.IsVisibleProperty] = new Binding("IsReady"),
+                            [!Visual.IsVisibleProperty] = new Binding("Showing"),
                             Children =
                             {
                                 new Border
@@ -272,7 +271,7 @@ public sealed partial class SaveEditorView : UserControl
                                     [Grid.ColumnProperty] = 1,
                                     Classes = { "card" },
                                     Padding = new Thickness(18, 14),
-                                    [!Visual.IsVisibleProperty] = new Binding("HasCategory"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasDetail"),
                                     Child = new DockPanel
                                     {
                                         Children =
@@ -293,7 +292,7 @@ public sealed partial class SaveEditorView : UserControl
                                                         {
                                                             new TextBlock
                                                             {
-                                                                [!TextBlock.TextProperty] = new Binding("CategoryName"),
+                                                                [!TextBlock.TextProperty] = new Binding("DetailTitle"),
                                                                 FontSize = 16,
                                                                 FontWeight = FontWeight.Bold,
                                                                 VerticalAlignment = VerticalAlignment.Center,
@@ -301,7 +300,7 @@ public sealed partial class SaveEditorView : UserControl
                                                             new TextBlock
                                                             {
                                                                 Classes = { "faint", "tnum" },
-                                                                [!TextBlock.TextProperty] = new Binding("CategoryCount"),
+                                                                [!TextBlock.TextProperty] = new Binding("DetailCount"),
                                                                 VerticalAlignment = VerticalAlignment.Center,
                                                             },
                                                         }
@@ -310,13 +309,13 @@ public sealed partial class SaveEditorView : UserControl
                                                     {
                                                         [Grid.ColumnProperty] = 1,
                                                         Classes = { "small" },
-                                                        [!Button.CommandProperty] = new Binding("SetAllCommand"),
+                                                        [!Button.CommandProperty] = new Binding("SetCategoryCommand"),
                                                     }, ContentControl.ContentProperty, "Set all"),
                                                     Localized(new Button
                                                     {
                                                         [Grid.ColumnProperty] = 2,
                                                         Classes = { "small" },
-                                                        [!Button.CommandProperty] = new Binding("ClearAllCommand"),
+                                                        [!Button.CommandProperty] = new Binding("ClearCategoryCommand"),
                                                     }, ContentControl.ContentProperty, "Take all away"),
                                                 }
                                             },
@@ -324,8 +323,8 @@ public sealed partial class SaveEditorView : UserControl
                                             {
                                                 [DockPanel.DockProperty] = Dock.Top,
                                                 Classes = { "faint" },
-                                                [!TextBlock.TextProperty] = new Binding("CategoryNote"),
-                                                [!Visual.IsVisibleProperty] = new Binding("HasCategoryNote"),
+                                                [!TextBlock.TextProperty] = new Binding("DetailNote"),
+                                                [!Visual.IsVisibleProperty] = new Binding("HasDetailNote"),
                                                 TextWrapping = TextWrapping.Wrap,
                                                 Margin = new Thickness(0, 4, 0, 0),
                                             },
@@ -343,7 +342,7 @@ public sealed partial class SaveEditorView : UserControl
                                                         {
                                                             Orientation = Orientation.Horizontal,
                                                             Spacing = 8,
-                                                            [!Visual.IsVisibleProperty] = new Binding("NothingMissing"),
+                                                            [!Visual.IsVisibleProperty] = new Binding("DetailDone"),
                                                             Margin = new Thickness(0, 10),
                                                             Children =
                                                             {
@@ -382,8 +381,8 @@ public sealed partial class SaveEditorView : UserControl
                                                         },
                                                         new ItemsControl
                                                         {
-                                                            [!ItemsControl.ItemsSourceProperty] = new Binding("Lines"),
-                                                            [!Visual.IsVisibleProperty] = new Binding("HasLines"),
+                                                            [!ItemsControl.ItemsSourceProperty] = new Binding("Unreadable"),
+                                                            [!Visual.IsVisibleProperty] = new Binding("HasUnreadable"),
                                                             Margin = new Thickness(0, 10, 0, 0),
                                                             ItemTemplate = new FuncDataTemplate<SaveLine>((_, _) => BuildSaveLine()),
                                                         },
@@ -411,12 +410,12 @@ public sealed partial class SaveEditorView : UserControl
                         Localized(new Button
                         {
                             [Grid.ColumnProperty] = 1,
-                            [!Button.CommandProperty] = new Binding("StartPlaceCommand"),
+                            [!Button.CommandProperty] = new Binding("StartCommand"),
                         }, ContentControl.ContentProperty, "Start place…"),
                         Localized(new Button
                         {
                             [Grid.ColumnProperty] = 2,
-                            [!Button.CommandProperty] = new Binding("CopySlotCommand"),
+                            [!Button.CommandProperty] = new Binding("CopyCommand"),
                         }, ContentControl.ContentProperty, "Copy slot…"),
                         new StackPanel
                         {
@@ -456,7 +455,7 @@ public sealed partial class SaveEditorView : UserControl
         var value = new TExtension(text).ProvideValue(null!);
         // The extension can return a binding, which must be bound to the property rather than set
         // as a value.
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

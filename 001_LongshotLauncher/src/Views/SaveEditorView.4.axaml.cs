@@ -11,13 +11,13 @@ namespace LongshotLauncher.Views;
 public sealed partial class SaveEditorView : UserControl
 {
     /// <summary>A category tab: picked state, name, count and progress bar; clicking runs its select command.</summary>
-    private Button BuildCategoryTab(IServiceProvider services)
+    private Button BuildCategoryRow()
     {
         var tab = new Button();
         tab.Classes.Add("row");
         tab.Classes.Add("cat");
-        tab.BindClass("picked", new Binding("IsPicked"), null);
-        tab.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        tab.BindClass("picked", new Binding("Selected"), null);
+        tab.Bind(Button.CommandProperty, new Binding("PickCommand"));
 
         // Column 0 takes the spare width for the name, column 1 sizes to the status row, and row 1
         // holds the bars.
@@ -36,7 +36,7 @@ public sealed partial class SaveEditorView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Title"));
         grid.Children.Add(name);
 
         var status = new StackPanel
@@ -52,15 +52,15 @@ public sealed partial class SaveEditorView : UserControl
         notCounted.Classes.Add("faint");
         // ProvideValue may return a binding or a plain value; a binding is attached so the text
         // follows it, otherwise its string is set once, and null leaves the text empty.
-        var notCountedText = new TExtension("not counted").ProvideValue(services);
+        var notCountedText = new TExtension("not counted").ProvideValue(null!);
         if (notCountedText is BindingBase notCountedBinding)
             notCounted.Bind(TextBlock.TextProperty, notCountedBinding);
         else
             notCounted.Text = notCountedText?.ToString();
-        notCounted.Bind(Visual.IsVisibleProperty, new Binding("IsNotCounted"));
+        notCounted.Bind(Visual.IsVisibleProperty, new Binding("NotCounted"));
         status.Children.Add(notCounted);
 
-        // The check mark and the full bar both follow IsComplete.
+        // The check mark and the full bar both follow Done.
         var check = new Icon
         {
             Kind = "check",
@@ -69,13 +69,13 @@ public sealed partial class SaveEditorView : UserControl
             Foreground = this.FindResource("Go") as IBrush,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        check.Bind(Visual.IsVisibleProperty, new Binding("IsComplete"));
+        check.Bind(Visual.IsVisibleProperty, new Binding("Done"));
         status.Children.Add(check);
 
         var count = new TextBlock();
         count.Classes.Add("faint");
         count.Classes.Add("tnum");
-        count.Bind(TextBlock.TextProperty, new Binding("CountText"));
+        count.Bind(TextBlock.TextProperty, new Binding("Count"));
         status.Children.Add(count);
 
         var progress = new Bar
@@ -85,12 +85,12 @@ public sealed partial class SaveEditorView : UserControl
         };
         Grid.SetRow(progress, 1);
         Grid.SetColumnSpan(progress, 2);
-        progress.Bind(Bar.ValueProperty, new Binding("Progress"));
-        progress.Bind(Visual.IsVisibleProperty, new Binding("ShowProgress"));
+        progress.Bind(Bar.ValueProperty, new Binding("Fraction"));
+        progress.Bind(Visual.IsVisibleProperty, new Binding("Open"));
         grid.Children.Add(progress);
 
         // Shares row 1 with the progress bar; its value is fixed at 1 so it draws full. Which bar
-        // shows depends on ShowProgress and IsComplete.
+        // shows depends on Open and Done.
         var done = new Bar
         {
             Height = 4d,
@@ -99,7 +99,7 @@ public sealed partial class SaveEditorView : UserControl
         };
         Grid.SetRow(done, 1);
         Grid.SetColumnSpan(done, 2);
-        done.Bind(Visual.IsVisibleProperty, new Binding("IsComplete"));
+        done.Bind(Visual.IsVisibleProperty, new Binding("Done"));
         grid.Children.Add(done);
 
         return tab;

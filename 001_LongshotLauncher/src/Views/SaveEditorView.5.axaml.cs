@@ -12,9 +12,9 @@ public sealed partial class SaveEditorView : UserControl
 {
     /// <summary>
     /// All bindings resolve against the row's DataContext, so these string paths must match the
-    /// group's property names, which the compiler does not check.
+    /// area row's property names, which the compiler does not check.
     /// </summary>
-    private Control BuildGroupRow(IServiceProvider services)
+    private Control BuildAreaRow()
     {
         // The title takes the star column and trims with an ellipsis, so a long name shrinks
         // instead of pushing the Auto columns out of the 30-pixel row.
@@ -46,7 +46,7 @@ public sealed partial class SaveEditorView : UserControl
         // The brush is looked up once here rather than bound dynamically, so a later change to
         // "Go" does not reach rows already built.
         check.SetValue(Icon.ForegroundProperty, this.FindResource("Go"));
-        check.Bind(IsVisibleProperty, new Binding("IsComplete"));
+        check.Bind(IsVisibleProperty, new Binding("Done"));
         header.Children.Add(check);
 
         var count = new TextBlock
@@ -55,28 +55,26 @@ public sealed partial class SaveEditorView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(count, 1);
-        count.Bind(TextBlock.TextProperty, new Binding("Progress"));
-        count.Bind(IsVisibleProperty, new Binding("IsEditable"));
+        count.Bind(TextBlock.TextProperty, new Binding("Count"));
+        count.Bind(IsVisibleProperty, new Binding("Open"));
         header.Children.Add(count);
 
-        var set = new Button
+        var set = Localized(new Button
         {
             Classes = { "link", "soft", "smaller" },
-            Content = new TExtension("Set").ProvideValue(services),
-        };
+        }, ContentControl.ContentProperty, "Set");
         Grid.SetColumn(set, 2);
         set.Bind(Button.CommandProperty, new Binding("SetCommand"));
-        set.Bind(IsVisibleProperty, new Binding("IsEditable"));
+        set.Bind(IsVisibleProperty, new Binding("Open"));
         header.Children.Add(set);
 
-        var takeAway = new Button
+        var takeAway = Localized(new Button
         {
             Classes = { "link", "soft", "smaller" },
-            Content = new TExtension("Take away").ProvideValue(services),
-        };
+        }, ContentControl.ContentProperty, "Take away");
         Grid.SetColumn(takeAway, 3);
-        takeAway.Bind(Button.CommandProperty, new Binding("TakeAwayCommand"));
-        takeAway.Bind(IsVisibleProperty, new Binding("CanTakeAway"));
+        takeAway.Bind(Button.CommandProperty, new Binding("ClearCommand"));
+        takeAway.Bind(IsVisibleProperty, new Binding("HasAny"));
         header.Children.Add(takeAway);
 
         // The left margin of 12 indents the entries under their header.
@@ -84,7 +82,7 @@ public sealed partial class SaveEditorView : UserControl
         {
             Margin = new Thickness(12, 0, 0, 0),
         };
-        items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
+        items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
 
         var row = new StackPanel
         {
@@ -96,9 +94,60 @@ public sealed partial class SaveEditorView : UserControl
     }
 
     /// <summary>
+    /// One missing entry: its name, its note on where to get it, its count when it is counted, and
+    /// a Set button. Its Where is left out: under an area row the header already names the area,
+    /// and the entries listed on their own have none.
+    /// </summary>
+    private static Control BuildMissingRow() => new Grid
+    {
+        ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
+        ColumnSpacing = 10,
+        MinHeight = 30,
+        Margin = new Thickness(0, 1),
+        Children =
+        {
+            new StackPanel
+            {
+                VerticalAlignment = VerticalAlignment.Center,
+                Spacing = 1,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        FontSize = 13,
+                        TextWrapping = TextWrapping.Wrap,
+                        [!TextBlock.TextProperty] = new Binding("Name"),
+                    },
+                    new TextBlock
+                    {
+                        Classes = { "faint" },
+                        TextWrapping = TextWrapping.Wrap,
+                        [!TextBlock.TextProperty] = new Binding("Note"),
+                        [!Visual.IsVisibleProperty] = new Binding("HasNote"),
+                    },
+                }
+            },
+            new TextBlock
+            {
+                [Grid.ColumnProperty] = 1,
+                Classes = { "faint", "tnum" },
+                VerticalAlignment = VerticalAlignment.Center,
+                [!TextBlock.TextProperty] = new Binding("Count"),
+                [!Visual.IsVisibleProperty] = new Binding("HasCount"),
+            },
+            Localized(new Button
+            {
+                [Grid.ColumnProperty] = 2,
+                Classes = { "link", "soft", "smaller" },
+                [!Button.CommandProperty] = new Binding("SetCommand"),
+            }, ContentControl.ContentProperty, "Set"),
+        }
+    };
+
+    /// <summary>
     /// Needs no services because nothing here is translated.
     /// </summary>
-    private static Control BuildNoteLine()
+    private static Control BuildSaveLine()
     {
         var note = new TextBlock
         {

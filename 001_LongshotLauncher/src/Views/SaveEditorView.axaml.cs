@@ -2,7 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using LongshotLauncher.Core.Game;
+using LongshotLauncher.Core;
+using LongshotLauncher.Controls;
 
 namespace LongshotLauncher.Views;
 
@@ -10,7 +11,8 @@ public sealed partial class SaveEditorView : UserControl
 {
     public SaveEditorView()
     {
-        // Loads the paired AXAML layout; run before touching any named control.
+        // Builds the page in code: SaveEditorView.2's InitializeComponent() wins over the generated
+        // one, so the .axaml is never loaded.
         InitializeComponent();
     }
 }
