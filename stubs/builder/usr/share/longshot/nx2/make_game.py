@@ -20,6 +20,7 @@ folder: read/<dump key> (the .nup as read), lift/<tag>/<code key> (the code as t
 compile/<source sha256>.o (shared by every build). Game folder: longshot_version.txt first, romfs/,
 .longshot_exefs/, longshot.code, language.txt, upscaler libraries, oot_savefile.py, the `longshot` program last
 of the finish stage, then shader_cache/.
+STUB_BUILDER_PAUSE (seconds, default 0.1): how long each step takes, so a build lasts long enough to be stopped.
 """
 import argparse
 import hashlib
@@ -33,7 +34,7 @@ import zipfile
 PROGRAM, VERSION, SHOWN = "0400486024DEC000", 131072, "2.0.0"
 TOOLS = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 TAG = os.path.basename(os.path.dirname(os.path.dirname(os.path.dirname(TOOLS))))
-PAUSE = 0.1  # each step takes a moment, so the launcher's bar and clock have something to follow
+PAUSE = float(os.environ.get("STUB_BUILDER_PAUSE", "0.1"))  # each step takes a moment, so the launcher's bar and clock have something to follow
 # Upscaler: (flag, SDK folder flag, the library it puts beside the game).
 UPSCALERS = [("dlss", "ngx_sdk", "libnvidia-ngx-dlss.so.310.3.0"), ("fsr", "ffx_sdk", "libamd_fidelityfx_upscaler.so"),
              ("fetch_xess_runtime", "xess_sdk", "libxess.dll")]
