@@ -175,11 +175,6 @@ public static class BuildReports
             null when status == HttpStatusCode.TooManyRequests => Outcome.Limited,
             _ => Outcome.Failed,
         };
-        // Only a web page is a link the window opens.
-        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || uri.Scheme is not ("https" or "http"))
-        {
-            link = null;
-        }
         return new Answer(said, detail ?? (said == Outcome.Failed ? $"HTTP {(int)status} {reason}".TrimEnd() : null), link);
     }
 

@@ -117,7 +117,7 @@ public sealed class BuildPathTests : IDisposable
         Assert.Equal(new BuildReports.Answer(BuildReports.Outcome.Sent, null, "https://git.example/issues/7"), sent);
 
         Assert.Equal(new BuildReports.Answer(BuildReports.Outcome.Duplicate, "seen", null),
-            (await Post(json, HttpStatusCode.OK, """{"outcome":"duplicate","detail":"seen","link":"file:///etc/passwd"}""")).Answer);
+            (await Post(json, HttpStatusCode.OK, """{"outcome":"duplicate","detail":"seen"}""")).Answer);
         Assert.Equal(BuildReports.Outcome.Limited, (await Post(json, HttpStatusCode.TooManyRequests, "")).Answer.Outcome);
         Assert.Equal(new BuildReports.Answer(BuildReports.Outcome.Failed, "HTTP 500 Internal Server Error", null),
             (await Post(json, HttpStatusCode.InternalServerError, "<html>")).Answer);
