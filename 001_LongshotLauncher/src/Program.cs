@@ -187,7 +187,7 @@ public static class SetupWindows
     }
 
     /// <summary>What the uninstall keeps out of the launcher's own files: its builds, the builds folder and the save backups.</summary>
-    static List<string> Keep(InstallPlaces places)
+    internal static List<string> Keep(InstallPlaces places)
     {
         var home = new LauncherHome(places.Home, null);
         var keep = BuildRegistry.Load(home.Builds).Builds.Select(b => b.Folder).ToList();

@@ -15,10 +15,10 @@ public sealed class UserRegistry : IUserRegistry
     /// The key's values by name, ignoring case as the registry does; null when the key is not there at all, which is
     /// how <see cref="Installer.IsRegistered"/> tells an install from none.
     /// </summary>
-    public IReadOnlyDictionary<string, object> Read(string key)
+    public IReadOnlyDictionary<string, object>? Read(string key)
     {
         using var open = Registry.CurrentUser.OpenSubKey(key);
-        if (open is null) return null!;
+        if (open is null) return null;
         var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         foreach (var name in open.GetValueNames())
         {

@@ -8,7 +8,7 @@ public interface IUserRegistry
     /// <summary>
     /// Values are plain objects; nothing here fixes a type per name.
     /// </summary>
-    IReadOnlyDictionary<string, object> Read(string key);
+    IReadOnlyDictionary<string, object>? Read(string key);
 
     void Write(string key, IReadOnlyDictionary<string, object> values);
 

@@ -171,7 +171,7 @@ public static class Installer
 		if (Installer.ShownNightly.Match(text) is { Success: true } nightly)
 			return $"nightly-{nightly.Groups[1].Value}-{nightly.Groups[2].Value}{nightly.Groups[3].Value}";
 		// A release is shown without its leading `v`.
-		return Versions.IsRelease("v" + text) ? "v" + text : null;
+		return Versions.IsRelease("v" + text, Versions.LauncherFirstMajor) ? "v" + text : null;
 	}
 
 	/// <summary>Whether the installed launcher names a newer version than the one at hand - the condition <see cref="Install"/> checks before doing anything.</summary>

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using LongshotLauncher.Core;
+using LongshotLauncher.Stubs;
 
 namespace LongshotLauncher.Tests;
 
@@ -127,18 +128,6 @@ public sealed class PlatformGlueTests : IDisposable
         Assert.False(Shortcuts.MadeAtReady(installed, getenv));
     }
 
-    private sealed class FakeRegistry : IUserRegistry
-    {
-        public Dictionary<string, Dictionary<string, object>> Keys { get; } = new();
-        public IReadOnlyDictionary<string, object> Read(string key) => Keys.GetValueOrDefault(key)!;
-        public void Write(string key, IReadOnlyDictionary<string, object> values)
-        {
-            var open = Keys.TryGetValue(key, out var k) ? k : Keys[key] = new Dictionary<string, object>();
-            foreach (var (name, value) in values) open[name] = value;
-        }
-        public void Delete(string key) => Keys.Remove(key);
-    }
-
     private sealed class FakeNvidia(Dictionary<string, string> apps) : INvidiaProfiles
     {
         public bool Covers(string program) => apps.ContainsKey(program);
@@ -149,16 +138,16 @@ public sealed class PlatformGlueTests : IDisposable
     [Fact]
     public void Driver_settings_go_from_the_newest_other_build_and_never_over_the_players_own()
     {
-        var registry = new FakeRegistry();
+        var registry = new MemoryRegistry();
         Assert.Null(DriverSettings.GpuPreference(registry, @"C:\b3\longshot.exe", [@"C:\b2\longshot.exe"]));
         registry.Write(DriverSettings.GpuPreferences, new Dictionary<string, object>
         {
             [@"C:\B2\longshot.exe"] = "GpuPreference=2;", [@"C:\b1\longshot.exe"] = "GpuPreference=1;", [@"C:\mine\longshot.exe"] = "GpuPreference=1;",
         });
         Assert.Equal("GpuPreference=2;", DriverSettings.GpuPreference(registry, @"C:\b3\longshot.exe", [@"C:\b2\longshot.exe", @"C:\b1\longshot.exe"]));
-        Assert.Equal("GpuPreference=2;", registry.Keys[DriverSettings.GpuPreferences][@"C:\b3\longshot.exe"]);
+        Assert.Equal("GpuPreference=2;", registry.Read(DriverSettings.GpuPreferences)![@"C:\b3\longshot.exe"]);
         Assert.Null(DriverSettings.GpuPreference(registry, @"C:\mine\longshot.exe", [@"C:\b2\longshot.exe"]));
-        Assert.Equal("GpuPreference=1;", registry.Keys[DriverSettings.GpuPreferences][@"C:\mine\longshot.exe"]);
+        Assert.Equal("GpuPreference=1;", registry.Read(DriverSettings.GpuPreferences)![@"C:\mine\longshot.exe"]);
 
         var apps = new Dictionary<string, string> { ["b1"] = "Longshot tuned" };
         Assert.Equal("Longshot tuned", DriverSettings.Nvidia(new FakeNvidia(apps), "b3", ["b2", "b1"]));
