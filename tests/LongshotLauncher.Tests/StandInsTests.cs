@@ -77,7 +77,8 @@ public sealed class StandIns : IAsyncLifetime
     }
 }
 
-public sealed class StandInsTests(StandIns s) : IClassFixture<StandIns>
+[Collection("stand-ins")]
+public sealed class StandInsTests(StandIns s)
 {
     [Fact]
     public void ThePackedBuilderInstallsChecksTheDumpsAndBuildsAGameFolder()

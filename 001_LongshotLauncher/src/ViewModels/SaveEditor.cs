@@ -442,7 +442,9 @@ public sealed class SaveEditorViewModel : ViewModelBase
     {
         // The modal closes before the recount, so the screen shows the read starting.
         Main.Modal = null;
-        // Recount from the file that was just written.
+        // Recount from the file that was just written, and re-read the slots, so a copy's new slot
+        // is offered as one to replace by the next copy.
+        saves.Reload();
         _ = LoadAsync();
         // Without a backup, nothing was written.
         Main.ShowToast(result.Backup is not null ? Tr.F("Done. The save was backed up first, in {0}", ShownPath.Of(result.Backup)) : Tr.T("Nothing needed changing."));

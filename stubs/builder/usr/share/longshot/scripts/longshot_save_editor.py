@@ -18,9 +18,10 @@ in the game's romfs, and answers one JSON object on standard output (always JSON
   give <slot> <what>...   what: hearts=N, rupees[=N], <dungeon>-keys[=N], <entry id>[=N] (no number: as many as fit)
   start <slot> <area/name> [--age child|adult]
   copy <slot> <slot_NN> [--overwrite]
-  Each of these five takes --dry-run and answers "changed", "said": [lines], "files": [written, relative to the
-  profile], "backup": <folder>|null, "read_back": {"complete", "missing_total"}|null, "dry_run". Before writing,
-  the whole profile is copied to <backup-dir>/edit-<slot>-<yyyyMMdd-HHmmss>[-N]/<profile folder name>.
+  Each of these five takes --dry-run and answers "changed", "said": [lines] (none when nothing changes),
+  "files": [written, relative to the profile], "backup": <folder>|null, "read_back": {"complete", "missing_total"}
+  |null, "dry_run". Before writing, the whole profile is copied to
+  <backup-dir>/edit-<slot>-<yyyyMMdd-HHmmss>[-N]/<profile folder name>.
 """
 import argparse
 import copy
@@ -242,7 +243,7 @@ def change(a, cat):
             if os.path.isfile(os.path.join(a.save, a.slot, name)):
                 with open(os.path.join(a.save, a.slot, name), encoding="utf-8") as f:
                     writes[f"{a.to}/{name}"] = f.read()
-        said.append(f"Slot {int(a.slot[5:]) + 1} is copied to slot {int(a.to[5:]) + 1}.")
+        said.append(f"Slot {int(a.slot[5:]) + 1} is copied to Slot {int(a.to[5:]) + 1}.")
         edited = a.to
     else:
         new = copy.deepcopy(prog)
@@ -256,7 +257,8 @@ def change(a, cat):
             with open(path, encoding="utf-8") as f:
                 if f.read() == writes[name]:
                     del writes[name]
-    answer = {"changed": bool(writes), "said": said or ["Nothing needs changing."], "files": sorted(writes),
+    # Nothing to write says nothing (a copy onto the same files included): the launcher says so in its own words.
+    answer = {"changed": bool(writes), "said": said if writes else [], "files": sorted(writes),
               "backup": None, "read_back": None, "dry_run": a.dry_run}
     if a.dry_run or not writes:
         return answer
