@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 
 namespace LongshotLauncher.Core;
 
-internal sealed partial class EvdevPads
+public sealed partial class EvdevPads
 {
     /// <summary>
     /// The reading thread of one device: applies each input_event to its pad until a read fails or the node ends,

@@ -9,7 +9,7 @@ namespace LongshotLauncher.Core;
 /// nothing extra to install.
 /// </summary>
 [SupportedOSPlatform("linux")]
-internal sealed partial class EvdevPads : IPadSource, IDisposable
+public sealed partial class EvdevPads : IPadSource, IDisposable
 {
     /// <summary>
     /// struct input_event with a 64-bit timeval: 16 bytes of time plus 2 for type, 2 for code and 4
@@ -22,6 +22,8 @@ internal sealed partial class EvdevPads : IPadSource, IDisposable
     private readonly HashSet<string> skipped = new();
     private readonly PadFilter filter;
     private readonly Dictionary<string, Device> devices = new();
+    /// <summary>Where the nodes are and where sysfs describes them: elsewhere only for a stand-in device.</summary>
+    private readonly string input, sysfs;
     /// <summary>
     /// This starts at 0, so the first Read scans at once.
     /// </summary>
@@ -48,9 +50,11 @@ internal sealed partial class EvdevPads : IPadSource, IDisposable
     [DllImport("libc", SetLastError = true)]
     private static extern int ioctl(int fd, nuint request, out AbsInfo info);
 
-    public EvdevPads(PadFilter filter)
+    public EvdevPads(PadFilter filter, string input = "/dev/input", string sysfs = "/sys/class/input")
     {
         this.filter = filter;
+        this.input = input;
+        this.sysfs = sysfs;
     }
 
     public IReadOnlyList<(string Id, PadState State)> Read()
@@ -101,7 +105,7 @@ internal sealed partial class EvdevPads : IPadSource, IDisposable
         {
             // If /dev/input cannot be listed, the scan is skipped and the devices already open
             // stay in use.
-            nodes = Directory.GetFiles("/dev/input", "event*");
+            nodes = Directory.GetFiles(input, "event*");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -117,7 +121,7 @@ internal sealed partial class EvdevPads : IPadSource, IDisposable
             if (devices.ContainsKey(node) || skipped.Contains(node)) continue;
 
             // sysfs describes each node, so a node is judged before it is opened.
-            var device = Path.Combine("/sys/class/input", Path.GetFileName(node), "device");
+            var device = Path.Combine(sysfs, Path.GetFileName(node), "device");
 
             try
             {
