@@ -123,7 +123,7 @@ public sealed class ReadyViewModel : ViewModelBase, IWizardPage
     public int Step => 3;
     public bool Finished => true;
 
-    public string Version => Entry.Version ?? Entry.Name;
+    public string Version => Entry.Version is { } v ? Versions.Shown(v) : Entry.Name;
 
     public string Heading => Tr.F("{0} is ready", Version);
 
@@ -134,7 +134,7 @@ public sealed class ReadyViewModel : ViewModelBase, IWizardPage
     public string Sub => Kind == JobKind.Update && From != null
         ? Tr.F(Older ? "Went back from {0} in {1} min, in {2}."
                     : "Updated from {0} in {1} min, in {2}.",
-            From, Math.Max(1, (int)Math.Round(Took.TotalMinutes)),
+            Versions.Shown(From), Math.Max(1, (int)Math.Round(Took.TotalMinutes)),
             ShownPath.Of(Entry.Folder))
         : Tr.F("Built in {0} min, in {1}.",
             Math.Max(1, (int)Math.Round(Took.TotalMinutes)),
