@@ -2,6 +2,8 @@ using LongshotLauncher.Core;
 
 namespace LongshotLauncher.Tests;
 
+// The copies ask the system which games run, so they take turns with the tests that start the stand-in game.
+[Collection("stand-ins")]
 public sealed class SavesTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "longshot-saves-" + Guid.NewGuid().ToString("N")[..8]);
