@@ -7,8 +7,6 @@ using Avalonia.VisualTree;
 using LongshotLauncher.Core;
 using LongshotLauncher.ViewModels;
 
-[assembly: AvaloniaTestApplication(typeof(LongshotLauncher.Tests.PadTests))]
-
 namespace LongshotLauncher.Tests;
 
 /// <summary>
@@ -21,8 +19,6 @@ public sealed class PadTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("pads-").FullName;
     private readonly List<Process> plugged = [];
-
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     private EvdevPads Pads(PadFilter filter) => new(filter, Path.Combine(dir, "dev", "input"), Path.Combine(dir, "sys", "class", "input"));
 

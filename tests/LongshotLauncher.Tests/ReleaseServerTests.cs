@@ -59,6 +59,8 @@ public sealed class ReleaseServerTests : IAsyncLifetime
     /// each version given listed as the player has them.</summary>
     private MainViewModel Open(params string[] builds)
     {
+        // The window's thread is the headless session's: started first, so these off-thread posts never claim it.
+        HeadlessApp.Run(() => { }).Wait();
         var home = Path.Combine(temp, "home-" + opened.Count);
         var service = LauncherService.Open(Platform.Linux, new LauncherHome(Path.Combine(home, "launcher")));
         opened.Add(service);
