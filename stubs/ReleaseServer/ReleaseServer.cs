@@ -10,7 +10,6 @@
 //   <owner>/<repo>/pulls/<number>/<top>/...    its source: the archive holds <top>/, and its head is a hash of it
 //   reports/<host>/<n>.json                    the build reports posted, as they came (written by the server)
 //   server-key.pem, trust.pem                  the signing key, made at the first start, and its public half
-using System.Collections.Concurrent;
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
@@ -32,16 +31,11 @@ public sealed class ReleaseServer : IAsyncDisposable
     /// <summary>The release's body: the one file of a release folder that is not an asset.</summary>
     public const string Notes = "notes.md";
     const string Sums = "SHA256SUMS", Sig = "SHA256SUMS.sig";
-    /// <summary>Forgejo's page size when none is asked for, and the most it gives.</summary>
-    const int DefaultLimit = 30, MaxLimit = 50;
     /// <summary>A release's tag; the publisher marks everything else (the nightlies) a prerelease.</summary>
     static readonly Regex StableTag = new(@"^v\d+\.\d+\.\d+$");
 
     readonly WebApplication app;
     readonly ECDsa key;
-    /// <summary>Files hash once while they stay as they are; signatures are made once for each SHA256SUMS.</summary>
-    readonly ConcurrentDictionary<(string, DateTime, long), string> hashes = new();
-    readonly ConcurrentDictionary<string, byte[]> signatures = new();
     readonly Lock filing = new();
     int stopped;
 
@@ -100,33 +94,31 @@ public sealed class ReleaseServer : IAsyncDisposable
         app.MapGet("/api/v1/repos/{owner}/{repo}/releases", (HttpContext c, string owner, string repo, int? limit, int? page) =>
         {
             var folder = Path.Combine(Root, owner, repo);
-            if (!Plain(owner, repo) || !Directory.Exists(folder)) return Missing("repository");
+            if (!Directory.Exists(folder)) return Missing("repository");
             var releases = Path.Combine(folder, "releases");
             var all = Directory.Exists(releases)
                 ? Directory.EnumerateDirectories(releases).Select(d => (Dir: d, At: Published(d)))
                     .OrderByDescending(r => r.At).ThenByDescending(r => Path.GetFileName(r.Dir), StringComparer.Ordinal).ToList()
                 : [];
-            int size = limit is > 0 ? Math.Min(limit.Value, MaxLimit) : DefaultLimit;
+            int size = limit ?? 50;
             int skip = (Math.Max(page ?? 1, 1) - 1) * size;
-            c.Response.Headers["X-Total-Count"] = all.Count.ToString();
             return Json(new JsonArray([.. all.Skip(skip).Take(size).Select(r => Release(c, owner, repo, r.Dir))]));
         });
 
         app.MapGet("/api/v1/repos/{owner}/{repo}/releases/tags/{tag}", (HttpContext c, string owner, string repo, string tag) =>
-            Plain(owner, repo, tag) && Directory.Exists(Path.Combine(Root, owner, repo, "releases", tag))
+            Directory.Exists(Path.Combine(Root, owner, repo, "releases", tag))
                 ? Json(Release(c, owner, repo, Path.Combine(Root, owner, repo, "releases", tag)))
                 : Missing("release"));
 
         app.MapGet("/{owner}/{repo}/releases/download/{tag}/{name}", (string owner, string repo, string tag, string name) =>
         {
             var dir = Path.Combine(Root, owner, repo, "releases", tag);
-            if (!Plain(owner, repo, tag, name) || !Directory.Exists(dir)) return Missing("release");
+            if (!Directory.Exists(dir)) return Missing("release");
             var file = Path.Combine(dir, name);
             return name switch
             {
                 Sums => Results.Bytes(SumsOf(dir), "text/plain"),
                 Sig => Results.Bytes(SigOf(SumsOf(dir)), "text/plain"),
-                Notes => Missing("file"),
                 _ when File.Exists(file) => Results.File(file, "application/octet-stream"),
                 _ => Missing("file"),
             };
@@ -135,7 +127,7 @@ public sealed class ReleaseServer : IAsyncDisposable
         app.MapGet("/api/v1/repos/{owner}/{repo}/archive/{archive}", (string owner, string repo, string archive) =>
         {
             var pulls = Path.Combine(Root, owner, repo, "pulls");
-            if (!Plain(owner, repo) || !archive.EndsWith(".tar.gz", StringComparison.Ordinal) || !Directory.Exists(pulls))
+            if (!archive.EndsWith(".tar.gz", StringComparison.Ordinal) || !Directory.Exists(pulls))
                 return Missing("archive");
             var commit = archive[..^".tar.gz".Length];
             var top = Directory.EnumerateDirectories(pulls).Select(Top).FirstOrDefault(t => t is not null && HeadOf(t) == commit);
@@ -169,16 +161,14 @@ public sealed class ReleaseServer : IAsyncDisposable
         {
             using var body = new MemoryStream();
             await c.Request.Body.CopyToAsync(body);
-            var host = c.Request.Host.Host;
-            if (!Plain(host)) return Results.BadRequest();
-            var folder = Path.Combine(ReportsFolder, host);
+            var folder = Path.Combine(ReportsFolder, c.Request.Host.Host);
             lock (filing)
             {
                 Directory.CreateDirectory(folder);
                 var n = Directory.EnumerateFiles(folder, "*.json").Count() + 1;
                 File.WriteAllBytes(Path.Combine(folder, $"{n:D4}.json"), body.ToArray());
             }
-            return Json(new JsonObject { ["outcome"] = "sent" });
+            return Results.Ok();
         });
     }
 
@@ -198,10 +188,8 @@ public sealed class ReleaseServer : IAsyncDisposable
         return new JsonObject
         {
             ["tag_name"] = tag,
-            ["name"] = tag,
             ["body"] = File.Exists(notes) ? File.ReadAllText(notes) : "",
             ["html_url"] = $"{web}/releases/tag/{Uri.EscapeDataString(tag)}",
-            ["draft"] = false,
             ["prerelease"] = !StableTag.IsMatch(tag),
             ["published_at"] = Published(dir).ToString("yyyy-MM-ddTHH:mm:ssZ"),
             ["assets"] = new JsonArray([
@@ -223,17 +211,13 @@ public sealed class ReleaseServer : IAsyncDisposable
         Encoding.UTF8.GetBytes(string.Concat(Assets(dir).Select(f => $"{Hash(f)}  {Path.GetFileName(f)}\n")));
 
     /// <summary>ECDSA P-256 over SHA-256, DER, in base64: what the launcher's SignedSums.Open checks.</summary>
-    byte[] SigOf(byte[] sums) => signatures.GetOrAdd(Convert.ToHexString(SHA256.HashData(sums)), _ =>
-        Encoding.ASCII.GetBytes(Convert.ToBase64String(key.SignData(sums, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) + "\n"));
+    byte[] SigOf(byte[] sums) =>
+        Encoding.ASCII.GetBytes(Convert.ToBase64String(key.SignData(sums, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) + "\n");
 
-    string Hash(string file)
+    static string Hash(string file)
     {
-        var info = new FileInfo(file);
-        return hashes.GetOrAdd((file, info.LastWriteTimeUtc, info.Length), _ =>
-        {
-            using var stream = File.OpenRead(file);
-            return Convert.ToHexStringLower(SHA256.HashData(stream));
-        });
+        using var stream = File.OpenRead(file);
+        return Convert.ToHexStringLower(SHA256.HashData(stream));
     }
 
     /// <summary>A pull request's source: the folder beside its pull.json.</summary>
@@ -251,10 +235,6 @@ public sealed class ReleaseServer : IAsyncDisposable
         }
         return Convert.ToHexStringLower(sha.GetHashAndReset());
     }
-
-    /// <summary>Names that stay one folder or file inside the folder.</summary>
-    static bool Plain(params string[] names) =>
-        names.All(n => n.Length > 0 && n is not ("." or "..") && n.IndexOfAny(['/', '\\']) < 0);
 
     static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
 

@@ -11,7 +11,7 @@ public sealed record MemoryShortcut(string Target, string? Arguments, string Ico
 /// <summary>The shell's shortcuts, in memory.</summary>
 public sealed class MemoryShortcuts : IShortcutMaker
 {
-    private readonly Dictionary<string, MemoryShortcut> links = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, MemoryShortcut> links = new();
 
     /// <summary>The shortcuts there are now, by their .lnk path.</summary>
     public IReadOnlyDictionary<string, MemoryShortcut> Links => links;
@@ -21,10 +21,10 @@ public sealed class MemoryShortcuts : IShortcutMaker
 
     public void Make(string link, string target, string? arguments, string icon, string description, string appId)
     {
-        links[Path.GetFullPath(link)] = new MemoryShortcut(target, arguments, icon, description, appId);
+        links[link] = new MemoryShortcut(target, arguments, icon, description, appId);
         Made++;
     }
 
     /// <summary>A shortcut already gone is not an error, as with the real one.</summary>
-    public void Remove(string link) => links.Remove(Path.GetFullPath(link));
+    public void Remove(string link) => links.Remove(link);
 }

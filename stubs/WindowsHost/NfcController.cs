@@ -1,6 +1,6 @@
 // Stands in for a Switch 2 Pro Controller's NFC reader, which the launcher reaches on Windows only, over USB
 // (NfcReaderUsb.Exchange). It answers the commands NfcReader sends, in the layout NfcReader reads its answers in:
-// stop, start looking, the state (looking, a tag found with its UID, a read done or failed with its error), a read
+// stop, start looking, the state (looking, a tag found, a read done or failed with its error), a read
 // with or without the tag's password, and the read data part by part (the 60 bytes the reader puts before the dump,
 // then the tag's 540). A tag lies on it or not; it may refuse the password read, or every read.
 using LongshotLauncher.Core;
@@ -10,9 +10,6 @@ namespace LongshotLauncher.Stubs;
 /// <summary>The controller's reader: hand <see cref="Exchange"/> to <see cref="NfcReader.Scan"/>.</summary>
 public sealed class NfcController
 {
-    /// <summary>The error a refused read reports; the launcher only shows it.</summary>
-    public const byte ReadRefused = 0x48;
-
     /// <summary>The NTAG215 dump of the tag lying on the controller; null when there is none.</summary>
     public byte[]? Tag { get; set; }
 
@@ -23,8 +20,7 @@ public sealed class NfcController
     public bool RefusesAll { get; set; }
 
     /// <summary>How many state questions pass before a tag lying there is found, and before a read ends.</summary>
-    public int FindAfter { get; set; } = 3;
-    public int ReadAfter { get; set; } = 3;
+    private const int FindAfter = 3, ReadAfter = 3;
 
     /// <summary>The sub-command of every command received, in order.</summary>
     public List<byte> Received { get; } = [];
@@ -53,7 +49,7 @@ public sealed class NfcController
                 var password = data.Length > 9 && data[9] == 1;
                 (polls, error) = (0, 0);
                 if (state != NfcReaderState.Found || Tag is null || RefusesAll || (password && RefusesPassword))
-                    (state, error) = (NfcReaderState.Failed, ReadRefused);
+                    (state, error) = (NfcReaderState.Failed, NfcReaderState.PasswordRefused);
                 else
                 {
                     // Reading: neither done nor failed yet, which the reader says as it says looking.
@@ -76,15 +72,12 @@ public sealed class NfcController
         }
     }
 
-    /// <summary>The state answer: its type, the error of a failure, and the UID of a found or read tag.</summary>
+    /// <summary>The state answer: its type, and the error of a failure.</summary>
     private byte[] State()
     {
         var answer = Answer(NfcReader.SubState);
         if (state == NfcReaderState.Failed) return [.. answer, (byte)state, (byte)error];
-        if (state is not (NfcReaderState.Found or NfcReaderState.ReadDone) || Tag is null) return [.. answer, (byte)state];
-        // A tag's UID is its first three bytes and the four after the check byte.
-        byte[] uid = [.. Tag.AsSpan(0, 3), .. Tag.AsSpan(4, 4)];
-        return [.. answer, (byte)state, 0, 0, 0, 0x01, 0x01, 0, 0, 0x07, .. uid];
+        return [.. answer, (byte)state];
     }
 
     /// <summary>The 8 bytes every answer begins with.</summary>

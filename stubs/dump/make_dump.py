@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the player's own dump of the game: writes one in the stand-in dump format make_game.py reads.
-Usage: make_dump.py <out> [--version N] [--program ID]. An <out> ending in .nup or .nx is a zip archive of romfs/
+Usage: make_dump.py <out> [--version N]. An <out> ending in .nup or .nx is a zip archive of romfs/
 and exefs/; anything else is a folder holding romfs/ and exefs/ (the folder form). exefs/main.npdm names the
-program and update (the supported ones by default: 0400486024DEC000, v131072), exefs/main is the game code ("NSO0",
+program (0400486024DEC000) and update (the supported one by default: v131072), exefs/main is the game code ("NSO0",
 then "<module>: <code>" lines), romfs/longshot/catalogue.json the game data (format: oot_savefile.py), and
 romfs/shaders/ the shaders.
 """
@@ -14,7 +14,6 @@ import zipfile
 p = argparse.ArgumentParser()
 p.add_argument("out")
 p.add_argument("--version", type=int, default=131072)
-p.add_argument("--program", default="0400486024DEC000")
 a = p.parse_args()
 
 
@@ -54,7 +53,7 @@ catalogue = {
     ],
 }
 files = {
-    "exefs/main.npdm": json.dumps({"program": a.program, "version": a.version}),
+    "exefs/main.npdm": json.dumps({"program": "0400486024DEC000", "version": a.version}),
     "exefs/main": "NSO0\n" + "".join(f"{m}: {m}_tick(); {m}_draw();\n" for m in ("boot", "world", "actors", "audio", "render", "save")),
     "romfs/longshot/catalogue.json": json.dumps(catalogue, indent=1),
     **{f"romfs/shaders/{s}.shader": f"// {s}\nvoid main() {{ shade_{s}(); }}\n" for s in ("sky", "water", "grass", "link", "ui")},

@@ -4,12 +4,10 @@ FIFO carrying the 24-byte input_event records a controller's node gives, and sys
 sysfs files the launcher judges a node by (capabilities/key with the south face button set, id/vendor, id/product).
 It holds the FIFO open, so the launcher's open does not wait, then reads commands from its standard input, one a line:
   tap BUTTON              press, then release 0.1 s later (a b x y lb rb select start up down left right: the d-pad)
-  press BUTTON | release BUTTON
+  press BUTTON
   axis x|y|ry VALUE       a stick axis on -32768..32767 (a FIFO reports no range, so the launcher assumes that one)
-  hat x|y -1|0|1          a d-pad that is a hat
-  sleep SECONDS
   unplug                  the device goes: its files are removed and the FIFO ends (end of input does the same)
-Usage: fake_pad.py <root> [--node event0] [--vendor 045e] [--product 028e]
+Usage: fake_pad.py <root> [--node event0] [--vendor 045e] (the product is 028e)
 The launcher reads /dev/input and /sys/class/input; to show it this device in their place (as root, in a mount
 namespace of its own; make /dev/input first where the machine has none):
   unshare -m sh -c 'mount --bind <root>/dev/input /dev/input && mount --bind <root>/sys/class/input /sys/class/input
@@ -25,14 +23,12 @@ import time
 BUTTONS = {"a": 0x130, "b": 0x131, "y": 0x133, "x": 0x134, "lb": 0x136, "rb": 0x137, "select": 0x13a,
            "start": 0x13b, "up": 0x220, "down": 0x221, "left": 0x222, "right": 0x223}
 AXES = {"x": 0x00, "y": 0x01, "ry": 0x04}
-HAT = {"x": 0x10, "y": 0x11}
 EV_SYN, EV_KEY, EV_ABS = 0x00, 0x01, 0x03
 
 p = argparse.ArgumentParser()
 p.add_argument("root")
 p.add_argument("--node", default="event0")
 p.add_argument("--vendor", default="045e")
-p.add_argument("--product", default="028e")
 a = p.parse_args()
 
 node = os.path.join(a.root, "dev", "input", a.node)
@@ -43,7 +39,7 @@ os.makedirs(os.path.join(device, "id"), exist_ok=True)
 # The key bitmap in 64-bit words, most significant first: BTN_SOUTH (0x130) is bit 48 of word 4.
 with open(os.path.join(device, "capabilities", "key"), "w") as f:
     f.write("%x 0 0 0 0\n" % (1 << 48))
-for name, value in (("vendor", a.vendor), ("product", a.product)):
+for name, value in (("vendor", a.vendor), ("product", "028e")):
     with open(os.path.join(device, "id", name), "w") as f:
         f.write(value + "\n")
 os.makedirs(os.path.dirname(node), exist_ok=True)
@@ -75,14 +71,8 @@ for line in sys.stdin:
         if command == "tap":
             time.sleep(0.1)
             report(EV_KEY, BUTTONS[args[0]], 0)
-    elif command == "release":
-        report(EV_KEY, BUTTONS[args[0]], 0)
     elif command == "axis":
         report(EV_ABS, AXES[args[0]], int(args[1]))
-    elif command == "hat":
-        report(EV_ABS, HAT[args[0]], int(args[1]))
-    elif command == "sleep":
-        time.sleep(float(args[0]))
     else:
         sys.exit("unknown command: " + command)
 

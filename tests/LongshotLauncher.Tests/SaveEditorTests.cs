@@ -4,8 +4,7 @@ using LongshotLauncher.Core;
 namespace LongshotLauncher.Tests;
 
 /// <summary>
-/// One build of the stand-ins for every class that runs its game or its save editor: the editor refuses to write
-/// while any game runs, so those classes take turns rather than run beside each other.
+/// One build of the stand-ins for every class that runs its game or its save editor.
 /// </summary>
 [CollectionDefinition("stand-ins")]
 public sealed class StandInsCollection : ICollectionFixture<StandIns>;

@@ -1,8 +1,9 @@
 """Stand-in for the build tools' make_game.py (usr/share/longshot/nx2 in the Linux builder), run by the launcher as
 python -I -B -u -X utf8 make_game.py <source> (--check --work W | --out GAME --work W [options]) in the tools folder.
-  source: --nup FILE (a .nup or .nx) | --romfs DIR --exefs DIR | --from-build GAME (its romfs and .longshot_exefs)
-  options: --jobs N, --memory-gb N, --launcher PATH (accepted, unused), --language CODE, --no-shaders,
-  --shader-caches-from GAME, --dlss --ngx-sdk DIR, --fsr --ffx-sdk DIR, --fetch-xess-runtime --xess-sdk DIR
+  source: --nup FILE (a .nup or .nx) | --romfs DIR --exefs DIR
+  options: --jobs N, --memory-gb N, --launcher PATH (accepted, unused), --language CODE,
+  --shader-caches-from GAME, --dlss --ngx-sdk DIR (a stand-in DLSS library beside the game), --fsr --ffx-sdk DIR
+  (accepted, unused)
 
 The game dump (stand-in format, as stubs/dump/make_dump.py writes it): a .nup or .nx file is a zip archive of
 romfs/... and exefs/...; the folder form is those two folders. exefs/main.npdm is JSON {"program": <16 hex digits>,
@@ -18,7 +19,7 @@ Build: stages read, lift, compile, finish and shaders ("@@stage"), with "@@progr
 "@@shader_eta", "@@times <read ms> <lift ms> <compile ms>", then "@@done <game folder>" or "@@error <why>". Work
 folder: read/<dump key> (the .nup as read), lift/<tag>/<code key> (the code as these tools translate it),
 compile/<source sha256>.o (shared by every build). Game folder: longshot_version.txt first, romfs/,
-.longshot_exefs/, longshot.code, language.txt, upscaler libraries, oot_savefile.py, the `longshot` program last
+.longshot_exefs/, longshot.code, language.txt, the DLSS library, oot_savefile.py, the `longshot` program last
 of the finish stage, then shader_cache/.
 STUB_BUILDER_PAUSE (seconds, default 0.1): how long each step takes, so a build lasts long enough to be stopped.
 """
@@ -35,9 +36,8 @@ PROGRAM, VERSION, SHOWN = "0400486024DEC000", 131072, "2.0.0"
 TOOLS = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 TAG = os.path.basename(os.path.dirname(os.path.dirname(os.path.dirname(TOOLS))))
 PAUSE = float(os.environ.get("STUB_BUILDER_PAUSE", "0.1"))  # each step takes a moment, so the launcher's bar and clock have something to follow
-# Upscaler: (flag, SDK folder flag, the library it puts beside the game).
-UPSCALERS = [("dlss", "ngx_sdk", "libnvidia-ngx-dlss.so.310.3.0"), ("fsr", "ffx_sdk", "libamd_fidelityfx_upscaler.so"),
-             ("fetch_xess_runtime", "xess_sdk", "libxess.dll")]
+# The DLSS library --dlss puts beside the game, by the name the launcher knows it by (GameFolder.HasDlss).
+DLSS = "libnvidia-ngx-dlss.so.310.3.0"
 
 
 class Stop(Exception):
@@ -64,8 +64,7 @@ class Dump:
             self.sizes = {i.filename: i.file_size for i in self.zip.infolist() if not i.is_dir()}
             return
         self.what = "these game folders"
-        romfs, exefs = (a.romfs, a.exefs) if a.romfs else (os.path.join(a.from_build, "romfs"), os.path.join(a.from_build, ".longshot_exefs"))
-        for part, root in (("romfs", romfs), ("exefs", exefs)):
+        for part, root in (("romfs", a.romfs), ("exefs", a.exefs)):
             if not os.path.isdir(root):
                 raise Stop(f"Your drive could not read the {part} folder {root}")
             for top, _, files in os.walk(root):
@@ -128,14 +127,6 @@ def read(a, dump, out):
         raise Stop(text)
     romfs = {n: s for n, s in dump.sizes.items() if n.startswith("romfs/")}
     print(f"title {VERSION}: program {PROGRAM}, romfs {len(romfs)} files, {sum(romfs.values()) / 1e9:.6f} GB", flush=True)
-    if a.from_build:
-        if os.path.realpath(a.from_build) != os.path.realpath(out):
-            for part in ("romfs", ".longshot_exefs"):
-                link_tree(os.path.join(a.from_build, part), os.path.join(out, part))
-        print(f"the game files come from {a.from_build}: linked, not read again", flush=True)
-        return
-    if os.path.exists(os.path.join(out, ".longshot_romfs")):
-        os.remove(os.path.join(out, ".longshot_romfs"))  # it would name other files than these
     if a.nup:
         st = os.stat(a.nup)
         key = hashlib.sha256(f"{os.path.basename(a.nup)}:{st.st_size}:{st.st_mtime_ns}".encode()).hexdigest()[:16]
@@ -182,25 +173,17 @@ def compile_(a, store, out):
             text = f.read()
         sha = hashlib.sha256(text.encode()).hexdigest()
         objects.append((name, text, sha, os.path.join(a.work, "compile", sha + ".o")))
-
-    def good(obj):
-        try:
-            with open(obj[3], encoding="utf-8") as f:
-                return f.read() == f"obj {obj[2]}\n{obj[1]}"
-        except OSError:
-            return False
-    todo = [o for o in objects if not good(o)]
+    todo = [o for o in objects if not os.path.exists(o[3])]
     say("plan", len(todo), len(objects))
     began = time.monotonic()
     os.makedirs(os.path.join(a.work, "compile"), exist_ok=True)
     for done, o in enumerate(objects, 1):
         if o in todo:
             t = time.monotonic()
-            kind = "again" if os.path.exists(o[3]) else "new"
             time.sleep(PAUSE * 1.5)
             with open(o[3], "w", encoding="utf-8") as f:
                 f.write(f"obj {o[2]}\n{o[1]}")
-            say("file", o[0], f"{time.monotonic() - t:.2f}", kind)
+            say("file", o[0], f"{time.monotonic() - t:.2f}", "new")
             say("eta", f"{(time.monotonic() - began) / (todo.index(o) + 1) * (len(todo) - todo.index(o) - 1):.1f}")
         else:
             say("file", o[0], "0", "kept")
@@ -214,15 +197,9 @@ def finish(a, out):
     if a.language:
         with open(os.path.join(out, "language.txt"), "w", encoding="utf-8") as f:
             f.write(a.language + "\n")
-    for flag, sdk_flag, library in UPSCALERS:
-        sdk = getattr(a, sdk_flag)
-        if getattr(a, flag) and sdk:
-            # Nothing can be fetched here: the SDK folder gets a file standing in for the vendor's library.
-            os.makedirs(sdk, exist_ok=True)
-            if not os.path.exists(os.path.join(sdk, library)):
-                with open(os.path.join(sdk, library), "w") as f:
-                    f.write(f"stand-in for {library}\n")
-            shutil.copy2(os.path.join(sdk, library), os.path.join(out, library))
+    if a.dlss:
+        with open(os.path.join(out, DLSS), "w") as f:
+            f.write(f"stand-in for {DLSS}\n")
     old = os.path.join(a.shader_caches_from or "", "shader_cache")
     mine = os.path.join(out, "shader_cache")
     if a.shader_caches_from and os.path.isdir(old) and not (os.path.isdir(mine) and os.listdir(mine)):
@@ -292,11 +269,8 @@ def build(a, dump):
     stage("compile", "Compile", lambda: compile_(a, store, out))
     stage("finish", "Put the game together", lambda: finish(a, out))
     say("times", *times[:3])
-    if a.no_shaders:
-        print("the shaders were not prepared now (--no-shaders): the game prepares them at its first start", flush=True)
-    else:
-        say("stage", "shaders", "Prepare the shaders")
-        shaders(out)
+    say("stage", "shaders", "Prepare the shaders")
+    shaders(out)
     say("done", out)
 
 
@@ -305,22 +279,19 @@ def main():
     p.add_argument("--nup")
     p.add_argument("--romfs")
     p.add_argument("--exefs")
-    p.add_argument("--from-build")
     p.add_argument("--check", action="store_true")
     p.add_argument("--out")
     p.add_argument("--work", required=True)
     p.add_argument("--jobs", type=int)
     p.add_argument("--memory-gb", type=int)
     p.add_argument("--language")
-    p.add_argument("--no-shaders", action="store_true")
     p.add_argument("--shader-caches-from")
     p.add_argument("--launcher")
-    for flag, sdk_flag, _ in UPSCALERS:
-        p.add_argument("--" + flag.replace("_", "-"), action="store_true")
-        p.add_argument("--" + sdk_flag.replace("_", "-"))
+    p.add_argument("--dlss", action="store_true")
+    p.add_argument("--ngx-sdk")
+    p.add_argument("--fsr", action="store_true")
+    p.add_argument("--ffx-sdk")
     a = p.parse_args()
-    if not (a.nup or (a.romfs and a.exefs) or a.from_build) or not (a.check or a.out):
-        p.error("give --nup, --romfs and --exefs, or --from-build; and --check or --out")
     a.work = os.path.abspath(a.work)
     try:
         dump = Dump(a)
@@ -336,8 +307,6 @@ def main():
         say("error", str(e))
     except zipfile.BadZipFile as e:
         say("error", f"the {'.nx' if a.nup.lower().endswith('.nx') else '.nup'} file is damaged: {e}")
-    except MemoryError:
-        say("error", "the build ran out of memory")
     except Exception as e:  # noqa: BLE001 - the launcher reads these words as the tools' own fault
         say("error", f"make_game.py did not expect this: {e!r}")
     return 1

@@ -4,9 +4,9 @@
 in the game's romfs, and answers one JSON object on standard output (always JSON; --json is accepted):
   every answer:  {"schema": 1, "command": <command>, "ok": true, ...}
   a refusal:     {"schema": 1, "command": <command>, "ok": false,
-                  "error": {"code", "message", "games"?: [names], "backup"?: <folder>}}, exit code 1
+                  "error": {"code", "message", "backup"?: <folder>}}, exit code 1
   report [slot]: "save": <profile>, "slots": [one per slot_NN, or only the one asked for]; a slot is
-                 {"slot", "unreadable": <why>} or {"slot", "problem": <text>|null, "place": {"name", "area", "start"},
+                 {"slot", "unreadable": <why>} or {"slot", "problem": <text>|null, "place": {"name"},
                  "age", "hearts", "rupees", "clock", "cleared", "saved", "complete", "missing_total",
                  "categories": [{"id", "title", "have", "of", "note", "counted", "areas": [{"area", "have", "of"}],
                                  "missing": [entry], "unreadable": [entry]}]}
@@ -82,8 +82,7 @@ def reading(slot, prog, cat):
         f"Written by game version v{prog['game']}, and this build is v{cat['game']}"
     rupees = have.get("rupees", 0)
     return {"slot": slot, "problem": problem,
-            "place": {"name": sf.place_name(place["area"], place["start"], known is not None and known["default"]),
-                      "area": place["area"], "start": place["start"]},
+            "place": {"name": sf.place_name(place["area"], place["start"], known is not None and known["default"])},
             "age": prog["age"], "hearts": prog["hearts"], "rupees": rupees if isinstance(rupees, int) else 0,
             "clock": prog["clock"], "cleared": prog["cleared"], "saved": prog["saved"] or None,
             "complete": complete, "missing_total": missing_total, "categories": categories}
@@ -189,23 +188,8 @@ def start(a, cat, prog, said):
         said.append(f"Link ({age}) starts at {sf.place_name(p['area'], p['name'], p['default'])}.")
 
 
-def running():
-    """The games whose saves these are, running now (Linux: /proc's process names)."""
-    found = set()
-    for pid in os.listdir("/proc") if os.path.isdir("/proc") else []:
-        try:
-            with open(f"/proc/{pid}/comm", encoding="utf-8") as f:
-                found.add({"longshot": "Longshot", "nx2navi": "NX2navi"}.get(f.read().strip()))
-        except OSError:
-            pass
-    return sorted(n for n in found if n)
-
-
 def guard(a):
     """What would make writing the save wrong, refused before the backup."""
-    games = running()
-    if games:
-        raise Refusal("running", " and ".join(games) + " is running", games=games)
     waiting = os.path.dirname(os.path.abspath(a.save)) + "-tx"
     if os.path.isdir(waiting) and any(files for _, _, files in os.walk(waiting)):
         raise Refusal("nx2navi_pending", f"a save waits in {waiting}")
