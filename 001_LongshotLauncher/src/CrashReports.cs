@@ -27,8 +27,6 @@ public static class CrashReports
                 File.Delete(path);
                 return;
             }
-            // Written only when it says something else, so a play does not touch the folder for nothing.
-            if (File.Exists(path) && File.ReadLines(path).Any(l => l.Trim() == "send=1")) return;
             File.WriteAllText(path + ".tmp", "send=1\n");
             File.Move(path + ".tmp", path, overwrite: true);
         }

@@ -48,7 +48,7 @@ public static class DriverSettings
         return null;
     }
 
-    /// <summary>A program's text value, its path matched ignoring case as the registry matches names.</summary>
+    /// <summary>A program's text value; the registry's values come keyed ignoring case, as the registry matches names.</summary>
     private static string? ValueOf(IReadOnlyDictionary<string, object> values, string program) =>
-        values.FirstOrDefault(v => string.Equals(v.Key, program, StringComparison.OrdinalIgnoreCase)).Value as string;
+        values.GetValueOrDefault(program) as string;
 }

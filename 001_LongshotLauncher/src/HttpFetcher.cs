@@ -40,7 +40,7 @@ public sealed class HttpFetcher : IFetcher
         this.timeout = timeout;
         // The handler's clock is off: the timeout above is kept per request, so it can restart as bytes arrive.
         client = new HttpClient(Handler, disposeHandler: false) { Timeout = Timeout.InfiniteTimeSpan };
-        client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("LongshotLauncher", UserAgentVersion()));
+        client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("LongshotLauncher", SelfUpdate.OwnTag()));
     }
 
     /// <summary>The proxy the system's settings send a request for this address through; null when it goes direct.</summary>
@@ -159,12 +159,5 @@ public sealed class HttpFetcher : IFetcher
         };
         if (failure is not null) LauncherLog.Add($"fetch {LauncherLog.Link(address.ToString())}: {failure.Message}");
         return failure;
-    }
-
-    /// <summary>The launcher's own tag, in the form a User-Agent product version takes.</summary>
-    private static string UserAgentVersion()
-    {
-        var tag = SelfUpdate.OwnTag();
-        return tag.All(c => char.IsAsciiLetterOrDigit(c) || c is '.' or '-' or '_') && tag.Length > 0 ? tag : "dev";
     }
 }

@@ -105,7 +105,7 @@ public sealed unsafe class NvApiProfiles : INvidiaProfiles
             IntPtr handle;
             fixed (char* name = Name(profile))
                 Check(((delegate* unmanaged[Cdecl]<IntPtr, char*, IntPtr*, int>)Function(FindProfileByName))(session, name, &handle), "DRS_FindProfileByName");
-            var app = Application(session, like, out _) ?? new byte[ApplicationSize];
+            var app = Application(session, like, out _) ?? throw Problem($"no NVIDIA profile names {like}");
             BitConverter.TryWriteBytes(app.AsSpan(0), ApplicationVersion);
             BitConverter.TryWriteBytes(app.AsSpan(4), 0u);
             var path = Name(program);

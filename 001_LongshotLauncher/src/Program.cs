@@ -20,7 +20,7 @@ public static class SetupWindows
     /// Falls back to gray when there is no application yet, the key is missing, or the resource is
     /// not a brush.
     /// </summary>
-    static IBrush Brush(string key) =>
+    internal static IBrush Brush(string key) =>
         Application.Current?.TryFindResource(key, out var brush) is true && brush is IBrush found
             ? found : Brushes.Gray;
 

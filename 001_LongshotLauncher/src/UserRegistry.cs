@@ -36,20 +36,9 @@ public sealed class UserRegistry : IUserRegistry
     public void Write(string key, IReadOnlyDictionary<string, object> values)
     {
         using var open = Registry.CurrentUser.CreateSubKey(key, writable: true);
-        foreach (var (name, value) in values)
-        {
-            // The type follows the value: an int is a DWORD (as Apps & features reads NoModify and EstimatedSize),
-            // anything without a registry type of its own is written as its text.
-            var kind = value switch
-            {
-                int => RegistryValueKind.DWord,
-                long => RegistryValueKind.QWord,
-                byte[] => RegistryValueKind.Binary,
-                string[] => RegistryValueKind.MultiString,
-                _ => RegistryValueKind.String,
-            };
-            open.SetValue(name, kind == RegistryValueKind.String ? value.ToString() ?? "" : value, kind);
-        }
+        // The type follows the value: an int is a DWORD (as Apps & features reads NoModify and EstimatedSize), a
+        // string a string.
+        foreach (var (name, value) in values) open.SetValue(name, value);
     }
 
     /// <summary>Deletes the key with everything under it; a key already gone is not an error.</summary>

@@ -16,8 +16,8 @@ public static class WindowsShortcuts
     public static (bool Desktop, bool Menu) Own(string? launcher)
     {
         if (launcher is null || !OperatingSystem.IsWindows()) return (false, false);
-        return (Shortcuts.Same(ShellLink.TargetOf(DesktopLink), launcher, windows: true),
-            Shortcuts.Same(ShellLink.TargetOf(MenuLink), launcher, windows: true));
+        return (Shortcuts.Same(ShellLink.TargetOf(DesktopLink), launcher),
+            Shortcuts.Same(ShellLink.TargetOf(MenuLink), launcher));
     }
 
     /// <summary>
@@ -32,13 +32,13 @@ public static class WindowsShortcuts
         foreach (var (link, wanted) in new[] { (DesktopLink, desktop), (MenuLink, menu) })
         {
             var starts = ShellLink.TargetOf(link);
-            if (Shortcuts.StartsOther(starts, program, windows: true))
+            if (Shortcuts.StartsOther(starts, program))
             {
                 if (wanted) held.Add(link);
                 continue;
             }
             if (wanted) Make(link, program);
-            else if (Shortcuts.Same(starts, program, windows: true)) File.Delete(link);
+            else if (Shortcuts.Same(starts, program)) File.Delete(link);
         }
         return held;
     }
@@ -53,7 +53,7 @@ public static class WindowsShortcuts
         if (launcher is null) return;
         foreach (var link in new[] { DesktopLink, MenuLink })
         {
-            if (Shortcuts.Same(ShellLink.TargetOf(link), launcher, windows: true)) Make(link, launcher);
+            if (Shortcuts.Same(ShellLink.TargetOf(link), launcher)) Make(link, launcher);
         }
     }
 
@@ -65,7 +65,7 @@ public static class WindowsShortcuts
         foreach (var link in new[] { DesktopLink, MenuLink })
         {
             var starts = ShellLink.TargetOf(link);
-            if (launchers.Any(l => Shortcuts.Same(starts, l, windows: true))) File.Delete(link);
+            if (launchers.Any(l => Shortcuts.Same(starts, l))) File.Delete(link);
         }
     }
 

@@ -1,5 +1,3 @@
-using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Media;
 using LongshotLauncher.Core;
 
@@ -17,12 +15,12 @@ public static class LogColors
     /// application or the brush is missing.
     /// </summary>
     public static IBrush Of(LogLevel level) =>
-        Application.Current?.FindResource(level switch
+        SetupWindows.Brush(level switch
         {
             LogLevel.Error => "Bad",
             LogLevel.Warning => "Warn",
             LogLevel.Info => "InfoInk",
             LogLevel.Debug => "InkFaintText",
             _ => "InkFaint",
-        }) as IBrush ?? Brushes.Gray;
+        });
 }
