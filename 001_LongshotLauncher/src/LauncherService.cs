@@ -105,7 +105,7 @@ public sealed class LauncherService
             BackupFolder = home.Portable ? home.PortableSaveBackups : null,
             UserFolder = home.Portable ? home.PortableUser : null,
         };
-        // Windows reads its adapters itself. Elsewhere only the vendors are known, one Gpu per
+        // Windows reads its adapters itself, one Gpu per adapter. Elsewhere one Gpu per
         // vendor.
         GpuCards = OperatingSystem.IsWindows()
             ? WindowsGpus.Read()

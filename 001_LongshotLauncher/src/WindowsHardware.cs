@@ -60,7 +60,7 @@ public static unsafe class WindowsGpus
                     var getDesc = (delegate* unmanaged[Stdcall]<IntPtr, AdapterDesc*, int>)(*(IntPtr**)adapter)[10];
                     AdapterDesc desc;
                     if (getDesc(adapter, &desc) < 0 || (desc.Flags & SoftwareAdapter) != 0) continue;
-                    if (VendorOf(desc.VendorId) is { } vendor) found.Add(new Gpu(vendor));
+                    if (SystemInfo.VendorOfPci($"0x{desc.VendorId:x4}") is { } vendor) found.Add(new Gpu(vendor));
                 }
                 finally
                 {
@@ -74,15 +74,6 @@ public static unsafe class WindowsGpus
         }
         return found;
     }
-
-    /// <summary>The vendor's name as the rest of the launcher spells it, from its PCI vendor id.</summary>
-    private static string? VendorOf(uint id) => id switch
-    {
-        0x10DE => "NVIDIA",
-        0x1002 => "AMD",
-        0x8086 => "Intel",
-        _ => null,
-    };
 
     private static void Release(IntPtr unknown) =>
         ((delegate* unmanaged[Stdcall]<IntPtr, uint>)(*(IntPtr**)unknown)[2])(unknown);

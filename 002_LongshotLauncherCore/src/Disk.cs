@@ -10,9 +10,9 @@ namespace LongshotLauncher.Core;
 /// </summary>
 public static class Disk
 {
-    /// <summary>One kind of file the builder keeps in the work folder, in the folders named, relative to it.
+    /// <summary>One kind of file the builder keeps in the work folder, in the folder named, relative to it.
     /// <see cref="Name"/> and <see cref="About"/> are English, translated where shown.</summary>
-    public sealed record WorkGroup(string Name, string About, IReadOnlyList<string> Folders);
+    public sealed record WorkGroup(string Name, string About, string Folder);
 
     /// <summary>
     /// What the builder keeps in the work folder, named by the build stage that makes it. Only these folders are
@@ -20,14 +20,14 @@ public static class Disk
     /// </summary>
     public static readonly IReadOnlyList<WorkGroup> WorkGroups =
     [
-        new(Tr.N("Read game files"), Tr.N("Longshot as read from your game files, so a build from the same file does not read it again."), ["read"]),
-        new(Tr.N("Translation store"), Tr.N("The game's code as each version's tools translated it, so a rebuild or going back does not translate it again."), ["lift"]),
-        new(Tr.N("Compile store"), Tr.N("Compiled code, reused by every build that compiles the same code."), ["compile"]),
+        new(Tr.N("Read game files"), Tr.N("Longshot as read from your game files, so a build from the same file does not read it again."), "read"),
+        new(Tr.N("Translation store"), Tr.N("The game's code as each version's tools translated it, so a rebuild or going back does not translate it again."), "lift"),
+        new(Tr.N("Compile store"), Tr.N("Compiled code, reused by every build that compiles the same code."), "compile"),
     ];
 
     /// <summary>The bytes each of <see cref="WorkGroups"/> takes in the work folder, in the same order.</summary>
     public static IReadOnlyList<long> GroupBytes(string work) =>
-        [.. WorkGroups.Select(g => g.Folders.Sum(f => FilesIn(Path.Combine(work, f)).Sum(file => file.Length)))];
+        [.. WorkGroups.Select(g => FilesIn(Path.Combine(work, g.Folder)).Sum(file => file.Length))];
 
     /// <summary>The bytes the work folder holds that <see cref="FreeWork"/> would free.</summary>
     public static long WorkBytes(string work) => GroupBytes(work).Sum();
@@ -36,9 +36,9 @@ public static class Disk
     /// <exception cref="IOException">A file is in use or could not be deleted; what went before it is gone.</exception>
     public static void FreeWork(string work)
     {
-        foreach (string folder in WorkGroups.SelectMany(g => g.Folders))
+        foreach (WorkGroup group in WorkGroups)
         {
-            DeleteTree(Path.Combine(work, folder));
+            Toolchains.DeleteTree(Path.Combine(work, group.Folder));
         }
     }
 
@@ -226,44 +226,6 @@ public static class Disk
         {
             return true;
         }
-    }
-
-    /// <summary>Deletes a folder and everything in it. A link in it goes, never what it points to; read-only files
-    /// go too. Nothing there is nothing to do.</summary>
-    internal static void DeleteTree(string path)
-    {
-        var folder = new DirectoryInfo(path);
-        if (IsLink(folder))
-        {
-            folder.Delete();
-            return;
-        }
-
-        if (!folder.Exists)
-        {
-            if (File.Exists(path))
-            {
-                File.Delete(path);
-            }
-            return;
-        }
-
-        foreach (FileSystemInfo entry in folder.GetFileSystemInfos())
-        {
-            if (entry is DirectoryInfo d && !IsLink(d))
-            {
-                DeleteTree(d.FullName);
-                continue;
-            }
-
-            // Windows refuses to delete a read-only file.
-            if ((entry.Attributes & FileAttributes.ReadOnly) != 0 && !IsLink(entry))
-            {
-                entry.Attributes &= ~FileAttributes.ReadOnly;
-            }
-            entry.Delete();
-        }
-        folder.Delete();
     }
 
     /// <summary>The identity of a file (its device and its number there) and how many names it has, or null where

@@ -74,7 +74,7 @@ public static class GameFiles
                 (Path.Combine(home, "Downloads"), "Downloads"),
                 (Path.Combine(home, "Desktop"), "Desktop"),
                 (Path.Combine(home, "Documents"), "Documents"),
-                (Path.Combine(getenv("XDG_DATA_HOME") is { Length: > 0 } data ? data : Path.Combine(home, ".local", "share"), "nx2navi"), Saves.Nx2navi.Display),
+                (Path.Combine(new SaveEnvironment(platform, getenv).Data, "nx2navi"), Saves.Nx2navi.Display),
             ];
         return [.. places.Where(p => p.Item1.Length > 0 && Directory.Exists(p.Item1))
             .DistinctBy(p => Path.GetFullPath(p.Item1))];

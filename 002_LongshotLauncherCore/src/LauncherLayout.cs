@@ -15,12 +15,11 @@ public sealed record LauncherLayout(Platform Platform, string? File, LauncherKin
     public const string DataFolder = "LongshotLauncher-data";
 
     /// <summary>The layout of the running copy, read afresh (the portable marker may just have been written).</summary>
-    public static LauncherLayout Current(Platform platform, Func<string, string?>? getenv = null, string? processPath = null)
+    public static LauncherLayout Current(Platform platform)
     {
-        getenv ??= Environment.GetEnvironmentVariable;
-        var file = SelfUpdate.CurrentFile(platform, getenv, processPath);
+        var file = SelfUpdate.CurrentFile(platform);
         if (file is null) return new(platform, null, LauncherKind.Plain);
-        var kind = platform == Platform.Windows && string.Equals(Path.GetFullPath(file), InstalledExe(getenv), StringComparison.OrdinalIgnoreCase)
+        var kind = platform == Platform.Windows && string.Equals(Path.GetFullPath(file), InstalledExe(Environment.GetEnvironmentVariable), StringComparison.OrdinalIgnoreCase)
             ? LauncherKind.Installed
             : System.IO.File.Exists(Path.Combine(Path.GetDirectoryName(file)!, PortableMarker))
                 ? LauncherKind.Portable

@@ -209,7 +209,7 @@ public sealed class LauncherSettings
         try
         {
             // A file of only the JSON literal null is as unreadable as a broken one.
-            LauncherSettings settings = JsonSerializer.Deserialize(File.ReadAllText(path), SettingsJson.Default.LauncherSettings)
+            LauncherSettings settings = JsonSerializer.Deserialize(File.ReadAllText(path), CoreJson.Default.LauncherSettings)
                 ?? throw new JsonException("settings.json is empty");
             // A list written as null reads as empty, so no caller meets a null list.
             settings.SeenCrashLogs ??= new();
@@ -237,12 +237,5 @@ public sealed class LauncherSettings
     /// <summary>Writes the settings, all at once (<see cref="AtomicFile"/>), so a launcher stopped midway leaves the
     /// old file whole.</summary>
     /// <exception cref="IOException">The file could not be written.</exception>
-    public void Save(string path) => AtomicFile.Write(path, JsonSerializer.Serialize(this, SettingsJson.Default.LauncherSettings));
-}
-
-/// <summary>The settings file's JSON, made at build time: indented, since a player may read it.</summary>
-[JsonSourceGenerationOptions(WriteIndented = true)]
-[JsonSerializable(typeof(LauncherSettings))]
-internal sealed partial class SettingsJson : JsonSerializerContext
-{
+    public void Save(string path) => AtomicFile.Write(path, JsonSerializer.Serialize(this, CoreJson.Default.LauncherSettings));
 }

@@ -12,7 +12,7 @@ namespace LongshotLauncher.Core;
 /// The variable is read on each request rather than once: the handler it sits in is made once for the process, and a
 /// test that starts its stand-in later still reaches it.
 /// </remarks>
-public sealed class LocalServer(HttpMessageHandler inner, Func<string, string?>? getenv = null) : DelegatingHandler(inner)
+public sealed class LocalServer(HttpMessageHandler inner) : DelegatingHandler(inner)
 {
     /// <summary>The address (host:port) of the server that answers for <see cref="Hosts"/>.</summary>
     public const string Variable = "LONGSHOT_LAUNCHER_SERVER";
@@ -24,11 +24,9 @@ public sealed class LocalServer(HttpMessageHandler inner, Func<string, string?>?
     public static readonly IReadOnlyList<string> Hosts =
         [new Uri(Product.Server).Host, new Uri(PullRequests.Beanstalk).Host, "reports.example", "data-services.example"];
 
-    readonly Func<string, string?> getenv = getenv ?? Environment.GetEnvironmentVariable;
-
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        if (getenv(Variable) is { Length: > 0 } server && request.RequestUri is { } meant
+        if (Environment.GetEnvironmentVariable(Variable) is { Length: > 0 } server && request.RequestUri is { } meant
             && Hosts.Contains(meant.Host, StringComparer.OrdinalIgnoreCase))
         {
             request.Headers.Host = meant.Authority;

@@ -16,7 +16,6 @@ public static partial class Saves
     /// only then moved into its place, so a copy cut short leaves the target as it was.
     /// </summary>
     /// <param name="dryRun">Says what the copy would do, after the checks on the folders alone, and changes nothing.</param>
-    /// <param name="refuseExisting">Refuses a target that holds a save already; a dry run does not refuse it.</param>
     /// <exception cref="SaveFailure">The source holds no save, the two overlap, a game is running, an emulator has a
     /// save waiting, or the backup or the copy failed; <see cref="SaveFailure.Backup"/> names a backup already made.</exception>
     public static SaveCopy Copy(string from, string to, string backupRoot, string kind, string name,
@@ -35,12 +34,9 @@ public static partial class Saves
 
         var holds = Directory.Exists(to) && Directory.EnumerateFileSystemEntries(to).Any();
         var backup = holds ? NewBackup(backupRoot, kind, name, now) : null;
-        var copy = new SaveCopy(from, to, backup, SlotNames(from), LeftOut(from), keepSettings, dryRun);
+        var copy = new SaveCopy(from, to, backup, SlotNames(from), [], keepSettings, dryRun);
         if (dryRun) return copy;
 
-        if (refuseExisting && IsSaveFolder(to))
-            throw new SaveFailure(Tr.F("There is a save in {0} already. Say to replace it (it is backed up first), or keep it.", to),
-                SaveRefusal.Exists);
         var who = (running ?? (() => Running(Platforms.Current)))();
         if (who.Count > 0)
             throw new SaveFailure(Tr.F("Close {0} first: a running game can write its save while it is copied.",
@@ -77,7 +73,6 @@ public static partial class Saves
                     CopyFile(file.FullName, Path.Combine(writing, file.Name));
             foreach (var entry in new DirectoryInfo(from).EnumerateFileSystemInfos().Where(e => !IsLink(e)))
             {
-                Fault?.Invoke("file");
                 if (entry is DirectoryInfo slot && SlotName.IsMatch(slot.Name))
                     CopyTree(slot.FullName, Path.Combine(writing, slot.Name));
                 else if (entry is FileInfo { Name: Account or Options } file
@@ -129,7 +124,6 @@ public static partial class Saves
         Directory.Move(place, fallback);
         try
         {
-            Fault?.Invoke("swap");
             Directory.Move(made, place);
         }
         catch when (!Directory.Exists(place))
@@ -138,30 +132,6 @@ public static partial class Saves
             throw;
         }
         DeleteTree(fallback);
-    }
-
-    /// <summary>What of a profile a copy leaves out: links, and whatever is neither a slot nor one of its two files.</summary>
-    private static IReadOnlyList<string> LeftOut(string profile)
-    {
-        var left = new List<string>();
-        void Links(DirectoryInfo dir, string name)
-        {
-            foreach (var e in dir.EnumerateFileSystemInfos().OrderBy(e => e.Name, StringComparer.Ordinal))
-            {
-                if (IsLink(e)) left.Add(name + "/" + e.Name);
-                else if (e is DirectoryInfo d) Links(d, name + "/" + e.Name);
-            }
-        }
-        try
-        {
-            foreach (var e in new DirectoryInfo(profile).EnumerateFileSystemInfos().OrderBy(e => e.Name, StringComparer.Ordinal))
-            {
-                if (!IsLink(e) && e is DirectoryInfo slot && SlotName.IsMatch(slot.Name)) Links(slot, slot.Name);
-                else if (IsLink(e) || e is not FileInfo { Name: Account or Options }) left.Add(e.Name);
-            }
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-        return left;
     }
 
     private static bool IsLink(FileSystemInfo f) =>

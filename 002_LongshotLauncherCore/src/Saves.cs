@@ -15,8 +15,8 @@ public sealed record SaveProfile(string Id, string Path);
 public sealed record SaveProgram(string Name, string Display, IReadOnlyDictionary<Platform, string[]> Folders,
     IReadOnlyList<string> Exes, IReadOnlyList<string> Processes);
 
-/// <summary>What a save copy did, or in a dry run would do: the slots it brought, what of the source it left out
-/// (links, files that are no save's), and the backup of what it replaced, when there was anything.</summary>
+/// <summary>What a save copy did, or in a dry run would do: the slots it brought and the backup of what it replaced,
+/// when there was anything.</summary>
 public sealed record SaveCopy(string From, string To, string? Backup, IReadOnlyList<string> Slots,
     IReadOnlyList<string> Skipped, bool KeepSettings, bool DryRun);
 

@@ -21,10 +21,6 @@ public static class ShaderCaches
     /// match make caches either can use; a toolchain without the file shares its caches with no other.</summary>
     public const string TranslatorFile = "shader_translator.txt";
 
-    /// <summary>What a build needs free on its drive besides a copy of the caches: the 60 GB the build's settings
-    /// step asks for.</summary>
-    private const long BuildBytes = 60L << 30;
-
     /// <summary>The bytes <see cref="Clear"/> would free in a game folder.</summary>
     public static long ClearableBytes(string game) => Disk.FilesIn(Path.Combine(game, Folder)).Sum(f => f.Length);
 
@@ -44,7 +40,7 @@ public static class ShaderCaches
 
         // Measured first, since the folder is gone afterwards.
         long bytes = ClearableBytes(game);
-        Disk.DeleteTree(Path.Combine(game, Folder));
+        Toolchains.DeleteTree(Path.Combine(game, Folder));
         if (log)
         {
             LauncherLog.Add($"shader caches: {bytes >> 20} MB cleared in {game}");
@@ -92,7 +88,7 @@ public static class ShaderCaches
 
         long bytes = files.Sum(f => f.Length);
         // An empty cache folder the new one already has would be in the way.
-        Disk.DeleteTree(target);
+        Toolchains.DeleteTree(target);
         Directory.CreateDirectory(to);
         if (Disk.DriveName(from) == Disk.DriveName(to))
         {
@@ -109,7 +105,7 @@ public static class ShaderCaches
             }
         }
 
-        if ((free ?? Disk.FreeBytes)(to) is { } room && room < bytes + BuildBytes)
+        if ((free ?? Disk.FreeBytes)(to) is { } room && room < bytes + SystemRequirements.BuildSpace)
         {
             return new CachesResult(CachesKept.NoSpace, false, files.Count, bytes);
         }
@@ -128,7 +124,7 @@ public static class ShaderCaches
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or OperationCanceledException)
         {
             // Half the caches would be worse than none: the game would trust them.
-            try { Disk.DeleteTree(target); }
+            try { Toolchains.DeleteTree(target); }
             catch (Exception left) when (left is IOException or UnauthorizedAccessException)
             {
                 LauncherLog.Add($"shader caches: the part copy in {target} could not be taken away: {left.Message}");
@@ -156,7 +152,7 @@ public static class ShaderCaches
         {
             if (!kept.Moved)
             {
-                Disk.DeleteTree(target);
+                Toolchains.DeleteTree(target);
                 return Disk.FilesIn(source).Count();
             }
 
@@ -165,7 +161,7 @@ public static class ShaderCaches
                 return 0;
             }
 
-            Disk.DeleteTree(source);
+            Toolchains.DeleteTree(source);
             Directory.Move(target, source);
             return Disk.FilesIn(source).Count();
         }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace LongshotLauncher.Core;
@@ -23,10 +22,6 @@ public static class SystemInfo
     private static readonly Regex Nvidia = new(@"\b(NVIDIA|GeForce|Quadro|TITAN)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly Regex Amd = new(@"\b(AMD|Radeon|ATI)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly Regex Intel = new(@"\b(Intel|Iris)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
-    private static readonly Regex Rtx = new(@"\bRTX\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
-
-    /// <summary>The model number of a Radeon RX card: 6800 in "AMD Radeon RX 6800 XT".</summary>
-    private static readonly Regex RadeonRx = new(@"\bRX\s*([0-9]{4})\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     /// <summary>The threads this PC runs at once.</summary>
     public static int Threads() => Environment.ProcessorCount;
@@ -64,7 +59,7 @@ public static class SystemInfo
 
     /// <summary>
     /// The vendors of this PC's display adapters, each once, off Windows: read from the cards the Linux kernel lists
-    /// in /sys/class/drm. Windows reads its adapters in the app, with their names, so it gets none here.
+    /// in /sys/class/drm. Windows reads its adapters in the app, so it gets none here.
     /// </summary>
     public static IReadOnlyList<string> GpuVendors(Platform platform)
     {
@@ -86,7 +81,7 @@ public static class SystemInfo
                 .Order(StringComparer.Ordinal)
                 .Select(d => Path.Combine(d, "device", "vendor"))
                 .Where(File.Exists)
-                .Select(f => PciVendors.GetValueOrDefault(File.ReadAllText(f).Trim()))
+                .Select(f => VendorOfPci(File.ReadAllText(f).Trim()))
                 .OfType<string>()
                 .Distinct()];
         }
@@ -95,6 +90,10 @@ public static class SystemInfo
             return [];
         }
     }
+
+    /// <summary>The vendor of a PCI vendor id written as the Linux kernel writes it ("0x10de"): "NVIDIA", "AMD" or
+    /// "Intel"; null for any other.</summary>
+    public static string? VendorOfPci(string id) => PciVendors.GetValueOrDefault(id);
 
     /// <summary>The vendor a card's name belongs to: "NVIDIA", "AMD" or "Intel"; null for any other (a software
     /// renderer, say).</summary>
@@ -108,19 +107,14 @@ public static class SystemInfo
     /// nothing rules it out.</summary>
     public static bool Offers(IReadOnlyList<Gpu> gpus, Func<Gpu, bool> runs) => gpus.Count == 0 || gpus.Any(runs);
 
-    /// <summary>Whether a card runs DLSS: a GeForce RTX, or an NVIDIA card whose name is not known.</summary>
-    public static bool DlssRuns(Gpu gpu) => gpu.Vendor == "NVIDIA" && (gpu.Name is not { } name || Rtx.IsMatch(name));
+    /// <summary>Whether a card runs DLSS: as far as the launcher can tell, an NVIDIA one.</summary>
+    public static bool DlssRuns(Gpu gpu) => gpu.Vendor == "NVIDIA";
 
-    /// <summary>Whether a card runs FSR 4: a Radeon RX 6000 or newer, or an AMD card whose name is not known.</summary>
-    public static bool FsrRuns(Gpu gpu) =>
-        gpu.Vendor == "AMD" && (gpu.Name is not { } name
-            || RadeonRx.Match(name) is { Success: true } rx && int.Parse(rx.Groups[1].Value, CultureInfo.InvariantCulture) >= 6000);
+    /// <summary>Whether a card runs FSR 4: as far as the launcher can tell, an AMD one.</summary>
+    public static bool FsrRuns(Gpu gpu) => gpu.Vendor == "AMD";
 
-    /// <summary>Whether a card is an Intel one XeSS is made for: an Arc, or any discrete Intel card, or an Intel card
-    /// whose name is not known.</summary>
-    public static bool XessIntel(Gpu gpu) =>
-        gpu.Vendor == "Intel" && (gpu.Name is not { } name || gpu.Kind == GpuKind.Discrete
-            || name.Contains("Arc", StringComparison.OrdinalIgnoreCase));
+    /// <summary>Whether a card is an Intel one XeSS is made for: as far as the launcher can tell, any Intel one.</summary>
+    public static bool XessIntel(Gpu gpu) => gpu.Vendor == "Intel";
 
     /// <summary>Whether the Intel compile settings mean anything here: they are given to the game on Windows only
     /// (<see cref="GamePlay.Environment"/>), and only Intel's driver reads them.</summary>

@@ -61,7 +61,7 @@ public sealed class Toolchains(string root, IFetcher fetcher)
 
     /// <summary>
     /// An AppImage's own unpacking: run with --appimage-extract in the folder above <paramref name="into"/>, it
-    /// writes squashfs-root there, which is then moved to <paramref name="into"/> if named otherwise.
+    /// writes squashfs-root (<paramref name="into"/>) there.
     /// </summary>
     static async Task ExtractAsync(string image, string into, CancellationToken cancel)
     {
@@ -76,7 +76,6 @@ public sealed class Toolchains(string root, IFetcher fetcher)
         var made = Path.Combine(above, "squashfs-root");
         if (code != 0 || !Directory.Exists(made))
             throw new IOException(Tr.F("The build tools could not be unpacked (exit code {0}): {1}", code, last));
-        if (!string.Equals(made, Path.GetFullPath(into), StringComparison.Ordinal)) Directory.Move(made, into);
     }
 
     /// <summary>
@@ -230,7 +229,7 @@ public sealed class Toolchains(string root, IFetcher fetcher)
     static string Inside(string root, string name)
     {
         var full = Path.GetFullPath(Path.Combine(root, name));
-        if (!full.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+        if (!Saves.Inside(root, full))
             throw new InvalidDataException(Tr.F("A tools file would be written outside its folder: {0}", name));
         return full;
     }
