@@ -60,7 +60,7 @@ public static unsafe class WindowsGpus
                     var getDesc = (delegate* unmanaged[Stdcall]<IntPtr, AdapterDesc*, int>)(*(IntPtr**)adapter)[10];
                     AdapterDesc desc;
                     if (getDesc(adapter, &desc) < 0 || (desc.Flags & SoftwareAdapter) != 0) continue;
-                    if (SystemInfo.VendorOfPci($"0x{desc.VendorId:x4}") is { } vendor) found.Add(new Gpu(vendor));
+                    if (SystemInfo.VendorOfPci($"0x{desc.VendorId:x4}") is { } vendor) found.Add(new Gpu(vendor, new string(desc.Description)));
                 }
                 finally
                 {

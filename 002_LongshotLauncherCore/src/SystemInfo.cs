@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace LongshotLauncher.Core;
@@ -22,6 +23,10 @@ public static class SystemInfo
     private static readonly Regex Nvidia = new(@"\b(NVIDIA|GeForce|Quadro|TITAN)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly Regex Amd = new(@"\b(AMD|Radeon|ATI)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly Regex Intel = new(@"\b(Intel|Iris)\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+    private static readonly Regex Rtx = new(@"\bRTX\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+
+    /// <summary>The model number of a Radeon RX card: 6800 in "AMD Radeon RX 6800 XT".</summary>
+    private static readonly Regex RadeonRx = new(@"\bRX\s*([0-9]{4})\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     /// <summary>The threads this PC runs at once.</summary>
     public static int Threads() => Environment.ProcessorCount;
@@ -59,7 +64,7 @@ public static class SystemInfo
 
     /// <summary>
     /// The vendors of this PC's display adapters, each once, off Windows: read from the cards the Linux kernel lists
-    /// in /sys/class/drm. Windows reads its adapters in the app, so it gets none here.
+    /// in /sys/class/drm. Windows reads its adapters in the app, with their names, so it gets none here.
     /// </summary>
     public static IReadOnlyList<string> GpuVendors(Platform platform)
     {
@@ -107,14 +112,17 @@ public static class SystemInfo
     /// nothing rules it out.</summary>
     public static bool Offers(IReadOnlyList<Gpu> gpus, Func<Gpu, bool> runs) => gpus.Count == 0 || gpus.Any(runs);
 
-    /// <summary>Whether a card runs DLSS: as far as the launcher can tell, an NVIDIA one.</summary>
-    public static bool DlssRuns(Gpu gpu) => gpu.Vendor == "NVIDIA";
+    /// <summary>Whether a card runs DLSS: a GeForce RTX, or an NVIDIA card whose name is not known.</summary>
+    public static bool DlssRuns(Gpu gpu) => gpu.Vendor == "NVIDIA" && (gpu.Name is not { } name || Rtx.IsMatch(name));
 
-    /// <summary>Whether a card runs FSR 4: as far as the launcher can tell, an AMD one.</summary>
-    public static bool FsrRuns(Gpu gpu) => gpu.Vendor == "AMD";
+    /// <summary>Whether a card runs FSR 4: a Radeon RX 6000 or newer, or an AMD card whose name is not known.</summary>
+    public static bool FsrRuns(Gpu gpu) =>
+        gpu.Vendor == "AMD" && (gpu.Name is not { } name
+            || RadeonRx.Match(name) is { Success: true } rx && int.Parse(rx.Groups[1].Value, CultureInfo.InvariantCulture) >= 6000);
 
-    /// <summary>Whether a card is an Intel one XeSS is made for: as far as the launcher can tell, any Intel one.</summary>
-    public static bool XessIntel(Gpu gpu) => gpu.Vendor == "Intel";
+    /// <summary>Whether a card is an Intel one XeSS is made for: an Arc, or an Intel card whose name is not known.</summary>
+    public static bool XessIntel(Gpu gpu) =>
+        gpu.Vendor == "Intel" && (gpu.Name is not { } name || name.Contains("Arc", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Whether the Intel compile settings mean anything here: they are given to the game on Windows only
     /// (<see cref="GamePlay.Environment"/>), and only Intel's driver reads them.</summary>
