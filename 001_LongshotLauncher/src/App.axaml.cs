@@ -18,7 +18,7 @@ namespace LongshotLauncher
         /// The avares URI gives the assembly name, the asset folder and, after '#', the family
         /// name.
         /// </summary>
-        public const string DefaultFont = "avares://LongshotLauncher/Assets/Fonts#Inter";
+        public const string DefaultFont = "avares://Avalonia.Fonts.Inter/Assets#Inter";
         /// <summary>Leave the <see cref="InstanceLock"/> watch open for the whole process.</summary>
         private IDisposable? pokes;
 

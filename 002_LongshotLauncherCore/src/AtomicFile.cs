@@ -5,7 +5,7 @@ namespace LongshotLauncher.Core;
 /// <summary>Every file the launcher cares about is written through here: to a temp file in the same
 /// folder, flushed, then moved into place - a game reading that file mid-write never sees half of it,
 /// and a launcher killed mid-write never leaves half of one.</summary>
-internal static class AtomicFile
+public static class AtomicFile
 {
 	/// <summary>The name of the mutex that keeps two of our writes to the same path apart: keyed by the
 	/// destination's full path (the SHA-256 of the full uppercase path, prefixed Local\).</summary>

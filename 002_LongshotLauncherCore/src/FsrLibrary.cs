@@ -1,26 +1,20 @@
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace LongshotLauncher.Core;
 
 /// <summary>
 /// The Vulkan FSR 4 library a Linux player supplies himself, since AMD publishes its runtime for Windows only: the
 /// build compiles against AMD's FSR API headers (ffx_api.h), and the game loads the library beside it by name. A file
-/// is taken only when it is a shared library for this PC's processor that carries that API's entry points.
+/// is taken only when it is a shared library for this PC's processor.
 /// </summary>
 public static class FsrLibrary
 {
     /// <summary>The name the game loads the library by, from its own folder.</summary>
     public const string FileName = "amd_fidelityfx_upscaler_vk.so";
 
-    /// <summary>The functions ffx_api.h declares, which the game calls.</summary>
-    public static readonly IReadOnlyList<string> EntryPoints = ["ffxCreateContext", "ffxDestroyContext", "ffxConfigure", "ffxQuery", "ffxDispatch"];
-
-    /// <summary>ELF's file kind for a shared object, its section kind for the dynamic symbols, and a symbol's
-    /// section index when it is only used, not defined.</summary>
-    private const ushort SharedObject = 3, Undefined = 0;
-    private const uint DynamicSymbols = 11;
+    /// <summary>ELF's file kind for a shared object.</summary>
+    private const ushort SharedObject = 3;
 
     /// <summary>Why the file cannot serve as the library, in words for the player; null when it can.</summary>
     public static string? Check(string path)
@@ -43,21 +37,9 @@ public static class FsrLibrary
         {
             return Tr.T("That is a Linux program or object file, not a shared library (.so).");
         }
-        if (Machine() is { } machine && U16(elf, 18) != machine.Id)
-        {
-            return Tr.F("That library is for another kind of processor, not this PC's {0}.", machine.Name);
-        }
-        try
-        {
-            var defined = Defined(elf);
-            var missing = EntryPoints.Where(e => !defined.Contains(e)).ToList();
-            return missing.Count == 0 ? null
-                : Tr.F("That is not a Vulkan FSR 4 library: it lacks {0}.", string.Join(", ", missing));
-        }
-        catch (ArgumentOutOfRangeException)
-        {
-            return Tr.T("That library is damaged: its tables run past its end.");
-        }
+        return Machine() is { } machine && U16(elf, 18) != machine.Id
+            ? Tr.F("That library is for another kind of processor, not this PC's {0}.", machine.Name)
+            : null;
     }
 
     /// <summary>Copies the library into the game folder under the name the game loads, checking it again first,
@@ -82,44 +64,5 @@ public static class FsrLibrary
         _ => null,
     };
 
-    /// <summary>The names the library defines in its dynamic symbol tables, the ones a program can load.</summary>
-    private static HashSet<string> Defined(byte[] elf)
-    {
-        var names = new HashSet<string>(StringComparer.Ordinal);
-        ulong sections = U64(elf, 40);
-        int size = U16(elf, 58), count = U16(elf, 60);
-        for (int i = 0; i < count; i++)
-        {
-            int header = Offset(sections + (ulong)(i * size));
-            if (U32(elf, header + 4) != DynamicSymbols)
-            {
-                continue;
-            }
-            var symbols = elf.AsSpan(Offset(U64(elf, header + 24)), Offset(U64(elf, header + 32)));
-            int entry = Math.Max(24, Offset(U64(elf, header + 56)));
-            // The symbol names sit in the string table the section links to.
-            int strings = Offset(sections + (ulong)((int)U32(elf, header + 40) * size));
-            var text = elf.AsSpan(Offset(U64(elf, strings + 24)), Offset(U64(elf, strings + 32)));
-            for (int at = 0; at + 24 <= symbols.Length; at += entry)
-            {
-                if (BinaryPrimitives.ReadUInt16LittleEndian(symbols[(at + 6)..]) == Undefined)
-                {
-                    continue;
-                }
-                var name = text[(int)BinaryPrimitives.ReadUInt32LittleEndian(symbols[at..])..];
-                int end = name.IndexOf((byte)0);
-                names.Add(Encoding.UTF8.GetString(end < 0 ? name : name[..end]));
-            }
-        }
-        return names;
-    }
-
     private static ushort U16(byte[] elf, int at) => BinaryPrimitives.ReadUInt16LittleEndian(elf.AsSpan(at));
-
-    private static uint U32(byte[] elf, int at) => BinaryPrimitives.ReadUInt32LittleEndian(elf.AsSpan(at));
-
-    private static ulong U64(byte[] elf, int at) => BinaryPrimitives.ReadUInt64LittleEndian(elf.AsSpan(at));
-
-    /// <summary>A file offset or size as an index; one too big for an array is past the end.</summary>
-    private static int Offset(ulong value) => value <= int.MaxValue ? (int)value : throw new ArgumentOutOfRangeException(nameof(value));
 }

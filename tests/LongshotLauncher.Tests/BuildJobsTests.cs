@@ -74,7 +74,7 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
     [Fact]
     public async Task ADroppedDumpIsCheckedThenBuiltWithTheSettingsChosenAndPlayedFromReady()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         await OnWindow(async () =>
         {
             var main = Window(Service());
@@ -113,6 +113,8 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
             Assert.True(main.IsHome);
             var log = Path.Combine(folder, "play_log.jsonl");
             await Until(() => File.Exists(Path.Combine(Data, "longshot", "save", Saves.LongshotId, "slot_00", "caption.sav")));
+            // The game ends before the next test asks whether it runs.
+            await Until(() => Saves.Running(Platform.Linux).Count == 0);
             var played = JsonDocument.Parse(File.ReadLines(log).Single()).RootElement;
             Assert.Equal(["--user", Path.Combine(Data, "longshot")], played.GetProperty("args").EnumerateArray().Select(a => a.GetString()));
             Assert.Equal(("1", folder), (played.GetProperty("env").GetProperty("LONGSHOT_NO_UPDATE_CHECK").GetString(), played.GetProperty("cwd").GetString()));
@@ -123,7 +125,7 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
     [Fact]
     public async Task ABuildStoppedEndsItsToolsAndABuilderErrorOpensTheProblemPageWhoseColdRetryBuilds()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         await OnWindow(async () =>
         {
             var main = Window(Service());
@@ -170,7 +172,7 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
     [Fact]
     public async Task AnUpdateRenamesItsFolderToTheNewVersionAndReplacesItsRow()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         await OnWindow(async () =>
         {
             var service = Service();
@@ -232,7 +234,7 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
     [Fact]
     public void PlayWithoutAWindowStartsTheDefaultOrTheFolderGivenAndRefusesWhereNothingIsBuilt()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         var game = Path.Combine(root, "Games", "stable", "v3.1.0");
         CopyTree(s.Game, game);
         // What the other tests' plays left in the stand-ins' build.
@@ -260,12 +262,13 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
         Assert.Equal((1, true), (refused.Code, refused.Said.Contains("no built game to start")));
         var played = File.ReadLines(Path.Combine(game, "play_log.jsonl")).Select(l => JsonDocument.Parse(l).RootElement.GetProperty("args")[1].GetString());
         Assert.Equal([Path.Combine(Data, "longshot"), Path.Combine(Data, "longshot")], played);
+        while (Saves.Running(Platform.Linux).Count > 0) Thread.Sleep(50);
     }
 
     [Fact]
     public async Task AGameThatCrashedSinceTheLastStartOpensTheProblemPageOnce()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         await OnWindow(async () =>
         {
             var game = Path.Combine(root, "Games", "stable", "v3.1.0");

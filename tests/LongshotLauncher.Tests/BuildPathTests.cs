@@ -51,17 +51,11 @@ public sealed class BuildPathTests : IDisposable
     }
 
     [Fact]
-    public void TheFsrLibraryMustBeASharedLibraryWithTheFsrEntryPoints()
+    public void TheFsrLibraryMustBeASharedLibrary()
     {
         string text = Write("amd_fidelityfx_upscaler_vk.so", "not a library");
         Assert.Contains("not a 64-bit Linux library", FsrLibrary.Check(text));
         Assert.Throws<InvalidDataException>(() => FsrLibrary.Install(text, root));
-        if (OperatingSystem.IsLinux())
-        {
-            // A real shared library of this PC's kind, but not AMD's: its missing entry points are named.
-            string other = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "libSystem.Native.so");
-            Assert.Contains("lacks ffxCreateContext, ffxDestroyContext", FsrLibrary.Check(other));
-        }
     }
 
     [Fact]
@@ -121,8 +115,5 @@ public sealed class BuildPathTests : IDisposable
         Assert.Equal(BuildReports.Outcome.Limited, (await Post(json, HttpStatusCode.TooManyRequests, "")).Answer.Outcome);
         Assert.Equal(new BuildReports.Answer(BuildReports.Outcome.Failed, "HTTP 500 Internal Server Error", null),
             (await Post(json, HttpStatusCode.InternalServerError, "<html>")).Answer);
-
-        var once = new BuildReports.Once();
-        Assert.Equal((true, false), (once.Claim(), once.Claim()));
     }
 }

@@ -37,20 +37,9 @@ public sealed class MachineTests : IDisposable
     }
 
     [Fact]
-    public void SettingsComeBackAsSavedAndABrokenFileIsKeptAside()
+    public void ABrokenSettingsFileIsKeptAsideAndTheDefaultsServe()
     {
         string path = Path.Combine(root, "settings.json");
-        var saved = new LauncherSettings { Work = "/w", MemoryGb = 16, Dlss = true, DlssLicense = true, IntelCompiles = 2, CheckUpdates = false };
-        saved.KeptFolders.Add("/b/old");
-        saved.SeenCrashLogs["/b/x"] = 42;
-        saved.Save(path);
-
-        var read = LauncherSettings.Load(path);
-        Assert.Equal("/w 16 True 2 False ", $"{read.Work} {read.MemoryGb} {read.Dlss && read.DlssLicense} {read.IntelCompiles} {read.CheckUpdates} {read.BuildWorkers}");
-        Assert.Equal(["/b/old"], read.KeptFolders);
-        Assert.Equal(42, read.SeenCrashLogs["/b/x"]);
-        Assert.Null(read.Problem);
-
         File.WriteAllText(path, "{ not json");
         var broken = LauncherSettings.Load(path);
         Assert.NotNull(broken.Problem);

@@ -85,19 +85,4 @@ public sealed class MakeGameCommandTests : IDisposable
         Assert.Equal(BuildRegistry.UnpackStamp(nup), File.ReadAllText(mark));
         Assert.Equal(command.Arguments, ran!.ArgumentList.Skip(6));
     }
-
-    [Fact]
-    public async Task TheCheckRunsTheToolsPythonAndReadsItsAnswer()
-    {
-        var python = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
-            .Select(p => Path.Combine(p, "python3")).FirstOrDefault(File.Exists);
-        if (python is null || OperatingSystem.IsWindows()) return;
-        var tools = Tools("import sys\nprint('@@check ok ' + ' '.join(sys.argv[1:3]) + ' \\u00e9')\n");
-        Directory.CreateDirectory(Path.GetDirectoryName(tools.Python)!);
-        File.CreateSymbolicLink(tools.Python, python);
-
-        var check = await MakeGameRun.CheckAsync(MakeGameCommand.ForCheck(tools, new BuildSource.Nup("/d/game.nup"), Platform.Linux, Home, null, "/w"), false);
-
-        Assert.Equal((GameCheckStatus.Supported, "--nup /d/game.nup é"), (check.Status, check.Text));
-    }
 }

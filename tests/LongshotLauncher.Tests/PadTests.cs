@@ -11,8 +11,8 @@ namespace LongshotLauncher.Tests;
 
 /// <summary>
 /// Gamepads as the launcher reads them: stand-in controllers (stubs/pad/fake_pad.py, a FIFO of input_event records and
-/// its sysfs files) read by EvdevPads, their presses routed in the window. Without python3 (or on Windows) the tests
-/// that need a stand-in are skipped.
+/// its sysfs files) read by EvdevPads, their presses routed in the window. On Windows the tests that need a stand-in
+/// are skipped.
 /// </summary>
 [SupportedOSPlatform("linux")]
 public sealed class PadTests : IDisposable
@@ -25,10 +25,9 @@ public sealed class PadTests : IDisposable
     /// <summary>A stand-in controller at dev/input/<paramref name="node"/>, told what to do on its standard input.</summary>
     private StreamWriter? Plug(string node, string vendor = "045e")
     {
+        if (OperatingSystem.IsWindows()) return null;
         var stubs = AppContext.BaseDirectory;
-        while (stubs is not null && !Directory.Exists(Path.Combine(stubs, "stubs", "pad"))) stubs = Path.GetDirectoryName(stubs);
-        var python = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Any(p => File.Exists(Path.Combine(p, "python3")));
-        if (!python || stubs is null || OperatingSystem.IsWindows()) return null;
+        while (!Directory.Exists(Path.Combine(stubs, "stubs", "pad"))) stubs = Path.GetDirectoryName(stubs)!;
 
         var start = new ProcessStartInfo("python3") { RedirectStandardInput = true };
         foreach (var a in new[] { Path.Combine(stubs, "stubs", "pad", "fake_pad.py"), dir, "--node", node, "--vendor", vendor }) start.ArgumentList.Add(a);
@@ -51,7 +50,7 @@ public sealed class PadTests : IDisposable
     }
 
     [Fact]
-    public async Task A_stand_in_pad_moves_the_focus_presses_the_focused_button_Back_fires_the_marked_one_and_unplugged_is_dropped()
+    public async Task AStandInPadMovesTheFocusPressesTheFocusedButtonBackFiresTheMarkedOneAndUnpluggedIsDropped()
     {
         if (Plug("event0") is not { } pad) return;
         await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PadTests).Assembly).Dispatch(async () =>
@@ -101,7 +100,7 @@ public sealed class PadTests : IDisposable
     }
 
     [Fact]
-    public async Task EvdevPads_reads_the_records_of_the_controllers_the_filter_allows_only()
+    public async Task EvdevPadsReadsTheRecordsOfTheControllersTheFilterAllowsOnly()
     {
         if (Plug("event0", vendor: "28de") is null || Plug("event1") is not { } pad) return;
         using var source = Pads(new PadFilter([(0x28de, 0x028e)]));
@@ -122,7 +121,7 @@ public sealed class PadTests : IDisposable
     }
 
     [Fact]
-    public void A_stick_counts_past_its_dead_zone_a_held_direction_repeats_and_a_held_button_does_not()
+    public void AStickCountsPastItsDeadZoneAHeldDirectionRepeatsAndAHeldButtonDoesNot()
     {
         var pad = new Held();
         var navigation = new PadNavigation(pad);

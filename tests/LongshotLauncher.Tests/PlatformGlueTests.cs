@@ -53,7 +53,7 @@ public sealed class PlatformGlueTests : IDisposable
     }
 
     [Fact]
-    public async Task HttpFetcher_gives_text_and_downloads_with_progress()
+    public async Task HttpFetcherGivesTextAndDownloadsWithProgress()
     {
         var (server, root) = Serve();
         using var _ = server;
@@ -71,7 +71,7 @@ public sealed class PlatformGlueTests : IDisposable
     }
 
     [Fact]
-    public async Task HttpFetcher_failures_are_FetchExceptions_the_callers_can_sort()
+    public async Task HttpFetcherFailuresAreFetchExceptionsTheCallersCanSort()
     {
         var (server, root) = Serve();
         using var _ = server;
@@ -91,7 +91,7 @@ public sealed class PlatformGlueTests : IDisposable
     }
 
     [Fact]
-    public void Linux_shortcuts_start_this_launcher_and_leave_another_launchers_alone()
+    public void LinuxShortcutsStartThisLauncherAndLeaveAnotherLaunchersAlone()
     {
         var env = new Dictionary<string, string?> { ["HOME"] = temp, ["XDG_DATA_HOME"] = Path.Combine(temp, "data"), ["XDG_CONFIG_HOME"] = Path.Combine(temp, "config") };
         Func<string, string?> getenv = name => env.GetValueOrDefault(name);
@@ -119,7 +119,7 @@ public sealed class PlatformGlueTests : IDisposable
     }
 
     [Fact]
-    public void Ready_makes_the_shortcuts_once_and_only_for_the_installed_launcher()
+    public void ReadyMakesTheShortcutsOnceAndOnlyForTheInstalledLauncher()
     {
         Func<string, string?> getenv = name => name == LauncherHome.Variable ? temp : null;
         Assert.False(Shortcuts.MadeAtReady(new LauncherLayout(Platform.Windows, "C:\\x\\LongshotLauncher.exe", LauncherKind.Portable), getenv));
@@ -136,7 +136,7 @@ public sealed class PlatformGlueTests : IDisposable
     }
 
     [Fact]
-    public void Driver_settings_go_from_the_newest_other_build_and_never_over_the_players_own()
+    public void DriverSettingsGoFromTheNewestOtherBuildAndNeverOverThePlayersOwn()
     {
         var registry = new MemoryRegistry();
         Assert.Null(DriverSettings.GpuPreference(registry, @"C:\b3\longshot.exe", [@"C:\b2\longshot.exe"]));
@@ -156,7 +156,7 @@ public sealed class PlatformGlueTests : IDisposable
     }
 
     [Fact]
-    public void Crash_choice_follows_the_setting()
+    public void CrashChoiceFollowsTheSetting()
     {
         CrashReports.BeforePlay(temp, send: true);
         Assert.Equal("send=1\n", File.ReadAllText(Path.Combine(temp, CrashReports.ChoiceName)));

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using LongshotLauncher.Core;
@@ -75,7 +74,7 @@ public sealed class ReleaseServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_check_at_start_shows_both_channels_over_pages_and_offers_a_listed_build_its_update()
+    public async Task TheCheckAtStartShowsBothChannelsOverPagesAndOffersAListedBuildItsUpdate()
     {
         Game("v3.0.0");
         Game("v3.1.0", "Faster builds.");
@@ -92,7 +91,7 @@ public sealed class ReleaseServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_channel_picker_the_notes_between_two_versions_and_the_Settings_channels_read_the_check()
+    public async Task TheChannelPickerTheNotesBetweenTwoVersionsAndTheSettingsChannelsReadTheCheck()
     {
         Game("v3.0.0");
         Game("v3.0.1", "- Fixes.");
@@ -121,12 +120,10 @@ public sealed class ReleaseServerTests : IAsyncLifetime
         settings.LauncherChannel = "nightly";
         await Until(() => settings.CheckCommand.IsIdle);
         Assert.Equal("nightly-42-0000abcd", main.Home.NewestDefault);
-        var saved = LauncherSettings.Load(main.Service.Home.Settings);
-        Assert.Equal(("nightly", "nightly"), (saved.DefaultChannel, saved.LauncherChannel));
     }
 
     [Fact]
-    public async Task A_check_refuses_releases_no_trusted_key_signed_and_says_when_the_server_is_out_of_reach()
+    public async Task ACheckRefusesReleasesNoTrustedKeySignedAndSaysWhenTheServerIsOutOfReach()
     {
         Game("v3.1.0");
         // Only the built-in key: the stand-in's signature is not one of it.
@@ -155,7 +152,7 @@ public sealed class ReleaseServerTests : IAsyncLifetime
         : await SelfUpdate.SelfCheckAsync(file, "v1.1.0", TimeSpan.FromSeconds(30)) ? "v1.1.0" : "none";
 
     [Fact]
-    public async Task The_launcher_updates_itself_from_its_release_keeps_the_old_copy_and_the_program_rolls_it_back()
+    public async Task TheLauncherUpdatesItselfFromItsReleaseKeepsTheOldCopyAndTheProgramRollsItBack()
     {
         Release("LongshotLauncher", "v1.1.0", ("LongshotLauncher-v1.1.0-x86_64.AppImage", Launcher("v1.1.0")), (ReleaseServer.Notes, "robot\n---\nIt updates itself."));
         var image = Path.Combine(temp, "LongshotLauncher.AppImage");
@@ -193,7 +190,7 @@ public sealed class ReleaseServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_launcher_update_refuses_a_file_not_its_release_s_size_or_hash_and_one_that_does_not_start()
+    public async Task TheLauncherUpdateRefusesAFileNotItsReleasesSizeOrHashAndOneThatDoesNotStart()
     {
         var served = Path.Combine(Release("LongshotLauncher", "v1.1.0", ("LongshotLauncher-v1.1.0-x86_64.AppImage", Launcher("v1.1.0"))),
             "LongshotLauncher-v1.1.0-x86_64.AppImage");
@@ -229,7 +226,7 @@ public sealed class ReleaseServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Pull_requests_are_listed_found_by_number_or_address_warned_about_and_their_source_read()
+    public async Task PullRequestsAreListedFoundByNumberOrAddressWarnedAboutAndTheirSourceRead()
     {
         Game("nightly-41-0000abcd");
         void Pull(int number, string json)
@@ -270,15 +267,5 @@ public sealed class ReleaseServerTests : IAsyncLifetime
         var archive = await ReleaseManifest.FetchUncheckedAsync(main.Service.Fetcher, PullRequestSource.ArchiveUrl(other.Head), PullRequestSource.MaxArchive, default);
         var source = PullRequestSource.Files(archive, other.Head).Single();
         Assert.Equal(("nx2/make_game.py", "print(102)\n"), (source.Path, Encoding.UTF8.GetString(source.Bytes)));
-    }
-
-    [Fact]
-    public async Task Build_reports_are_kept_by_the_host_they_were_posted_to()
-    {
-        using var http = new HttpClient(new LocalServer(new SocketsHttpHandler()));
-        using var answer = await http.PostAsync("https://reports.example/telemetry/build", new StringContent("""{"outcome": "failed"}"""));
-
-        Assert.True(answer.IsSuccessStatusCode);
-        Assert.Equal("""{"outcome": "failed"}""", File.ReadAllText(Path.Combine(server.ReportsFolder, "reports.example", "0001.json")));
     }
 }

@@ -33,7 +33,7 @@ public sealed class SaveEditorTests(StandIns s)
     [Fact]
     public async Task ARowsSetAndAnAreasTakeAwayArePreviewedThenWrittenAndReadBack()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         var (editing, env) = Played("set");
         var songs = (await Read(editing)).Categories.Single(c => c.Id == "songs");
         var missing = songs.Missing[0];
@@ -55,7 +55,7 @@ public sealed class SaveEditorTests(StandIns s)
     [Fact]
     public async Task AStartPlaceOfBothAgesTakesTheAgeChosen()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         var (editing, _) = Played("start");
         var place = (await editing.PlacesAsync()).First(p => p.CanLoad && p.Age is null);
 
@@ -68,7 +68,7 @@ public sealed class SaveEditorTests(StandIns s)
     [Fact]
     public async Task ACopyMakesANewSlotAndReplacesOneOnlyWhenTold()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         var (editing, _) = Played("copy");
         await editing.ApplyAsync(SaveEditPlan.Copy("slot_00", "slot_01", false, ""));
         await editing.ApplyAsync(SaveEditPlan.Give("slot_00", ["bow"], ""));
@@ -84,7 +84,7 @@ public sealed class SaveEditorTests(StandIns s)
     [Fact]
     public async Task NothingIsWrittenWhileAGameRunsNorToASlotOrSaveThatWentAway()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         List<string> games = ["Longshot"];
         var (editing, env) = Played("refused", () => games);
         var give = SaveEditPlan.Give("slot_00", ["bow"], "");
@@ -105,7 +105,7 @@ public sealed class SaveEditorTests(StandIns s)
     [Fact]
     public void TheEditorIsOfferedOnlyWithABuildItsGameFilesItsToolsAndTheScriptWithItsSaveModule()
     {
-        if (!s.Ready) return;
+        if (OperatingSystem.IsWindows()) return;
         var build = new BuildEntry { Folder = s.Game };
         SaveEditorWhy Why(BuildEntry? b, Func<string, bool>? file = null) => SaveEditing.Find(b!, s.Tools, file).Why;
 

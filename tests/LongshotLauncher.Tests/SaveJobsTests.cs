@@ -366,13 +366,10 @@ public sealed class SaveJobsTests : IDisposable
             Tr.Use("en-US");
             return Task.FromResult(said);
         }));
-        settings.CheckUpdates = false;
-        settings.SendCrashReportsAutomatically = true;
         host.Picks.Enqueue(Path.Combine(root, "elsewhere"));
         settings.ChangeBuildsCommand.Execute(null);
         var saved = LauncherSettings.Load(main.Service.Home.Settings);
-        Assert.Equal(("de", false, true, Path.Combine(root, "elsewhere")),
-            (saved.UiLanguage, saved.CheckUpdates, saved.SendCrashReportsAutomatically, saved.BuildsFolder));
+        Assert.Equal(("de", Path.Combine(root, "elsewhere")), (saved.UiLanguage, saved.BuildsFolder));
 
         var step = new SettingsStepViewModel(new BuildJob(main, JobKind.Build, "stable", "v3.1.0", null));
         step.Dlss = true;

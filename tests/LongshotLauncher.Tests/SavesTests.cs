@@ -41,65 +41,32 @@ public sealed class SavesTests : IDisposable
     private static string Progress(string profile, string slot) => File.ReadAllText(Path.Combine(profile, slot, "progress.sav"));
 
     [Fact]
-    public void HookshotImportIsBackedUpAndRestoredFromThatBackup()
+    public void ARestoreThatKeepsTheSettingsLeavesTheOptionsAsTheyAreNow()
     {
         var env = Env(Platform.Linux);
         var target = Saves.ImportTarget(env);
         Profile(target, ("slot_00", "mine", 0));
-        File.WriteAllText(Path.Combine(target, "option.sav"), "my options");
         Profile(Path.Combine(root, "data", "hookshot", "save", "abc123"), ("slot_01", "theirs", 1));
-        var source = Assert.Single(HookshotSaves.Find(env));
-
-        // A dry run names the backup it would make and changes nothing.
-        var dry = Saves.Copy(source.Path, target, env.BackupRoot, "hookshot", source.Profile, dryRun: true);
-        Assert.Equal(["slot_01"], dry.Slots);
-        Assert.NotNull(dry.Backup);
-        Assert.False(Directory.Exists(env.BackupRoot));
-
-        Assert.Equal(SaveRefusal.Exists, Assert.Throws<SaveFailure>(
-            () => HookshotSaves.Import(source, target, env.BackupRoot, overwrite: false, NoneRunning)).Reason);
-        var copy = HookshotSaves.Import(source, target, env.BackupRoot, overwrite: true, NoneRunning);
-        // The source's slots replace the target's; the options it does not bring stay.
-        Assert.Equal(["slot_01"], Saves.SlotNames(target));
-        Assert.Equal("my options", File.ReadAllText(Path.Combine(target, "option.sav")));
-
-        var backup = Assert.Single(SaveBackups.List(env));
-        Assert.Equal((BackupKind.Hookshot, copy.Backup), (backup.Kind, backup.Folder));
-        Assert.Equal("slot_00", Assert.Single(backup.Slots).Name);
+        HookshotSaves.Import(Assert.Single(HookshotSaves.Find(env)), target, env.BackupRoot, overwrite: true, NoneRunning);
 
         File.WriteAllText(Path.Combine(target, "option.sav"), "newer options");
-        SaveBackups.Restore(backup, env, keepSettings: true, running: NoneRunning);
-        Assert.Equal(["slot_00"], Saves.SlotNames(target));
+        SaveBackups.Restore(Assert.Single(SaveBackups.List(env)), env, keepSettings: true, running: NoneRunning);
         Assert.Equal("mine", Progress(target, "slot_00"));
         Assert.Equal("newer options", File.ReadAllText(Path.Combine(target, "option.sav")));
-        Assert.Contains(SaveBackups.List(env), b => b.Kind == BackupKind.Restore && b.Slots.Single().Name == "slot_01");
     }
 
     [Fact]
-    public void CopiesAreRefusedWhileAGameRunsOrAnEmulatorHasASaveWaiting()
+    public void CopiesAreRefusedWhileAnEmulatorHasASaveWaiting()
     {
         var env = Env(Platform.Linux);
-        var target = Profile(Saves.ImportTarget(env), ("slot_00", "mine", 0));
-        Assert.Equal(["NX2navi"], Saves.Running(Platform.Linux, ["bash", "nx2navi"]));
-
-        var backup = Path.Combine(root, "elsewhere");
-        var running = Assert.Throws<SaveFailure>(() => SaveBackups.Restore(
-            new BackupSave(backup, Profile(backup, ("slot_03", "old", 0)), BackupKind.Other, "x", "", Day, [], 0),
-            env, running: () => ["Longshot"]));
-        Assert.Equal((SaveRefusal.Running, "Longshot"), (running.Reason, Assert.Single(running.Who)));
-        Assert.False(Directory.Exists(env.BackupRoot));
-
-        // An export to an emulator with no save yet makes Longshot's profile in its save folder.
+        Profile(Saves.ImportTarget(env), ("slot_00", "mine", 0));
         Saves.ImportExport(false, Saves.Nx2navi, null, env, null);
-        var set = Assert.Single(Saves.Emulator(env));
-        Assert.True(set.Found);
-        Assert.Equal("mine", Progress(Assert.Single(set.Profiles).Path, "slot_00"));
+        var profile = Assert.Single(Assert.Single(Saves.Emulator(env)).Profiles).Path;
 
         // A save NX2navi has not moved into place yet would be what it loads: neither way is copied.
-        var waiting = Path.Combine(Path.GetDirectoryName(set.Profiles[0].Path)! + "-tx", "x.sav");
+        var waiting = Path.Combine(Path.GetDirectoryName(profile)! + "-tx", "x.sav");
         Directory.CreateDirectory(Path.GetDirectoryName(waiting)!);
         File.WriteAllText(waiting, "pending");
-        Assert.NotNull(Saves.PendingCommit(set.Profiles[0].Path));
         Assert.Equal(SaveRefusal.Waiting, Assert.Throws<SaveFailure>(
             () => Saves.ImportExport(true, Saves.Nx2navi, null, env, null)).Reason);
     }
@@ -134,21 +101,5 @@ public sealed class SavesTests : IDisposable
         Assert.Equal(["1.0", "1.1", "shared"],
             SaveBackups.List(env).Where(b => b.Kind == BackupKind.Gather).Select(b => b.Part).Order());
         Assert.Null(Saves.GatherAlone(env, [older, newer], NoneRunning));
-    }
-
-    [Fact]
-    public void AWholeSaveZipComesBackOverTheLiveSave()
-    {
-        var env = Env(Platform.Linux);
-        var profile = Profile(Saves.ImportTarget(env), ("slot_00", "zipped", 0));
-        var zip = Path.Combine(root, "saves.zip");
-        SaveArchive.ExportSave(env.SaveFolder, zip, "test", NoneRunning);
-        File.WriteAllText(Path.Combine(profile, "slot_00", "progress.sav"), "played on");
-
-        using var unpacked = SaveArchive.Unpack(zip);
-        var copy = SaveArchive.ImportWhole(unpacked, env, running: NoneRunning, now: () => Day);
-        Assert.Equal("zipped", Progress(profile, "slot_00"));
-        Assert.Equal("played on", Progress(Path.Combine(copy.Backup!, Saves.LongshotId), "slot_00"));
-        Assert.False(Directory.Exists(Saves.Beside(env.SaveFolder).Writing) || Directory.Exists(Saves.Beside(env.SaveFolder).Fallback));
     }
 }

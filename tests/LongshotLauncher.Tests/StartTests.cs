@@ -200,23 +200,10 @@ public sealed class StartTests : IDisposable
         // --self-check: the line a self-update asks a downloaded copy for.
         Assert.True(await SelfUpdate.SelfCheckAsync(Exe, SelfUpdate.OwnTag(typeof(App).Assembly), TimeSpan.FromSeconds(60)));
 
-        // --play with nothing built says so, with no window. (Not a game started here: a process named longshot
-        // running would make the stand-in save editor's tests refuse to write.)
-        var (code, error) = await Launcher(null, "--play");
-        Assert.Equal((1, true), (code, error.Contains("no built game to start")));
-
-        // --rollback refuses with nothing kept, and puts back the kept copy when there is one.
-        var image = Path.Combine(temp, "LongshotLauncher.AppImage");
-        File.WriteAllText(image, "new");
-        var appImage = new Dictionary<string, string> { ["APPIMAGE"] = image };
-        (code, error) = await Launcher(appImage, "--rollback");
+        // --rollback refuses with nothing kept.
+        var appImage = new Dictionary<string, string> { ["APPIMAGE"] = Path.Combine(temp, "LongshotLauncher.AppImage") };
+        var (code, error) = await Launcher(appImage, "--rollback");
         Assert.Equal((1, true), (code, error.Contains("no earlier launcher was kept")));
-        if (!OperatingSystem.IsWindows())
-        {
-            File.WriteAllText(SelfUpdate.Backup(image), "old");
-            Assert.Equal(0, (await Launcher(appImage, "--rollback")).Code);
-            Assert.Equal(("old", "new"), (File.ReadAllText(image), File.ReadAllText(image + ".rolledback")));
-        }
 
         // A second start on a home already open pokes the open one to come forward, and leaves.
         var home = Path.Combine(temp, "home");

@@ -41,7 +41,7 @@ public sealed class WindowsJobsTests : IDisposable
     private string Shown() => (string)registry.Read(Installer.UninstallKey)!["DisplayVersion"];
 
     [Fact]
-    public void Install_copies_the_launcher_lists_it_and_never_goes_down_a_version()
+    public void InstallCopiesTheLauncherListsItAndNeverGoesDownAVersion()
     {
         var at = Places();
         Directory.CreateDirectory(at.Folder);
@@ -66,7 +66,7 @@ public sealed class WindowsJobsTests : IDisposable
     }
 
     [Fact]
-    public void An_installed_copys_start_keeps_its_entry_current_and_remakes_its_shortcut_for_a_new_version()
+    public void AnInstalledCopysStartKeepsItsEntryCurrentAndRemakesItsShortcutForANewVersion()
     {
         var at = Places();
         Installer.Install(Launcher("Downloads", "LongshotLauncher.exe", "v1.4.0"), "v1.4.0", at, registry, shortcuts);
@@ -83,7 +83,7 @@ public sealed class WindowsJobsTests : IDisposable
     }
 
     [Fact]
-    public void Uninstall_takes_the_launcher_off_and_keeps_the_builds_inside_its_data()
+    public void UninstallTakesTheLauncherOffAndKeepsTheBuildsInsideItsData()
     {
         var at = Places();
         Installer.Install(Launcher("Downloads", "LongshotLauncher.exe", "v1.4.0"), "v1.4.0", at, registry, shortcuts);
@@ -111,7 +111,7 @@ public sealed class WindowsJobsTests : IDisposable
     private static void SetStart(string name, object value) => typeof(Program).GetProperty(name)!.SetValue(null, value);
 
     [Fact]
-    public void Run_portable_moves_the_home_beside_the_launchers_file_and_locks_it_there()
+    public void RunPortableMovesTheHomeBesideTheLaunchersFileAndLocksItThere()
     {
         var (layout, home, image, over) = (Program.Layout, Program.Home, Environment.GetEnvironmentVariable("APPIMAGE"), Environment.GetEnvironmentVariable(LauncherHome.Variable));
         var file = Launcher("Apps", "Longshot_Launcher-x86_64.AppImage", "the launcher");
@@ -161,7 +161,7 @@ public sealed class WindowsJobsTests : IDisposable
     }
 
     [Fact]
-    public void Nfc_scan_reads_the_tag_without_the_password_it_refused_and_files_it()
+    public void NfcScanReadsTheTagWithoutThePasswordItRefusedAndFilesIt()
     {
         var controller = new NfcController { Tag = Figure(), RefusesPassword = true };
         var steps = new List<NfcScanStep>();
@@ -177,7 +177,7 @@ public sealed class WindowsJobsTests : IDisposable
     }
 
     [Fact]
-    public void Nfc_scan_without_a_tag_with_an_unreadable_one_or_cancelled_says_so_and_stops_the_reader()
+    public void NfcScanWithoutATagWithAnUnreadableOneOrCancelledSaysSoAndStopsTheReader()
     {
         var empty = new NfcController();
         Assert.Equal(NfcScanOutcome.NoTag, NfcReader.Scan(empty.Exchange, wait: _ => { }).Outcome);
@@ -198,7 +198,7 @@ public sealed class WindowsJobsTests : IDisposable
     }
 
     [Fact]
-    public void Keep_awake_holds_once_for_overlapping_builds_and_lets_go_after_the_last()
+    public void KeepAwakeHoldsOnceForOverlappingBuildsAndLetsGoAfterTheLast()
     {
         var backend = KeepAwake.Backend;
         var (started, stopped) = (0, 0);
@@ -226,7 +226,7 @@ public sealed class WindowsJobsTests : IDisposable
 
 #pragma warning disable CA1416 // the Windows-only classes, asked where their DLLs are not, as on a Windows machine without them
     [Fact]
-    public void Without_the_NVIDIA_driver_or_DirectX_play_and_the_settings_step_find_none()
+    public void WithoutTheNVIDIADriverOrDirectXPlayAndTheSettingsStepFindNone()
     {
         Assert.Null(NvApiProfiles.Open());
         Assert.Empty(WindowsGpus.Read());

@@ -45,7 +45,7 @@ public sealed class GameFileViewModel : ViewModelBase {
     public bool Ok => check?.Status == GameCheckStatus.Supported;
     public bool Old => check?.Status == GameCheckStatus.OtherVersion;
     /// <summary>
-    /// NotChecked counts as bad; Old is neither Ok nor Bad, yet still dims.
+    /// CheckFailed counts as bad; Old is neither Ok nor Bad, yet still dims.
     /// </summary>
     public bool Bad => check?.Status is GameCheckStatus.Unreadable or GameCheckStatus.CheckFailed;
 

@@ -14,7 +14,7 @@ public sealed class ProblemPageViewModel : ViewModelBase
         this.back = back;
         Problem = problem;
         Crashed = crashed;
-        // Only the first OpenLink fix is used. With none, FixCommand is off and FixLabel is empty.
+        // Only the first DriverPage fix is used. With none, FixCommand is off and FixLabel is empty.
         Fix = problem.Fixes.FirstOrDefault(f => f.Kind == FixKind.DriverPage);
         FixCommand = new Command(() =>
         {

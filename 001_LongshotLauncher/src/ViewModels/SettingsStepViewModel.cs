@@ -463,7 +463,7 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
             if (value is null) return;
             s.BuildWorkers = value.Value;
             Save();
-            RaiseAll(nameof(Workers), nameof(WorkersDesc), nameof(AdvancedDesc));
+            RaiseAll(nameof(Workers), nameof(WorkersDesc), nameof(AdvancedDesc), nameof(Estimate));
         }
     }
 
