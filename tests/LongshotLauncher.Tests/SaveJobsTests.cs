@@ -358,11 +358,13 @@ public sealed class SaveJobsTests : IDisposable
         var main = Open();
         var settings = new SettingsViewModel(main);
         // On the window's thread, as the page sets it: the language's change re-reads the texts of every window.
-        Assert.Equal("Import", await OnWindow(() =>
+        // A count takes the form its language's rule picks: Polish has one for 2 to 4 and another for 5.
+        Assert.Equal("Importieren, 2 profile, 5 profili", await OnWindow(() =>
         {
-            // No catalog is shipped: the launcher's words stay English.
             settings.Language = settings.Languages.Single(l => l.Code == "de");
             var said = Tr.T("Import");
+            Tr.Use("pl");
+            said += $", {Tr.P(2, "1 profile", "{0} profiles")}, {Tr.P(5, "1 profile", "{0} profiles")}";
             Tr.Use("en-US");
             return Task.FromResult(said);
         }));
