@@ -11,6 +11,6 @@ if (args.Length != 2 || !int.TryParse(args[1], out var port))
 await using var server = await ReleaseServer.StartAsync(args[0], port);
 Console.WriteLine($"Serving {server.Root} on 127.0.0.1:{server.Port}. Start the launcher with:");
 Console.WriteLine($"  LONGSHOT_LAUNCHER_SERVER=127.0.0.1:{server.Port} LONGSHOT_LAUNCHER_TRUST={server.TrustFile}");
-Console.WriteLine($"Build reports are kept in {server.ReportsFolder}.");
+Console.WriteLine($"Build and performance reports are kept in {server.ReportsFolder}.");
 await server.WaitForShutdownAsync();
 return 0;

@@ -1,14 +1,16 @@
 // Stands in for the servers the launcher cannot reach here: git.ralvirel.dev (its Forgejo release API, the release
-// downloads and the source archives), beanstalk.ralvirel.dev (its list of open pull requests) and the build-report
-// endpoints (reports.example, data-services.example). It listens on 127.0.0.1 only; the launcher is sent to it by
-// LONGSHOT_LAUNCHER_SERVER=127.0.0.1:<port>, which keeps the host asked for in the Host header. Every answer is
-// computed from the folder of releases it is given: hashes, sizes, signatures and pages.
+// downloads and the source archives), beanstalk.ralvirel.dev (its list of open pull requests) and the build- and
+// performance-report endpoints (reports.example, data-services.example). It listens on 127.0.0.1 only; the launcher
+// is sent to it by LONGSHOT_LAUNCHER_SERVER=127.0.0.1:<port>, which keeps the host asked for in the Host header, and
+// the tools' perf_report.py by STUB_PERF_SERVER. Every answer is computed from the folder of releases it is given:
+// hashes, sizes, signatures and pages.
 //
 // The folder:
 //   <owner>/<repo>/releases/<tag>/...          one release: each file is an asset, but notes.md, the release's body
 //   <owner>/<repo>/pulls/<number>/pull.json    Beanstalk's fields of one open pull request (title, author, labels...)
 //   <owner>/<repo>/pulls/<number>/<top>/...    its source: the archive holds <top>/, and its head is a hash of it
 //   reports/<host>/<n>.json                    the build reports posted, as they came (written by the server)
+//   reports/<host>/perf/<n>.json               the games' performance reports posted, the same way
 //   server-key.pem, trust.pem                  the signing key, made at the first start, and its public half
 using System.Formats.Tar;
 using System.IO.Compression;
@@ -156,20 +158,24 @@ public sealed class ReleaseServer : IAsyncDisposable
             return Json(new JsonObject { ["pulls"] = new JsonArray([.. pulls]) });
         });
 
-        // Both report endpoints: each report is kept as it came, numbered in its host's folder.
-        app.MapPost("/telemetry/build", async (HttpContext c) =>
+        // Both build-report endpoints: each report is kept as it came, numbered in its host's folder.
+        app.MapPost("/telemetry/build", (HttpContext c) => Keep(c, ""));
+        // The games' performance reports, which the tools' perf_report.py sends: kept the same way, in its perf/.
+        app.MapPost("/telemetry/perf", (HttpContext c) => Keep(c, "perf"));
+    }
+
+    async Task<IResult> Keep(HttpContext c, string kind)
+    {
+        using var body = new MemoryStream();
+        await c.Request.Body.CopyToAsync(body);
+        var folder = Path.Combine(ReportsFolder, c.Request.Host.Host, kind);
+        lock (filing)
         {
-            using var body = new MemoryStream();
-            await c.Request.Body.CopyToAsync(body);
-            var folder = Path.Combine(ReportsFolder, c.Request.Host.Host);
-            lock (filing)
-            {
-                Directory.CreateDirectory(folder);
-                var n = Directory.EnumerateFiles(folder, "*.json").Count() + 1;
-                File.WriteAllBytes(Path.Combine(folder, $"{n:D4}.json"), body.ToArray());
-            }
-            return Results.Ok();
-        });
+            Directory.CreateDirectory(folder);
+            var n = Directory.EnumerateFiles(folder, "*.json").Count() + 1;
+            File.WriteAllBytes(Path.Combine(folder, $"{n:D4}.json"), body.ToArray());
+        }
+        return Results.Ok();
     }
 
     /// <summary>One release as Forgejo's API gives it, with its download addresses on the host that was asked.</summary>

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using Avalonia.Headless;
 using LongshotLauncher.Core;
+using LongshotLauncher.Stubs;
 using LongshotLauncher.ViewModels;
 
 namespace LongshotLauncher.Tests;
@@ -9,8 +10,9 @@ namespace LongshotLauncher.Tests;
 /// <summary>
 /// The build and play jobs as the window runs them, on the stand-in builder and game: a BuildJob through the files,
 /// settings and build steps' view models to Ready or the problem page, an update that renames its folder, play from
-/// Ready and from --play, and a crash offered at the next start. Each on a launcher home of its own with the stand-in
-/// tools already installed in it, in the stand-ins' collection, since their games may not run beside each other.
+/// Ready and from --play, a play's performance report sent at the next, and a crash offered at the next start. Each
+/// on a launcher home of its own with the stand-in tools already installed in it, in the stand-ins' collection, since
+/// their games may not run beside each other.
 /// </summary>
 [Collection("stand-ins")]
 public sealed class BuildJobsTests(StandIns s) : IDisposable
@@ -263,6 +265,34 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
         var played = File.ReadLines(Path.Combine(game, "play_log.jsonl")).Select(l => JsonDocument.Parse(l).RootElement.GetProperty("args")[1].GetString());
         Assert.Equal([Path.Combine(Data, "longshot"), Path.Combine(Data, "longshot")], played);
         while (Saves.Running(Platform.Linux).Count > 0) Thread.Sleep(50);
+    }
+
+    [Fact]
+    public async Task WithStatisticsOnAPlaysReportIsSentBeforeTheNextPlayAndKeptInPerfSent()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var game = Path.Combine(root, "game");
+        CopyTree(s.Game, game);
+        await using var server = await ReleaseServer.StartAsync(Path.Combine(root, "server"), 0);
+        Environment.SetEnvironmentVariable("STUB_PERF_SERVER", $"127.0.0.1:{server.Port}");
+        try
+        {
+            PerfReports.BeforePlay(game, true, true, s.Tools);
+            using (var played = Process.Start(GamePlay.StartInfo(game, Platform.Linux, null, Path.Combine(Data, "longshot")))!)
+                await played.WaitForExitAsync();
+            var report = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(game, PerfReports.PendingName))));
+
+            PerfReports.BeforePlay(game, true, true, s.Tools);
+            var sent = Path.Combine(game, PerfReports.SentName);
+            await Until(() => Directory.Exists(sent) && Directory.GetFiles(sent).Length > 0);
+            Assert.Equal(report, File.ReadAllText(Assert.Single(Directory.GetFiles(sent))));
+            Assert.Equal(report, File.ReadAllText(Path.Combine(server.ReportsFolder, "data-services.example", "perf", "0001.json")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(game, PerfReports.PendingName)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("STUB_PERF_SERVER", null);
+        }
     }
 
     [Fact]
