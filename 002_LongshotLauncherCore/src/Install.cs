@@ -272,10 +272,12 @@ public static class Installer
 		// What is kept is somewhere inside this, so what is in the way of it goes and this stays; a linked folder goes by the link itself, never by what is in it.
 		foreach (var entry in new DirectoryInfo(here).EnumerateFileSystemInfos())
 		{
-			// Only real folders are walked into; files and linked folders are deleted as single
-			// entries.
+			// Only real folders are walked into; files and linked folders are kept or deleted as
+			// single entries.
 			if (entry is DirectoryInfo { LinkTarget: null } folderHere)
 				DeleteKeeping(folderHere.FullName, keep, kept);
+			else if (keep.Any(k => Same(k, entry.FullName)))
+				kept.Add(entry.FullName);
 			else
 				entry.Delete();
 		}

@@ -308,9 +308,13 @@ public static class Markdown
             close = text.IndexOf(mark, close + 1, StringComparison.Ordinal))
         {
             // A mark straight after the opening one, or one with whitespace before it, does not
-            // close, so "*a *" stays plain.
+            // close, so "*a *" stays plain; the rest of its run opens with it, so "*a **b** c*"
+            // closes at the last star.
             if (close == start || char.IsWhiteSpace(text[close - 1]))
+            {
+                while (close + 1 < text.Length && text[close + 1] == mark[0]) close++;
                 continue;
+            }
 
             // A single mark followed by exactly one more is a pair of its own,
             // and both are passed over.

@@ -160,13 +160,13 @@ public static class ReleaseManifest
         if (product.Name == Product.Launcher.Name)
         {
             // A name the launcher never builds is nothing to download, not a release the installer refuses as malformed.
-            return new ReleaseInfo(product.Name, r.Tag, r.Commit, r.Published, r.Page,
+            return new ReleaseInfo(product.Name, r.Tag, r.Commit, r.Published, r.Body ?? "",
                 Files(p => LauncherFile(r.Tag, p), LauncherKeys), none, none);
         }
         var tools = new Dictionary<string, FileRef>(StringComparer.Ordinal);
         if (assets.TryGetValue(ToolsLock, out var lk) && sums.TryGetValue(ToolsLock, out var lkh))
             tools["windows-x64"] = new FileRef(lk.Url, lkh, lk.Size);
-        return new ReleaseInfo(product.Name, r.Tag, r.Commit, r.Published, r.Page,
+        return new ReleaseInfo(product.Name, r.Tag, r.Commit, r.Published, r.Body ?? "",
             none,
             tools,
             Files(p => BuilderFile(r.Tag, p)));

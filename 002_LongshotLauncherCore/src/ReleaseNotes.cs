@@ -30,8 +30,9 @@ public static class ReleaseNotes
         var between = new List<ReleaseNote>();
         string? tag = offered;
         // The walk starts at offered and stops at the first tag missing from the listing or after
-        // Most notes. An offered tag that is not listed gives no notes at all.
-        while (tag is not null && known.TryGetValue(tag, out var r) && between.Count < Most)
+        // Most notes. An offered tag that is not listed, or is have or older, gives no notes at all.
+        while (tag is not null && tag != have && !Versions.Newer(have, tag, product.FirstMajor)
+            && known.TryGetValue(tag, out var r) && between.Count < Most)
         {
             between.Add(Note(r, product));
             // Since gives null for a tag that is not a release, so the walk ends after that one

@@ -283,10 +283,13 @@ public sealed class SaveEditing
         while ((n = await r.ReadAsync(buffer.AsMemory(), timeout.Token).ConfigureAwait(false)) > 0)
         {
           // The limit applies to each stream on its own: 32 * 1024 * 1024 = 33,554,432 characters.
-          // Going over it throws, and the bare catch below then kills the process.
+          // Going over it ends the process, so the wait below returns, and throws.
           if (text.Length + n > 32 * 1024 * 1024)
+          {
+            Kill(process);
             throw new IOException("the save editor said more than "
               + (32 * 1024 * 1024) + " characters");
+          }
           text.Append(buffer, 0, n);
         }
         return text.ToString();

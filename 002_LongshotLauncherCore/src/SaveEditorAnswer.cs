@@ -100,7 +100,7 @@ internal static class SaveEditorAnswer
     var message = error.GetProperty("message").GetString() ?? "";
     // A missing games list becomes empty, and entries that are not strings are dropped.
     var games = error.TryGetProperty("games", out var g) && g.ValueKind == JsonValueKind.Array
-      ? g.EnumerateArray().Select(x => x.GetString()).OfType<string>().ToList()
+      ? g.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()).OfType<string>().ToList()
       : [];
     string backup = error.TryGetProperty("backup", out var b) && b.ValueKind == JsonValueKind.String
       ? b.GetString() : null;

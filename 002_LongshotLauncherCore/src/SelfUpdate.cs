@@ -300,12 +300,18 @@ public static class SelfUpdate
             RedirectStandardError = true,
             CreateNoWindow = true,
         };
-        // One token bounds the wait and both reads together; when the limit passes they throw and
-        // the check answers false.
+        // One token bounds the wait and both reads together; when the limit passes they throw, the
+        // copy is ended and the check answers false.
         using var source = new CancellationTokenSource(timeout);
         try
         {
             using var process = System.Diagnostics.Process.Start(start)!;
+            // A copy still running when the limit passes is ended, not left behind.
+            using var end = source.Token.Register(() =>
+            {
+                try { process.Kill(true); }
+                catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException) { }
+            });
             // Both reads start before the wait, so a full output pipe cannot stall the child short
             // of exiting.
             var read = process.StandardOutput.ReadToEndAsync(source.Token);

@@ -29,8 +29,10 @@ public sealed class ToolsPrefetch
         }
 
         public string Tag { get; }
-        /// <summary>Started as an early guess; an ordinary request for another tag cancels it while it runs.</summary>
+        /// <summary>Started as an early guess; an ordinary request for another tag cancels it while it runs,
+        /// unless an ordinary request for its own tag has taken it over.</summary>
         public bool Early { get; }
+        internal bool TakenOver { get; set; }
         /// <summary>
         /// Set in Get under the gate before the fetch is stored, so readers holding the gate always
         /// see it.
@@ -42,6 +44,9 @@ public sealed class ToolsPrefetch
 
         /// <summary>Cancels this fetch; does nothing once the source is disposed.</summary>
         public void Cancel() { try { cancel.Cancel(); } catch (ObjectDisposedException) { } }
+
+        /// <summary>Lets go of the source, and its hold on the prefetcher's stop token, once the fetch has ended.</summary>
+        internal void Ended() => cancel.Dispose();
 
         /// <summary>
         /// Subscribes to progress, reports the latest at once, and returns a handle that unsubscribes once.
@@ -112,8 +117,8 @@ public sealed class ToolsPrefetch
         {
             // Gathered under the gate but cancelled after leaving it, since Cancel runs registered
             // callbacks synchronously.
-            stepping = early ? [] : fetches.Values.Where(x => x.Early && x.Tag != tag && !x.Task.IsCompleted).ToList();
-            if (fetches.TryGetValue(tag, out var have) && !have.Task.IsFaulted && !have.Task.IsCanceled) mine = have;
+            stepping = early ? [] : fetches.Values.Where(x => x.Early && !x.TakenOver && x.Tag != tag && !x.Task.IsCompleted).ToList();
+            if (fetches.TryGetValue(tag, out var have) && !have.Task.IsFaulted && !have.Task.IsCanceled) { mine = have; have.TakenOver |= !early; }
             else
             {
                 mine = new Fetch(tag, early, stop);
@@ -144,6 +149,7 @@ public sealed class ToolsPrefetch
         {
             bool last;
             // Runs on success, failure and cancellation alike; Idle is raised outside the gate.
+            f.Ended();
             lock (gate) last = --running == 0;
             if (last) Idle?.Invoke();
         }

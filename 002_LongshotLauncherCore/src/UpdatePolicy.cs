@@ -22,6 +22,8 @@ public static class UpdatePolicy
             ? Versions.PullRequestOf(newest) is var m && m?.Number == merge.Value.Number ? newest : null
         : Versions.IsPullRequest(newest) ? null
         : !Versions.IsRelease(version) && Versions.TrackOf(version) != "nightly" ? newest
+        // A build moved to another channel than its version's track takes that channel's newest.
+        : Versions.TrackOf(version) != channel ? newest
         : Versions.Newer(newest, version) ? newest : null;
 
     /// <summary>The same decision, for a caller holding whole build records.</summary>

@@ -80,13 +80,17 @@ public sealed class ReleaseServerTests : IAsyncLifetime
         Game("v3.1.0", "Faster builds.");
         // 50 nightlies, so the list takes two pages of 50.
         for (int n = 1; n <= 50; n++) Game($"nightly-{n}-0000abcd");
-        var main = Open("v3.0.0");
+        var main = Open("v3.0.0", "nightly-49-0000abcd");
+        // A nightly build the player moved to the stable channel follows that channel.
+        var moved = main.Service.Registry.Builds.Single(b => b.Version == "nightly-49-0000abcd");
+        main.Service.Registry.SetChannel(moved.Id, "stable");
 
         await main.Home.CheckReleasesAsync();
 
         Assert.Equal(("v3.1.0", "nightly-50-0000abcd"), (main.Service.NewestOf("stable"), main.Service.NewestOf("nightly")));
         Assert.Equal(52, main.Service.Releases.Listed!.Count);
-        Assert.Equal(("v3.1.0", false, ""), (main.Home.Builds.Single().Update, main.Home.CheckFailed, main.Home.Status));
+        Assert.Equal(("v3.1.0", false, ""), (main.Home.Builds.Single(b => b.Entry.Id != moved.Id).Update, main.Home.CheckFailed, main.Home.Status));
+        Assert.Equal("v3.1.0", main.Home.Builds.Single(b => b.Entry.Id == moved.Id).Update);
         Assert.Equal("v3.1.0", main.Home.NewestDefault);
     }
 
@@ -95,7 +99,7 @@ public sealed class ReleaseServerTests : IAsyncLifetime
     {
         Game("v3.0.0");
         Game("v3.0.1", "- Fixes.");
-        Game("v3.1.0", "## New\n- Faster builds.");
+        Game("v3.1.0", "## New\n- *Faster **shader** builds.*");
         Game("nightly-41-0000abcd");
         var main = Open("v3.0.0");
         await main.Home.CheckReleasesAsync();
@@ -104,7 +108,7 @@ public sealed class ReleaseServerTests : IAsyncLifetime
         main.Home.ShowNotes(main.Home.Builds.Single());
         var notes = Assert.IsType<ReleaseNotesViewModel>(main.Modal);
         Assert.Equal("Every version since yours (v3.0.0), newest first.", notes.Sub);
-        Assert.Equal([["New", "Faster builds."], ["Fixes."]], notes.Notes.Select(n => n.Blocks.Select(b => b.Text).ToList()).ToList());
+        Assert.Equal([["New", "Faster shader builds."], ["Fixes."]], notes.Notes.Select(n => n.Blocks.Select(b => b.Text).ToList()).ToList());
 
         main.Home.ChannelCommand.Execute(null);
         var picker = Assert.IsType<ChannelPickerViewModel>(main.Modal);

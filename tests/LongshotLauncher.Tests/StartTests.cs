@@ -199,6 +199,13 @@ public sealed class StartTests : IDisposable
 
         // --self-check: the line a self-update asks a downloaded copy for.
         Assert.True(await SelfUpdate.SelfCheckAsync(Exe, SelfUpdate.OwnTag(typeof(App).Assembly), TimeSpan.FromSeconds(60)));
+        // A copy that hangs fails the check and is ended with it.
+        var hangs = Path.Combine(temp, "hangs");
+        File.WriteAllText(hangs, "#!/bin/sh\necho $$ > \"$0.pid\"\nexec sleep 60\n");
+        File.SetUnixFileMode(hangs, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Assert.False(await SelfUpdate.SelfCheckAsync(hangs, "v1.0.0", TimeSpan.FromSeconds(2)));
+        for (var waited = 0; waited < 5000 && Directory.Exists("/proc/" + File.ReadAllText(hangs + ".pid").Trim()); waited += 50) await Task.Delay(50);
+        Assert.False(Directory.Exists("/proc/" + File.ReadAllText(hangs + ".pid").Trim()));
 
         // --rollback refuses with nothing kept.
         var appImage = new Dictionary<string, string> { ["APPIMAGE"] = Path.Combine(temp, "LongshotLauncher.AppImage") };

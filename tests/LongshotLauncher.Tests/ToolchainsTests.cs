@@ -139,6 +139,22 @@ public sealed class ToolchainsTests : IDisposable
         Assert.Throws<InvalidDataException>(() => PullRequestSource.Files(Tar(("longshot/tools/../../x", "", false)), head));
     }
 
+    [Fact]
+    public async Task AnEarlyFetchALaunchTookOverIsNotCancelledByTheNextLaunchsFetch()
+    {
+        var go = new TaskCompletionSource();
+        var prefetch = new ToolsPrefetch(async (tag, _, cancel) =>
+        {
+            await go.Task.WaitAsync(cancel);
+            return new Toolchain(tag, Path.Combine(dir, tag), ListKind.Linux, null);
+        });
+        var early = prefetch.Get("v3.1.0", early: true);
+        Assert.Same(early, prefetch.Get("v3.1.0"));
+        var other = prefetch.Get("nightly-57-0a1b2c3d");
+        go.SetResult();
+        Assert.Equal(("v3.1.0", "nightly-57-0a1b2c3d"), ((await early.Task).Tag, (await other.Task).Tag));
+    }
+
     static byte[] Tar(params (string Name, string Text, bool Executable)[] files)
     {
         using var ms = new MemoryStream();

@@ -92,6 +92,11 @@ public sealed class WindowsJobsTests : IDisposable
         Directory.CreateDirectory(build);
         var builds = BuildRegistry.Load(home.Builds);
         builds.Add(build, "v3.1.0", "stable");
+        // A build moved to another drive, linked back into its place.
+        var linked = Path.Combine(home.PortableBuilds, "nightly", "nightly-41-0000abcd");
+        Directory.CreateDirectory(Path.GetDirectoryName(linked)!);
+        Directory.CreateSymbolicLink(linked, Directory.CreateDirectory(Path.Combine(temp, "other drive", "nightly-41-0000abcd")).FullName);
+        builds.Add(linked, "nightly-41-0000abcd", "nightly");
         builds.Save();
         Directory.CreateDirectory(home.Toolchains);
 
@@ -99,7 +104,7 @@ public sealed class WindowsJobsTests : IDisposable
         var removed = Installer.Uninstall(at, registry, shortcuts, deleteData: true, SetupWindows.Keep(at), running: at.Program);
         Assert.Equal((at.Program, true), (removed.Pending, File.Exists(at.Program)));
         Assert.Equal((false, 0), (Installer.IsRegistered(registry), shortcuts.Links.Count));
-        Assert.Equal([build], removed.Kept);
+        Assert.Equal([linked, build], removed.Kept.Order(StringComparer.Ordinal));
         Assert.Equal([Path.Combine(home.Root, "builds")], Directory.GetFileSystemEntries(home.Root));
 
         // From another copy, unticked: the program goes now with its folder, and the data stays whole.
