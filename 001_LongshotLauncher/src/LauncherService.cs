@@ -637,7 +637,7 @@ public sealed class LauncherService
         // The relist runs once, marked by RelistedLostBuilds. If the settings loaded with a
         // problem, the flag cannot be relied on: the relist runs every time and the flag is not
         // saved.
-        if (Leftovers.ShouldRelist(Registry, Settings.RelistedLostBuilds || Settings.Problem is not null))
+        if (Leftovers.ShouldRelist(Registry, Settings.RelistedLostBuilds && Settings.Problem is null))
         {
             relisted = Leftovers.Relist(Registry, BuildsFolder, Platform, keep, Settings.KeptFolders);
             if (!Settings.RelistedLostBuilds && Settings.Problem is null)

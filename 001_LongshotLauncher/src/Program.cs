@@ -238,7 +238,7 @@ internal static class Program
             LauncherLog.Crash(e.IsTerminating ? "unhandled exception, the launcher ends" : "unhandled exception", e.ExceptionObject, CrashLogs);
         // An exception nobody observes (a fire-and-forget download that fails) would otherwise go completely
         // unseen: at least keep it in the log.
-        TaskScheduler.UnobservedTaskException += (_, e) => LauncherLog.Crash("a background task's exception nobody saw", e.Exception);
+        TaskScheduler.UnobservedTaskException += (_, e) => LauncherLog.Crash("a background task's exception nobody saw", e.Exception, CrashLogs);
 
         FontCheck.FindDWriteCore();
         var platform = Platforms.Current;

@@ -188,8 +188,16 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
             // Picking the older version of a newer build goes back rather than updating.
             Assert.Equal("Go back to v3.0.0", new BuildJob(main, JobKind.Update, "stable", "v3.0.0", new BuildEntry { Folder = before, Version = "v3.1.0" }).StartText);
 
-            var job = new BuildJob(main, JobKind.Update, "stable", "v3.1.0", listed);
             var after = Path.Combine(root, "Games", "stable", "v3.1.0");
+            // Stopped, the update gives the folder its name back and the row its folder.
+            (await Files(new BuildJob(main, JobKind.Update, "stable", "v3.1.0", listed), Path.Combine(s.Dir, "game.nup"))).NextCommand.Execute(null);
+            Assert.IsType<SettingsStepViewModel>(main.Page).StartCommand.Execute(null);
+            Assert.IsType<BuildStepViewModel>(main.Page).CancelCommand.Execute(null);
+            Assert.IsType<StopBuildViewModel>(main.Modal).StopCommand.Execute(null);
+            await Until(() => Directory.Exists(before));
+            Assert.Equal((false, before), (Directory.Exists(after), main.Service.Registry.Builds.Single().Folder));
+
+            var job = new BuildJob(main, JobKind.Update, "stable", "v3.1.0", listed);
             Assert.Equal((before, after), (job.RenameFrom, job.InstallDir));
             (await Files(job, Path.Combine(s.Dir, "game.nup"))).NextCommand.Execute(null);
             var ready = Assert.IsType<ReadyViewModel>(await Build(main, Assert.IsType<SettingsStepViewModel>(main.Page)));

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using LongshotLauncher.Core;
+using LongshotLauncher.ViewModels;
 
 namespace LongshotLauncher.Tests;
 
@@ -50,6 +51,23 @@ public sealed class SaveEditorTests(StandIns s)
         await editing.ApplyAsync(SaveEditPlan.Clear("slot_00", "songs/" + missing.Area, ""));
         Assert.Equal(0, (await Read(editing)).Categories.Single(c => c.Id == "songs").Have);
         Assert.Equal(2, SaveBackups.List(env).Count);
+
+        // On the page's check screen: a write that fails after the backup says where that backup is.
+        await HeadlessApp.Run(() => { });
+        var service = LauncherService.Open(Platform.Linux, new LauncherHome(Path.Combine(s.Dir, "set-home")));
+        service.SaveEnv = env;
+        var main = new MainViewModel(service, new StartRequest(StartKind.Window, null, [], null));
+        main.ShowSaves();
+        var confirm = new SaveEditConfirmViewModel(new SaveEditorViewModel((SavesViewModel)main.Page, editing, "slot_00"), set, null);
+        for (var waited = 0; confirm.Previewing && waited < 30000; waited += 50) await Task.Delay(50);
+        Directory.CreateDirectory(progress + ".new");
+        var raised = new List<string>();
+        confirm.PropertyChanged += (_, e) => { lock (raised) raised.Add(e.PropertyName!); };
+        confirm.ApplyCommand.Execute(null);
+        for (var waited = 0; confirm.Problem is null && waited < 30000; waited += 50) await Task.Delay(50);
+        Assert.Contains(nameof(confirm.BackupMadeText), raised);
+        Assert.Contains(ShownPath.Of(confirm.BackupMade!), confirm.BackupMadeText);
+        Assert.Equal(3, SaveBackups.List(env).Count);
     }
 
     [Fact]

@@ -1,7 +1,11 @@
 using System.Diagnostics;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using LongshotLauncher.Core;
 using LongshotLauncher.ViewModels;
+using LongshotLauncher.Views;
 
 namespace LongshotLauncher.Tests;
 
@@ -226,6 +230,17 @@ public sealed class SaveJobsTests : IDisposable
         Assert.False(Directory.Exists(build));
         var backup = Assert.Single(SaveBackups.List(main.Service.SaveEnv));
         Assert.Equal((BackupKind.Delete, "v3.1.0", "slot_00"), (backup.Kind, backup.Part, Assert.Single(backup.Slots).Name));
+
+        // The default deleted, Play starts the build its dialog named: the first other one, a nightly here.
+        var first = Game(Path.Combine(Builds, "stable", "v3.1.1"), "v3.1.1");
+        var nightly = Game(Path.Combine(Builds, "nightly", "nightly-41-0000abcd"), "nightly-41-0000abcd");
+        main = Open(first, nightly, kept);
+        main.Home.Builds.Single(b => b.Entry.Folder == first).DeleteCommand.Execute(null);
+        var ask = Assert.IsType<DeleteViewModel>(main.Modal);
+        Assert.Contains(Versions.Shown("nightly-41-0000abcd"), ask.DefaultText);
+        ask.DeleteCommand.Execute(null);
+        await Until(() => main.Service.Registry.FindByFolder(first) is null);
+        Assert.Equal(nightly, main.Service.Registry.Default?.Folder);
     }
 
     [Fact]
@@ -257,18 +272,38 @@ public sealed class SaveJobsTests : IDisposable
     }
 
     [Fact]
-    public void HookshotsSavesReplaceLongshotsBehindABackupAndItsSettingsGoIntoAVersion()
+    public async Task HookshotsSavesReplaceLongshotsBehindABackupAndItsSettingsGoIntoAVersion()
     {
         var game = Game(Path.Combine(Builds, "stable", "v3.1.0"), "v3.1.0");
         Save(Live, "slot_00");
         var hookshot = Path.Combine(Data, "hookshot");
-        Save(Path.Combine(hookshot, "save", "fedcba9876543210"), "slot_03");
+        Save(Path.Combine(hookshot, "save", "fedcba9876543210"), "slot_02");
+        Save(Path.Combine(root, "elsewhere", "save", "0123456789abcdef"), "slot_03");
         File.WriteAllText(Path.Combine(hookshot, "hookshot_options.ini"), "options_version=4\nvolume=80\nbogus=1\n");
         File.WriteAllText(Path.Combine(hookshot, GameFolder.LanguageFile), "fr\n");
+        // The window's thread is the headless session's: started first, so the model's posts never claim it.
+        await HeadlessApp.Run(() => { });
         var main = Open(game);
 
         main.Home.ImportHookshotCommand.Execute(null);
         var saves = Assert.IsType<HookshotImportViewModel>(main.Modal);
+        // A folder chosen once the usual place's saves are on screen: the screen lists that folder's.
+        var shown = await OnWindow(() =>
+        {
+            var view = new HookshotImportView { DataContext = saves };
+            var window = new Window { Content = view };
+            window.Show();
+            window.UpdateLayout();
+            host.Picks.Enqueue(Path.Combine(root, "elsewhere"));
+            saves.PickFolderCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            var paths = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.Classes.Contains("path")).Select(t => t.Text).ToList();
+            view.DataContext = null;
+            window.Close();
+            return Task.FromResult(paths);
+        });
+        Assert.Equal([Assert.Single(saves.Sources).Where], shown);
         Assert.Single(saves.Sources).ImportCommand.Execute(null);
         Assert.True(saves.Asking);
         saves.ReplaceCommand.Execute(null);

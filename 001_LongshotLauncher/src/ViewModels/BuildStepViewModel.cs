@@ -264,9 +264,12 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
         {
             Seeded? seeded = Seed();
             // When ClearForCold fails it has already posted Fail, so the build tool is never
-            // started.
+            // started, and the folder gets its name back.
             if (job.Cold && !ClearForCold())
+            {
+                PutBack();
                 return;
+            }
             FoundGameFile current = job.Picked!;
             // Output arrives on a worker thread and is handled on the UI thread.
             Action<string> onLine = line => Ui.Post.Invoke(() => Line(line));
@@ -283,20 +286,22 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
                 if (!cancel.IsCancellationRequested)
                     Ui.Post.Invoke(() => Exited(code, seeded));
             }
-            catch (OperationCanceledException) { if (seeded is not null) seeded.Undo(); }
+            catch (OperationCanceledException) { if (seeded is not null) seeded.Undo(); PutBack(); }
             catch (Exception e) when (e is IOException or InvalidOperationException or UnauthorizedAccessException or System.ComponentModel.Win32Exception
                 || (e is not OperationCanceledException && cancel.IsCancellationRequested))
             {
                 // The undo and the move back touch the disk, so they run here on the worker
-                // thread. Only the log line and Fail are posted to the UI.
+                // thread. Only the log line and Fail are posted to the UI, and Fail only while
+                // Stop has not gone home.
                 int? back = seeded?.Undo();
                 PutBack();
                 Ui.Post.Invoke(() =>
                 {
                     if (back is { } files)
                         log.Add(Seeded.Said(files));
-                    Fail(Tr.F("The build tools could not start: {0}", e.Message),
-                        reported: English("The build tools could not start: {0}", e.Message));
+                    if (!cancel.IsCancellationRequested)
+                        Fail(Tr.F("The build tools could not start: {0}", e.Message),
+                            reported: English("The build tools could not start: {0}", e.Message));
                 });
             }
         });

@@ -452,8 +452,8 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
     public string SendSaid => answer?.Outcome switch
     {
         BuildReports.Outcome.Sent => Tr.T("Sent. Thank you: the team sees how often this happens and on which PCs."),
-        BuildReports.Outcome.Duplicate => Tr.T("The server has had many new reports this hour. Try again later."),
-        BuildReports.Outcome.Limited => Tr.F("The server refused the report: {0}", answer.Detail ?? ""),
+        BuildReports.Outcome.Limited => Tr.T("The server has had many new reports this hour. Try again later."),
+        BuildReports.Outcome.Duplicate => Tr.F("The server refused the report: {0}", answer.Detail ?? ""),
         null => Tr.T("Posts the report below publicly on Longshot's build-failures issue at " +
             "git.example, for the team. Nothing is sent until you press it."),
         _ => Tr.F("The report could not be sent: {0}", answer!.Detail ?? ""),

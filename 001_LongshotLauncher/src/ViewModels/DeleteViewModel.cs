@@ -101,9 +101,8 @@ public sealed class DeleteViewModel : ViewModelBase
             // Read before Remove, which can change what IsDefault reports.
             bool wasDefault = build.IsDefault;
             Main.Service.Remove(entry, false);
-            // The default followed the version out: Play needs another one.
-            if (wasDefault && Main.Service.Registry.Builds
-                .FirstOrDefault(b => UpdatePolicy.ChannelOf(b.Channel, b.Version) == "stable") is { } next)
+            // The default followed the version out: Play needs another one, the one DefaultText named.
+            if (wasDefault && Next is { } next)
                 Main.Service.SetDefault(next);
 
             // The freed size is claimed only when a game folder was deleted.

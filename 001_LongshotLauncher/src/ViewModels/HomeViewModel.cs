@@ -96,12 +96,12 @@ public sealed class HomeViewModel : ViewModelBase
         UpdateDefaultCommand = new Command(
             () =>
             {
-                if (HeroItem is { } hero)
+                if (TrackUpdateItem is { } behind)
                 {
-                    UpdateBuild(hero);
+                    UpdateBuild(behind);
                 }
             },
-            () => CanStartBuild && HeroItem is { IsDeleting: false });
+            () => CanStartBuild && TrackUpdateItem is { IsDeleting: false });
 
         SavesDefaultCommand = new Command(() => Main.ShowSaves());
         NfcCommand = new Command(Main.ShowNfc);
@@ -774,9 +774,10 @@ public sealed class HomeViewModel : ViewModelBase
             return;
         }
 
-        // busy is carried out of the lambda. While the other launcher is busy, the offer and its
-        // flag stay as they are, so it can be tried again.
-        var busy = false;
+        // busy is carried out of the lambda, and stays true when TakeIn throws. While the other
+        // launcher is busy, or its builds could not be taken in, the offer and its flag stay as
+        // they are, so it can be tried again.
+        var busy = true;
         Taken(() =>
         {
             var o = Service.TakeIn(other);

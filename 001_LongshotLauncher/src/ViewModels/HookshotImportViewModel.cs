@@ -19,7 +19,7 @@ public sealed class HookshotImportViewModel : ViewModelBase
     private string? problem;
     private bool busy;
 
-    public List<Source> Sources { get; } = new();
+    public List<Source> Sources { get; private set; } = new();
 
     public HookshotImportViewModel(MainViewModel main)
     {
@@ -78,15 +78,14 @@ public sealed class HookshotImportViewModel : ViewModelBase
 
     private void Load(string? folder)
     {
-        Sources.Clear();
-        Sources.AddRange(HookshotSaves.Find(Env, folder).Select(s => new Source(this, s)));
+        Sources = HookshotSaves.Find(Env, folder).Select(s => new Source(this, s)).ToList();
         // A problem is raised only for a folder the player chose; an empty default search shows
         // NoneText instead.
         if (folder != null && Sources.Count == 0)
             Problem = Tr.F("No Hookshot save in {0}: choose the folder that holds account.sav and the slot folders, or a Hookshot game folder.",
                 ShownPath.Of(folder));
-        // Sources is a plain list, so the view learns of the new items only from these
-        // notifications.
+        // Sources is a plain list, new on every load, so the view learns of the new items only from
+        // these notifications.
         RaiseAll(nameof(Sources), nameof(HasSources), nameof(NoSources));
     }
 

@@ -100,7 +100,7 @@ public sealed class SaveEditConfirmViewModel : ViewModelBase
         get => backup;
         private set
         {
-            if (Set(ref backup, value)) Raise(nameof(HasBackupMade));
+            if (Set(ref backup, value)) RaiseAll(nameof(HasBackupMade), nameof(BackupMadeText));
         }
     }
 

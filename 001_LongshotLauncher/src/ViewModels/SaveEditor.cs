@@ -171,7 +171,7 @@ public sealed class SaveEditorViewModel : ViewModelBase
             {
                 return;
             }
-            RaiseAll("HasProblem", "Showing", "CanEdit");
+            RaiseAll("HasProblem", "Showing", "NotShowing", "CanEdit");
             ChangedAll();
         }
     }
@@ -272,7 +272,7 @@ public sealed class SaveEditorViewModel : ViewModelBase
         get => selected;
         private set
         {
-            if (selected is not null)
+            if (selected is not null && selected != value)
             {
                 selected.Selected = false;
             }

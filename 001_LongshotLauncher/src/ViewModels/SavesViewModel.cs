@@ -414,9 +414,15 @@ public sealed class SavesConfirmViewModel : ViewModelBase
         if (WholeImport && From.Path != null)
         {
             // This is the same call Run makes, but with its last flag true rather than false. Only
-            // its Backup is kept here, to show where the backup will go.
-            var copied = SaveArchive.ImportWhole(Op.Unpacked!, Page.Env, Op.KeepSettings, true);
-            Backup = copied.Backup;
+            // its Backup is kept here, to show where the backup will go. Any failure it throws
+            // becomes Problem, which disables Run.
+            try
+            {
+                var copied = SaveArchive.ImportWhole(Op.Unpacked!, Page.Env, Op.KeepSettings, true);
+                Backup = copied.Backup;
+            }
+            catch (Exception ex) when (ex is SaveFailure or IOException or UnauthorizedAccessException)
+            { Problem = ex.Message; }
         }
         else if (From.Path != null && To.Path != null && !ZipExport)
         {

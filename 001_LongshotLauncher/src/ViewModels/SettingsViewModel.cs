@@ -324,6 +324,8 @@ public sealed class SettingsViewModel : ViewModelBase
             var caches = games.Sum(g => ShaderCaches.ClearableBytes(g));
             Ui.Post.Invoke(() =>
             {
+                // A measure of a folder no longer the working folder is stale: the newer one decides.
+                if (folder != Main.Service.Work) return;
                 workBytes = bytes;
                 cacheBytes = caches;
                 measuring = false;
