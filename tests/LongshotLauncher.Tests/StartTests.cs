@@ -204,8 +204,9 @@ public sealed class StartTests : IDisposable
         File.WriteAllText(hangs, "#!/bin/sh\necho $$ > \"$0.pid\"\nexec sleep 60\n");
         File.SetUnixFileMode(hangs, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Assert.False(await SelfUpdate.SelfCheckAsync(hangs, "v1.0.0", TimeSpan.FromSeconds(2)));
-        for (var waited = 0; waited < 5000 && Directory.Exists("/proc/" + File.ReadAllText(hangs + ".pid").Trim()); waited += 50) await Task.Delay(50);
-        Assert.False(Directory.Exists("/proc/" + File.ReadAllText(hangs + ".pid").Trim()));
+        var hung = "/proc/" + File.ReadAllText(hangs + ".pid").Trim();
+        for (var waited = 0; waited < 5000 && Directory.Exists(hung); waited += 50) await Task.Delay(50);
+        Assert.False(Directory.Exists(hung));
 
         // --rollback refuses with nothing kept.
         var appImage = new Dictionary<string, string> { ["APPIMAGE"] = Path.Combine(temp, "LongshotLauncher.AppImage") };
