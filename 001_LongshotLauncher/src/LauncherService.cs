@@ -304,7 +304,7 @@ public sealed class LauncherService
         // prefetched.
         var likely = ToolsPrefetch.Likely(Registry.Builds, NewestOf(DefaultChannel),
             b => Versions.IsPullRequest(b.Version) ? null : UpdateFor(b), Tools.IsInstalled, Settings.DownloadUpdatesEarly);
-        if (likely is not null) Prefetch.Get(likely);
+        if (likely is not null) Prefetch.Get(likely, early: true);
     }
 
     /// <summary>

@@ -189,8 +189,15 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
             Assert.Equal("Go back to v3.0.0", new BuildJob(main, JobKind.Update, "stable", "v3.0.0", new BuildEntry { Folder = before, Version = "v3.1.0" }).StartText);
 
             var after = Path.Combine(root, "Games", "stable", "v3.1.0");
+            // The game files kept in the build's folder move with it.
+            var nup = Path.Combine(before, "game.nup");
+            File.Copy(Path.Combine(s.Dir, "game.nup"), nup);
+            // With the game running the folder can't be renamed: the update stops there and says why.
+            (await Files(new BuildJob(main, JobKind.Update, "stable", "v3.1.0", listed), nup)).NextCommand.Execute(null);
+            using (StandIns.GameRunning(root))
+                Assert.Contains("Longshot is running", Assert.IsType<ProblemViewModel>(await Build(main, Assert.IsType<SettingsStepViewModel>(main.Page))).Why);
             // Stopped, the update gives the folder its name back and the row its folder.
-            (await Files(new BuildJob(main, JobKind.Update, "stable", "v3.1.0", listed), Path.Combine(s.Dir, "game.nup"))).NextCommand.Execute(null);
+            (await Files(new BuildJob(main, JobKind.Update, "stable", "v3.1.0", listed), nup)).NextCommand.Execute(null);
             Assert.IsType<SettingsStepViewModel>(main.Page).StartCommand.Execute(null);
             Assert.IsType<BuildStepViewModel>(main.Page).CancelCommand.Execute(null);
             Assert.IsType<StopBuildViewModel>(main.Modal).StopCommand.Execute(null);
@@ -199,12 +206,12 @@ public sealed class BuildJobsTests(StandIns s) : IDisposable
 
             var job = new BuildJob(main, JobKind.Update, "stable", "v3.1.0", listed);
             Assert.Equal((before, after), (job.RenameFrom, job.InstallDir));
-            (await Files(job, Path.Combine(s.Dir, "game.nup"))).NextCommand.Execute(null);
+            (await Files(job, nup)).NextCommand.Execute(null);
             var ready = Assert.IsType<ReadyViewModel>(await Build(main, Assert.IsType<SettingsStepViewModel>(main.Page)));
 
             Assert.False(Directory.Exists(before));
             Assert.Equal(("v3.1.0", "mine"), (GameFolder.Version(after), File.ReadAllText(Path.Combine(after, "my-mod.txt"))));
-            Assert.Equal((listed.Id, after, "v3.1.0"), main.Service.Registry.Builds.Select(b => (b.Id, b.Folder, b.Version!)).Single());
+            Assert.Equal((listed.Id, after, "v3.1.0", Path.Combine(after, "game.nup")), main.Service.Registry.Builds.Select(b => (b.Id, b.Folder, b.Version!, b.Nup)).Single());
             Assert.StartsWith("Updated from v3.0.0", ready.Sub);
             return true;
         });

@@ -77,7 +77,8 @@ public sealed class ReleaseServerTests : IAsyncLifetime
     public async Task TheCheckAtStartShowsBothChannelsOverPagesAndOffersAListedBuildItsUpdate()
     {
         Game("v3.0.0");
-        Game("v3.1.0", "Faster builds.");
+        // The update's tools, fetched early after the check, take till they are stopped to unpack.
+        Release("Longshot", "v3.1.0", ("Longshot-v3.1.0-x86_64.AppImage", "#!/bin/sh\nsleep 60\n"), (ReleaseServer.Notes, "robot\n---\nFaster builds."));
         // 50 nightlies, so the list takes two pages of 50.
         for (int n = 1; n <= 50; n++) Game($"nightly-{n}-0000abcd");
         var main = Open("v3.0.0", "nightly-49-0000abcd");
@@ -92,6 +93,11 @@ public sealed class ReleaseServerTests : IAsyncLifetime
         Assert.Equal(("v3.1.0", false, ""), (main.Home.Builds.Single(b => b.Entry.Id != moved.Id).Update, main.Home.CheckFailed, main.Home.Status));
         Assert.Equal("v3.1.0", main.Home.Builds.Single(b => b.Entry.Id == moved.Id).Update);
         Assert.Equal("v3.1.0", main.Home.NewestDefault);
+
+        // Building another version stops that early fetch.
+        _ = new FilesStepViewModel(new BuildJob(main, JobKind.Build, "nightly", "nightly-50-0000abcd", null), search: false);
+        await Until(() => !main.Service.Prefetch.Busy);
+        Assert.DoesNotContain("v3.1.0", main.Service.Prefetch.Tags);
     }
 
     [Fact]

@@ -1,6 +1,10 @@
 using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
 using LongshotLauncher.Core;
 using LongshotLauncher.ViewModels;
+using LongshotLauncher.Views;
 
 namespace LongshotLauncher.Tests;
 
@@ -61,11 +65,18 @@ public sealed class SaveEditorTests(StandIns s)
         var confirm = new SaveEditConfirmViewModel(new SaveEditorViewModel((SavesViewModel)main.Page, editing, "slot_00"), set, null);
         for (var waited = 0; confirm.Previewing && waited < 30000; waited += 50) await Task.Delay(50);
         Directory.CreateDirectory(progress + ".new");
-        var raised = new List<string>();
-        confirm.PropertyChanged += (_, e) => { lock (raised) raised.Add(e.PropertyName!); };
-        confirm.ApplyCommand.Execute(null);
-        for (var waited = 0; confirm.Problem is null && waited < 30000; waited += 50) await Task.Delay(50);
-        Assert.Contains(nameof(confirm.BackupMadeText), raised);
+        var shown = await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SaveEditorTests).Assembly).Dispatch(async () =>
+        {
+            var window = new Window { Content = new SaveEditConfirmView { DataContext = confirm } };
+            window.Show();
+            confirm.ApplyCommand.Execute(null);
+            for (var waited = 0; confirm.Problem is null && waited < 30000; waited += 50) await Task.Delay(50);
+            window.UpdateLayout();
+            var texts = window.GetVisualDescendants().OfType<TextBlock>().Where(b => b.IsEffectivelyVisible).Select(b => b.Text).ToList();
+            window.Close();
+            return texts;
+        }, CancellationToken.None);
+        Assert.Contains(confirm.BackupMadeText, shown);
         Assert.Contains(ShownPath.Of(confirm.BackupMade!), confirm.BackupMadeText);
         Assert.Equal(3, SaveBackups.List(env).Count);
     }

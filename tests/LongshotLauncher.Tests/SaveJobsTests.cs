@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Threading;
@@ -95,27 +94,6 @@ public sealed class SaveJobsTests : IDisposable
         File.WriteAllBytes(path, new byte[bytes]);
     }
 
-    /// <summary>A process the launcher takes for the game: a sleep named longshot, ended with the returned handle.</summary>
-    private IDisposable GameRunning()
-    {
-        var game = Path.Combine(root, "longshot");
-        File.Copy("/bin/sleep", game, true);
-        var process = Process.Start(game, "60");
-        for (var waited = 0; waited < 10000 && !Saves.Running(Platform.Linux).Contains(Saves.Longshot.Display); waited += 20)
-            Thread.Sleep(20);
-        return new Ended(process);
-    }
-
-    private sealed class Ended(Process process) : IDisposable
-    {
-        public void Dispose()
-        {
-            process.Kill();
-            process.WaitForExit();
-            process.Dispose();
-        }
-    }
-
     /// <summary>Import or Export on the saves page, the card picked, and the picker's answer: the dry-run page.</summary>
     private SavesConfirmViewModel Pick(MainViewModel main, Command open, string card, string? picked = null)
     {
@@ -192,7 +170,7 @@ public sealed class SaveJobsTests : IDisposable
         Assert.Equal("mine", File.ReadAllText(Path.Combine(Live, "option.sav")));
         Assert.Equal(["slot_00"], Saves.SlotNames(Path.Combine(imported.Backup!, Saves.LongshotId)));
 
-        using (GameRunning())
+        using (StandIns.GameRunning(root))
         {
             var refused = Run(main, Pick(main, saves.ExportCommand, "nx2navi"));
             Assert.Equal((SaveResult.Running, Saves.Longshot.Display), (refused.Kind, Assert.Single(refused.Who)));
@@ -218,7 +196,7 @@ public sealed class SaveJobsTests : IDisposable
         Assert.True(Directory.Exists(kept));
 
         var item = main.Home.Builds.Single(b => b.Entry.Folder == build);
-        using (GameRunning())
+        using (StandIns.GameRunning(root))
         {
             item.DeleteCommand.Execute(null);
             Assert.IsType<DeleteViewModel>(main.Modal).DeleteCommand.Execute(null);

@@ -67,6 +67,27 @@ public sealed class StandIns : IAsyncLifetime
             line => { lock (Progress) Progress.Feed(line); }, _ => { });
     }
 
+    /// <summary>A process the launcher takes for the game: a sleep named longshot in <paramref name="root"/>, ended with the returned handle.</summary>
+    public static IDisposable GameRunning(string root)
+    {
+        var game = Path.Combine(root, "longshot");
+        File.Copy("/bin/sleep", game, true);
+        var process = Process.Start(game, "60");
+        for (var waited = 0; waited < 10000 && !Saves.Running(Platform.Linux).Contains(Saves.Longshot.Display); waited += 20)
+            Thread.Sleep(20);
+        return new Ended(process);
+    }
+
+    private sealed class Ended(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+            process.Dispose();
+        }
+    }
+
     public Task DisposeAsync()
     {
         Toolchains.DeleteTree(Dir);

@@ -202,10 +202,11 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
     {
         var job = Job!;
         var settings = job.Service.Settings;
-        FoundGameFile picked = job.Picked!;
         // On failure RenameFolder has already shown the problem screen.
         if (!RenameFolder())
             return;
+        // Read after the rename, which points game files inside the renamed folder at their new path.
+        FoundGameFile picked = job.Picked!;
 
         // Earlier shader caches are offered only for a non-cold build from a Nup file, taken from
         // a registered build made from the same game files.
@@ -658,7 +659,8 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
         // The stage shown is the current one, else the last finished one, else "the build".
         string stageName = stage is not null ? Tr.T(Names.GetValueOrDefault(stage.Id, stage.Title)) : Tr.T("the build");
         int percent = (int)Math.Floor(Overall * 100);
-        Job!.Main.Navigate(new ProblemViewModel(this, why, stageName, percent, outcome));
+        // Posted, so a failure before the step is shown is not covered by the step's own page.
+        Ui.Post.Invoke(() => Job!.Main.Navigate(new ProblemViewModel(this, why, stageName, percent, outcome)));
     }
 
     private void Complete()
