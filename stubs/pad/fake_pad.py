@@ -11,7 +11,7 @@ Usage: fake_pad.py <root> [--node event0] [--vendor 045e] (the product is 028e)
 The launcher reads /dev/input and /sys/class/input; to show it this device in their place (as root, in a mount
 namespace of its own; make /dev/input first where the machine has none):
   unshare -m sh -c 'mount --bind <root>/dev/input /dev/input && mount --bind <root>/sys/class/input /sys/class/input
-    && exec dotnet run --project 001_LongshotLauncher'
+    && exec dotnet run --project LongshotLauncher'
 """
 import argparse
 import os
