@@ -11,7 +11,7 @@ public sealed partial class SaveEditorView : UserControl
 {
     public SaveEditorView()
     {
-        // Builds the page in code: SaveEditorView.2's InitializeComponent() wins over the generated
+        // Builds the page in code: SaveEditorView.Layout.cs's InitializeComponent() wins over the generated
         // one, so the .axaml is never loaded.
         InitializeComponent();
     }
