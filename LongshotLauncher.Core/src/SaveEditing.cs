@@ -2,8 +2,26 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace LongshotLauncher.Core;
+
+/// <summary>
+/// Starting the editor's process goes through this delegate, which returns its result
+/// asynchronously.
+/// </summary>
+public delegate Task<SaveEditorRun> SaveEditorRunner(ProcessStartInfo start, CancellationToken cancel);
+
+public enum SaveEditorWhy
+{
+    Ready,
+    NoSave,
+    NoBuild,
+    NoGameFiles,
+    NoTools,
+    NoEditor,
+}
 
 // Editing a save slot: behind the whole thing is the game's own editor, `longshot_save_editor.py`,
 // in this build's Tools folder, run with this build's Python, against this build's game files.

@@ -3,6 +3,14 @@ namespace LongshotLauncher.Core;
 /// <summary>What the PC check found: its verdict, a line saying it, and what it rests on.</summary>
 public sealed record RequirementResult(RequirementStatus Status, string Summary, string Detail);
 
+public enum RequirementStatus
+{
+    Gray,
+    Green,
+    Yellow,
+    Red,
+}
+
 /// <summary>
 /// The check on the game file step, before anything is built: whether this PC can build and run Longshot. Red is
 /// below what a build needs at all; yellow builds, but slowly, or needs something done first (space freed, a

@@ -10,11 +10,3 @@ public enum GameCheckStatus
     Unreadable,
     CheckFailed,
 }
-
-public enum RequirementStatus
-{
-    Gray,
-    Green,
-    Yellow,
-    Red,
-}

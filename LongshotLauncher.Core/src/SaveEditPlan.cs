@@ -4,6 +4,15 @@ using System.Text.Json;
 
 namespace LongshotLauncher.Core;
 
+public enum SaveEditKind
+{
+    Set,
+    Clear,
+    Give,
+    Start,
+    Copy,
+}
+
 /// <summary>What the save editor can give: its items, the small keys by kingdom, and the range
 /// of hearts.</summary>
 public sealed record SaveEditorGives(

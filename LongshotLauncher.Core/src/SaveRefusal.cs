@@ -1,0 +1,9 @@
+namespace LongshotLauncher.Core;
+
+public enum SaveRefusal
+{
+    Other,
+    Running,
+    Waiting,
+    Exists,
+}
