@@ -172,7 +172,7 @@ public sealed partial class App : Application
         track.SetValue(Layoutable.HeightProperty, 22d, BindingPriority.Template);
         // A radius of 11 is half the 22 height, which makes both ends fully round.
         track.SetValue(Border.CornerRadiusProperty, new CornerRadius(11d, 11d, 11d, 11d), BindingPriority.Template);
-        track.SetValue(Border.BackgroundProperty, (IBrush)new ImmutableSolidColorBrush(0x1FFFFFFF), BindingPriority.Template);
+        track.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x1FFFFFFF), BindingPriority.Template);
         track.SetValue(Border.BorderThicknessProperty, new Thickness(1d, 1d, 1d, 1d), BindingPriority.Template);
         track.SetValue(Border.BorderBrushProperty, FindBrush("GlassLineStrong"), BindingPriority.Template);
 

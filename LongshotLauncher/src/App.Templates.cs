@@ -30,7 +30,7 @@ namespace LongshotLauncher
                 target.SetValue(property, value, BindingPriority.Template);
 
             static void TemplateBind(AvaloniaObject target, AvaloniaProperty property, AvaloniaProperty source) =>
-                target.Bind(property, (BindingBase)new TemplateBinding(source));
+                target.Bind(property, new TemplateBinding(source));
 
             // Tick box: a rounded square with a check mark, the content beside it.
             public static Control BuildTickTemplate(INameScope scope)
@@ -46,7 +46,7 @@ namespace LongshotLauncher
                 };
                 // A fully transparent fill, unlike no fill, makes the gap beside the box
                 // hit-testable, so clicks anywhere on the row reach the control.
-                Set(grid, Panel.BackgroundProperty, (IBrush?)new ImmutableSolidColorBrush(0x00FFFFFFu));
+                Set(grid, Panel.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu));
 
                 var box = new Border { Name = "Box" };
                 grid.Children.Add(box);
