@@ -84,9 +84,9 @@ public sealed class LauncherService
         var cdn = CdnFetcher.EnabledByEnvironment();
         // Downloads get 60 seconds. The catalogue below gets 20, so a check made offline gives up
         // sooner. Both use the same CDN choice.
-        Fetcher = new CdnFetcher(Slow(new HttpFetcher(TimeSpan.FromSeconds(60))), cdn);
+        Fetcher = new CdnFetcher(new HttpFetcher(TimeSpan.FromSeconds(60)), cdn);
         Tools = new Toolchains(home.Toolchains, Fetcher);
-        var index = new CdnFetcher(Slow(new HttpFetcher(TimeSpan.FromSeconds(20))), cdn);
+        var index = new CdnFetcher(new HttpFetcher(TimeSpan.FromSeconds(20)), cdn);
         var pinned = ReleaseKeys.Current();
         // The two catalogues share one fetcher and the same pinned keys, and differ only in the
         // product they read.
@@ -111,8 +111,6 @@ public sealed class LauncherService
             ? WindowsGpus.Read()
             : SystemInfo.GpuVendors(platform).Select(v => new Gpu(v)).ToList();
     }
-
-    private static IFetcher Slow(IFetcher fetcher) => fetcher;
 
     /// <summary>
     /// On the current platform and the launcher's own home.
@@ -372,7 +370,7 @@ public sealed class LauncherService
         // offered its pull request's tag only when that pull request is in this run's list and has
         // no problem on this platform. Otherwise null is passed.
         if (Versions.PullRequestOf(b.Version) is not { } pr) return UpdatePolicy.UpdateTo(b, newest);
-        var p = PullRequestOf(pr.Item1);
+        var p = PullRequestOf(pr.Number);
         return UpdatePolicy.UpdateTo(b.Version, "pr", p is not null && PullRequests.Problem(p, Platform) is null ? p.Tag : null);
     }
 
