@@ -530,13 +530,12 @@ internal static class Program
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        var builder = AppBuilder.Configure<App>()
+        return AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .With(App.Fonts())
             .UseWaylandWithFallback()
             .With(new X11PlatformOptions { WmClass = "longshot-launcher" })
             .LogToTrace();
-        return builder;
     }
 
     /// <summary>Swaps the kept earlier copy of the launcher back in place.</summary>
