@@ -349,7 +349,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
             kept = ShaderCaches.Keep(old.Folder, job.InstallDir, oldTools, tools, null, null, (done, all) =>
             {
                 // An empty cache (all = 0) counts as 100%, which avoids a division by zero.
-                int pct = all > 0 ? (int)(done * 100 / all) : 100;
+                int pct = all > 0 ? done * 100 / all : 100;
                 // The callback can fire once per file, so it posts only when the whole percentage
                 // changes. With 300 of 1,000 files done, pct is 30, and the next post comes at 301
                 // files (pct 30 to 31 happens at 310).
@@ -527,8 +527,8 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
         log.Add($"instance folder: {from} renamed to {job.InstallDir}");
         // If the game files were inside the renamed folder, the picked file is pointed at its new
         // path. Otherwise it is left as it is.
-        if (job.Picked is {} pickedLoose && pickedLoose.Follow(from, job.InstallDir) is {} carried
-            && carried != pickedLoose)
+        if (job.Picked is {} picked && picked.Follow(from, job.InstallDir) is {} carried
+            && carried != picked)
         {
             job.Picked = carried;
             log.Add("game files: in the renamed folder, read from "
