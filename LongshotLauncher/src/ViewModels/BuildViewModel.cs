@@ -366,8 +366,7 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
         get
         {
             var lines = build.Log.Tail(LogLevel.Info, null, 6);
-            var tail = string.Join("\n", lines);
-            return tail;
+            return string.Join("\n", lines);
         }
     }
 
