@@ -78,7 +78,7 @@ public sealed class ChannelPickerViewModel : ViewModelBase
     public sealed class Row : ViewModelBase
     {
         private readonly ChannelPickerViewModel owner;
-        private readonly string v;
+        private readonly string version;
 
         public Row(ChannelPickerViewModel owner, string id, string name, string about, string version, bool have)
         {
@@ -86,7 +86,7 @@ public sealed class ChannelPickerViewModel : ViewModelBase
             Id = id;
             nameStored = name;
             About = about;
-            this.v = version;
+            this.version = version;
             Have = have;
         }
 
@@ -99,9 +99,9 @@ public sealed class ChannelPickerViewModel : ViewModelBase
         private readonly string nameStored;
 
         public string About { get; }
-        public string Version => v == null ? Tr.T("Not found") : Versions.Shown(v);
+        public string Version => version == null ? Tr.T("Not found") : Versions.Shown(version);
         /// <summary>A version was found for this channel.</summary>
-        public bool Known => v != null;
+        public bool Known => version != null;
         /// <summary>A build of that version is already installed.</summary>
         public bool Have { get; }
         public bool IsRelease => Id == "stable";
