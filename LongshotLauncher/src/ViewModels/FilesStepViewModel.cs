@@ -486,8 +486,8 @@ public sealed class FilesStepViewModel : ViewModelBase, IWizardPage
         if (f == null)
         {
             // The exefs dialog starts in the first folder's parent.
-            var same = Path.GetDirectoryName(first);
-            var second = await host.PickFolderAsync(Tr.T("The game's exefs folder"), same);
+            var parent = Path.GetDirectoryName(first);
+            var second = await host.PickFolderAsync(Tr.T("The game's exefs folder"), parent);
             if (second == null)
             {
                 return;
