@@ -32,16 +32,16 @@ public sealed class FreeSpaceViewModel : ViewModelBase {
             var work = settings.Main.Service.Work;
             var games = settings.GameFolders();
             Task.Run(() => {
-                var measured = Disk.GroupBytes(work);
-                var withCaches = games.Select(g => ShaderCaches.ClearableBytes(g)).ToList();
+                var groupSizes = Disk.GroupBytes(work);
+                var cacheSizes = games.Select(g => ShaderCaches.ClearableBytes(g)).ToList();
                 // All fields are written in one posted action, so Measuring turns false only once
                 // the caches and the count are set too.
                 Ui.Post(() => {
-                    groups = measured;
-                    caches = withCaches.Sum();
+                    groups = groupSizes;
+                    caches = cacheSizes.Sum();
                     // Counts the folders with anything to clear: sizes of 0, 300 MB and 1 GB give
                     // 2 versions and 1.3 GB.
-                    versions = withCaches.Count(b => b > 0);
+                    versions = cacheSizes.Count(b => b > 0);
                     RaiseAll("Measuring", nameof(Parts), nameof(HasParts), nameof(Total),
                         nameof(CacheText), nameof(HasCaches), nameof(CanClearCaches));
                     // Delete's can-state hangs on fields, not on a raised property, so the button
