@@ -158,19 +158,19 @@ public sealed class HookshotImportViewModel : ViewModelBase
     /// <summary>One found save, carrying the command that imports it.</summary>
     public sealed class Source : ViewModelBase
     {
-        private readonly HookshotSource chosen;
+        private readonly HookshotSource source;
         public Source(HookshotImportViewModel owner, HookshotSource source)
         {
-            chosen = source;
+            this.source = source;
             // Import stays disabled for a source that is not valid.
-            ImportCommand = new Command(() => owner.Choose(chosen), () => chosen.Valid);
+            ImportCommand = new Command(() => owner.Choose(source), () => source.Valid);
         }
-        public HookshotSource Value => chosen;
-        public string Where => ShownPath.Of(chosen.Path);
-        public string WhereFull => chosen.Path;
-        public string Summary => chosen.Valid ? SaveText.Long(chosen.Slots, DateTime.Now)
-            : Tr.F("Cannot be imported: {0}", string.Join("; ", chosen.Problems));
-        public bool Valid => chosen.Valid;
+        public HookshotSource Value => source;
+        public string Where => ShownPath.Of(source.Path);
+        public string WhereFull => source.Path;
+        public string Summary => source.Valid ? SaveText.Long(source.Slots, DateTime.Now)
+            : Tr.F("Cannot be imported: {0}", string.Join("; ", source.Problems));
+        public bool Valid => source.Valid;
         public Command ImportCommand { get; }
     }
 }
