@@ -1292,10 +1292,10 @@ public sealed class HomeViewModel : ViewModelBase
     {
         try
         {
-            var quiet = Service.Play(b.Entry);
-            if (quiet is not null)
+            var note = Service.Play(b.Entry);
+            if (note is not null)
             {
-                Notice = quiet;
+                Notice = note;
                 Refresh();
             }
 
@@ -1560,7 +1560,6 @@ public sealed class HomeViewModel : ViewModelBase
     /// <summary>The versions the picker offers, and what the Go button would do to them.</summary>
     private void ShowPick()
     {
-        _ = Service.Registry.Builds;
         // With no track picked yet, the list opens on the default build's track, else on the
         // default channel.
         if (pickTrack is null)
