@@ -56,8 +56,8 @@ public sealed class NfcViewModel : ViewModelBase
     }
 
     /// <summary>The game lists no more than 256 files, so with more in the folder the rest are not served.</summary>
-    public bool TooMany => Rows.Count > 256;
-    public string TooManyText => $"The game lists only {256} of the {Rows.Count} .bin and .nfc files here, files that are not a dump included, and not "
+    public bool TooMany => Rows.Count > NfcTags.Most;
+    public string TooManyText => $"The game lists only {NfcTags.Most} of the {Rows.Count} .bin and .nfc files here, files that are not a dump included, and not "
         + "the first by name: whichever the folder gives it first. Delete some to choose which it lists.";
 
     public string DeleteLabel

@@ -466,7 +466,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
         // A whole-folder zip is described from that one subfolder inside the unpacked folder, not
         // from the folder itself.
         return new(name, file, Saves.Describe(unpacked.Whole
-            ? Path.Combine(unpacked.Folder, "5a3c9e1f0b7d24680000000000000001")
+            ? Path.Combine(unpacked.Folder, Saves.LongshotId)
             : unpacked.Folder), unpacked.Folder, true);
     }
 
