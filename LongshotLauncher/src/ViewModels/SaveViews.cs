@@ -56,7 +56,7 @@ namespace LongshotLauncher.ViewModels
 				s.Saved is { } t ? Durations.When(t, DateTime.Now) : "")).ToList();
 
 		public static IReadOnlyList<SaveSlot> Describe(SaveProfile? p)
-			=> p is null ? (IReadOnlyList<SaveSlot>)Array.Empty<SaveSlot>() : Saves.Describe(p.Path);
+			=> p is null ? Array.Empty<SaveSlot>() : Saves.Describe(p.Path);
 
 		public static SlotViewModel Slot(SaveSlot s)
 			=> new(

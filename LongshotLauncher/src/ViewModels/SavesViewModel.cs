@@ -206,7 +206,7 @@ public sealed class SavePickViewModel : ViewModelBase
             if (main.Host is not { } host) return;
             string? zip = Mode != SaveMode.Import
                 ? await host.PickSaveFileAsync(T("Save the saves as"),
-                      LongshotLauncher.Core.SaveArchive.DefaultName(DateTime.Now), ["*.zip"])
+                      SaveArchive.DefaultName(DateTime.Now), ["*.zip"])
                 : await host.PickFileAsync(T("The .zip file with the saves"), ["*.zip"]);
             // A cancelled file dialog returns here with the modal still open, so the user can pick
             // again.
@@ -431,7 +431,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
                 // This is the same copy Run makes, but with the trailing flags true rather than
                 // false. Only Backup is kept from it. Any failure it throws becomes Problem, which
                 // disables Run.
-                var copy = LongshotLauncher.Core.Saves.Copy(
+                var copy = Saves.Copy(
                     From.Path, To.Path, Page.Env.BackupRoot,
                     Op.Mode == SaveMode.Import ? "import" : Op.Mode == SaveMode.Restore ? "restore" : "export",
                     Op.Program.Name, Op.KeepSettings, true, true);

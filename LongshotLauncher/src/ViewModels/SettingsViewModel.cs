@@ -113,7 +113,7 @@ public sealed class SettingsViewModel : ViewModelBase
         {
             // The icon is copied out of the app's assets into bytes, so the entry can be written
             // with it.
-            using var art = AssetLoader.Open(new Uri("avares://LongshotLauncher/Assets/longshot.png")!);
+            using var art = AssetLoader.Open(new Uri("avares://LongshotLauncher/Assets/longshot.png"));
             using var png = new MemoryStream();
             art.CopyTo(png);
             Shortcuts.AddLauncherToMenu(file, png.ToArray());
@@ -436,7 +436,7 @@ public sealed class SettingsViewModel : ViewModelBase
         }
 
         public string Id => id;
-        public new string Name => T(name);
+        public string Name => T(name);
         public string About => T(about);
 
         /// <summary>Each track's own column: the version the build server has for it right now, read in the background.</summary>
@@ -465,7 +465,7 @@ public sealed class SettingsViewModel : ViewModelBase
         }
 
         public string Id => id;
-        public new string Name => T(name);
+        public string Name => T(name);
 
         public bool IsPicked { get => owner.LauncherChannel == id; set { if (value) owner.LauncherChannel = id; } }
         public void Changed() => Raise(nameof(IsPicked));
