@@ -63,7 +63,7 @@ public sealed class MainViewModel : ViewModelBase
                                   or UnauthorizedAccessException) { return; }
         // If crash checks began 30 days ago, only the last 7 days are scanned. If they began 2
         // days ago, the scan starts then.
-        var wanted = Math.Max(since, now - CrashNews.Ticks);
+        var wanted = Math.Max(since, now - CrashLookBack.Ticks);
         // A GPU is passed only when exactly one is known. With none or several, null is passed.
         var gpu = Service.Gpus.Count == 1 ? Service.Gpus[0] : null;
         foreach (var b in Service.Registry.Builds)
@@ -271,7 +271,7 @@ public sealed class MainViewModel : ViewModelBase
     public void ShowNfc() => Navigate(new NfcViewModel(this));
 
     /// <summary>How far back crash logs are looked for.</summary>
-    private static readonly TimeSpan CrashNews = TimeSpan.FromDays(7);
+    private static readonly TimeSpan CrashLookBack = TimeSpan.FromDays(7);
 
     /// <summary>
     /// The wizard's first step, shared by the home page and the settings page,

@@ -298,17 +298,17 @@ public sealed class SaveEditorViewModel : ViewModelBase
         // is listed under the area whose name it has.
         Areas = row?.Category.Areas.Select(a => new SaveAreaRow(a,
             row.Category.Missing.Where(m => m.Area == a.Area)
-                .Select(m => new SaveMissingRow(m, Command(() => Confirm(SaveEditPlan.Set(Slot, m.Id, Tr.F(
+                .Select(m => new SaveMissingRow(m, RowCommand(() => Confirm(SaveEditPlan.Set(Slot, m.Id, Tr.F(
                     "Set {0}: done, owned or found.", m.Label)))))).ToList(),
-            Command(() => Confirm(SaveEditPlan.Set(Slot, row.Category.Id + "/" + a.Area, Tr.F(
+            RowCommand(() => Confirm(SaveEditPlan.Set(Slot, row.Category.Id + "/" + a.Area, Tr.F(
                 "Set everything in {0}, {1}: done, owned or found.", row.Category.Title,
                 SaveEditorText.Humanize(a.Area))))),
-            Command(() => Confirm(SaveEditPlan.Clear(Slot, row.Category.Id + "/" + a.Area, Tr.F(
+            RowCommand(() => Confirm(SaveEditPlan.Clear(Slot, row.Category.Id + "/" + a.Area, Tr.F(
                 "Take away everything in {0}, {1}.", row.Category.Title, SaveEditorText.Humanize(a.Area))))))).ToList()
             ?? new List<SaveAreaRow>();
         // Entries with an empty area belong to no area row, so they are listed on their own here.
         Missing = row?.Category.Missing.Where(m => m.Area.Length == 0)
-            .Select(m => new SaveMissingRow(m, Command(() => Confirm(SaveEditPlan.Set(Slot, m.Id, Tr.F(
+            .Select(m => new SaveMissingRow(m, RowCommand(() => Confirm(SaveEditPlan.Set(Slot, m.Id, Tr.F(
                 "Set {0}: done, owned or found.", m.Label)))))).ToList()
             ?? new List<SaveMissingRow>();
         // An entry the file does not tell is said rather than listed with nothing to set.
@@ -323,7 +323,7 @@ public sealed class SaveEditorViewModel : ViewModelBase
     /// <summary>
     /// A row's button, enabled while the screen can edit, and kept so that it is asked again together with every other command.
     /// </summary>
-    private Command Command(Action run)
+    private Command RowCommand(Action run)
     {
         // Every row button follows CanEdit. It is kept so that ChangedAll reaches it when loading
         // or the problem changes.
@@ -429,10 +429,9 @@ public sealed class SaveEditorViewModel : ViewModelBase
         // so no row that is no longer shown gets un-marked.
         selected = null;
         // What was chosen before a re-read is kept.
-        SaveCategoryRow? pick = Categories.FirstOrDefault(c => c.Category.Id == keep)
+        Selected = Categories.FirstOrDefault(c => c.Category.Id == keep)
             ?? Categories.FirstOrDefault(c => c.Category.Counted && !c.Category.Complete)
             ?? Categories.FirstOrDefault();
-        Selected = pick;
         // When no category is picked, the setter sees null replaced by null and returns early. The
         // detail is rebuilt here so the previous category's rows are cleared.
         RaiseDetail();
