@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
-using MApp = Avalonia.Application;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -134,14 +133,14 @@ public sealed partial class HomeView : UserControl
         update.Child = updateText;
         tags.Children.Add(update);
 
-        var isDefault = new Border();
-        isDefault.Classes.Add("chip");
-        isDefault.Classes.Add("quiet");
-        isDefault.Bind(Visual.IsVisibleProperty, new Binding("IsDefault"));
-        var isDefaultText = new TextBlock();
-        SetTranslated(isDefaultText, TextBlock.TextProperty, "Default");
-        isDefault.Child = isDefaultText;
-        tags.Children.Add(isDefault);
+        var defaultChip = new Border();
+        defaultChip.Classes.Add("chip");
+        defaultChip.Classes.Add("quiet");
+        defaultChip.Bind(Visual.IsVisibleProperty, new Binding("IsDefault"));
+        var defaultChipText = new TextBlock();
+        SetTranslated(defaultChipText, TextBlock.TextProperty, "Default");
+        defaultChip.Child = defaultChipText;
+        tags.Children.Add(defaultChip);
 
         // The channel tag always shows; nightly and pr only pick its style, and with neither set
         // it keeps the plain tag style.
@@ -267,7 +266,7 @@ public sealed partial class HomeView : UserControl
     /// The resource is read once when the row is built, not bound, so a later change of that
     /// resource does not reach these controls.
     /// </summary>
-    private static object? Resource(string key) => MApp.Current?.FindResource(key);
+    private static object? Resource(string key) => Application.Current?.FindResource(key);
 
     private static void SetTranslated(AvaloniaObject target, AvaloniaProperty property, string text)
     {
