@@ -87,17 +87,17 @@ public sealed partial class HomeView : UserControl
         name.Bind(TextBlock.TextProperty, new Binding("Shown"));
         grid.Children.Add(name);
 
-        var version = new TextBlock
+        var note = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(version, 2);
-        version.Classes.Add("faint");
-        version.Bind(TextBlock.TextProperty, new Binding("Note"));
+        Grid.SetColumn(note, 2);
+        note.Classes.Add("faint");
+        note.Bind(TextBlock.TextProperty, new Binding("Note"));
         // Hidden when HasUpdate, so it never overlaps the chip in column 2; rows built without the
         // chip show nothing there while an update is pending.
-        version.Bind(Visual.IsVisibleProperty, new Binding("!HasUpdate"));
-        grid.Children.Add(version);
+        note.Bind(Visual.IsVisibleProperty, new Binding("!HasUpdate"));
+        grid.Children.Add(note);
 
         if (showUpdateChip)
         {
