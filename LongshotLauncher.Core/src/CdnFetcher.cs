@@ -54,10 +54,10 @@ public sealed class CdnFetcher(IFetcher inner, bool enabled = true): IFetcher
         var parts = p.Split('/');
         // "/o/r/releases/download/v1/a.zip" splits into "", "o", "r", "releases", "download", ...,
         // so parts[1] and parts[2] are owner and repo.
-        var island = parts is { Length: >= 5 }
+        var download = parts is { Length: >= 5 }
             && parts[1].Length > 0 && parts[2].Length > 0 && parts[3] == "releases"
             && parts[4] == "download";
-        if (!island && !p.StartsWith("/api/packages/", StringComparison.Ordinal))
+        if (!download && !p.StartsWith("/api/packages/", StringComparison.Ordinal))
             return null;
         // PathAndQuery keeps the query but not the fragment.
         return Cdn + u.PathAndQuery;

@@ -37,7 +37,7 @@ public static class Connections
 		{
 			Stopwatch clock = Stopwatch.StartNew();
 			try { resolved = await resolve(host, cancel).ConfigureAwait(false); }
-			catch (SocketException innerSocket) { LauncherLog.Add($"DNS {host}: {innerSocket.SocketErrorCode} after {clock.ElapsedMilliseconds} ms"); throw; }
+			catch (SocketException e) { LauncherLog.Add($"DNS {host}: {e.SocketErrorCode} after {clock.ElapsedMilliseconds} ms"); throw; }
 			catch (OperationCanceledException) { LauncherLog.Add($"DNS {host}: no answer, stopped after {clock.ElapsedMilliseconds} ms"); throw; }
 			LauncherLog.Add($"DNS {host}: {(resolved.Length == 0 ? "no address" : String.Join(", ", resolved.Select(a => a.ToString())))} ({clock.ElapsedMilliseconds} ms)");
 		}
@@ -66,15 +66,15 @@ public static class Connections
 			Start();
 			while (running.Count > 0)
 			{
-				List<Task> wait_on = running.Select(r => (Task)r.Attempt).ToList();
+				List<Task> waitOn = running.Select(r => (Task)r.Attempt).ToList();
 				// The delay is created anew on each pass, so a failure both starts the next
 				// address and restarts the stagger. With 250 ms and no failures, attempts start at
 				// about 0, 250 and 500 ms.
 				Task? staggered = next < tries.Count ? Task.Delay(wait, stopOthers.Token) : null;
 				if (staggered != null)
-					wait_on.Add(staggered);
+					waitOn.Add(staggered);
 
-				Task done = await Task.WhenAny(wait_on).ConfigureAwait(false);
+				Task done = await Task.WhenAny(waitOn).ConfigureAwait(false);
 				// A caller's cancel also cancels the stagger delay, which then completes and would
 				// otherwise be taken for an elapsed stagger and start another attempt.
 				cancel.ThrowIfCancellationRequested();
@@ -106,7 +106,7 @@ public static class Connections
 
 				// Logged as the socket error rather than the exception's type name: the error code says why it failed
 				// (SocketError ConnectionRefused or TimedOut), the name only says that it did.
-				string reason = last is SocketException reason_socket ? reason_socket.SocketErrorCode.ToString() : last.GetType().Name;
+				string reason = last is SocketException socketError ? socketError.SocketErrorCode.ToString() : last.GetType().Name;
 				LauncherLog.Add($"connect {host} {finished.At}: {reason} after {finished.Took.ElapsedMilliseconds} ms");
 
 				if (next < tries.Count)
