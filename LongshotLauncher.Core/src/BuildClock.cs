@@ -173,7 +173,6 @@ public sealed class BuildClock
 	double? ActiveRemaining(BuildProgress p, BuildStage stage)
 	{
 		var reference = Expected(p, stage);
-		var sampled = RunningSeconds;
 		if (IsShader(stage) && p.ShaderTiming is { } sh)
 		{
 			// The stage's own reading counts down from when it arrived, and is believed only
@@ -207,7 +206,7 @@ public sealed class BuildClock
 			}
 		}
 		// Otherwise by the stage's own pace, or its expected time while that is unknown.
-		if (Moving() is not { } rate) return CountDown(reference, sampled);
+		if (Moving() is not { } rate) return CountDown(reference, RunningSeconds);
 		var since2 = last - sampledAt;
 		return CountDown(rate, since2.TotalSeconds);
 	}
@@ -268,9 +267,9 @@ public sealed class BuildClock
 		// A shaders stage is estimated only while it runs and has a figure.
 		if (!Settled(p) || (IsShader(stage) && (!ReferenceEquals(stage, active) || !HasShaderEstimate(p)))) return null;
 		if (!ReferenceEquals(stage, active)) return Expected(p, stage);
-		var promised = Of(stage.Id)?.TotalSeconds;
+		var taken = Of(stage.Id)?.TotalSeconds;
 		var remaining = ActiveRemaining(p, stage);
-		return promised == null || remaining == null ? null : promised.Value + remaining.Value;
+		return taken == null || remaining == null ? null : taken.Value + remaining.Value;
 	}
 
 	// Whether the shaders stage's own reading, or without one the running stage's pace,

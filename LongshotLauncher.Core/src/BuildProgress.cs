@@ -92,7 +92,7 @@ public sealed class BuildProgress
   /// The stages' lengths along the bar are their forecast seconds divided by
   /// the sum of them, so the bar fills at the speed the build runs. A build
   /// that skips a stage spreads the rest over what is left.
-  public BuildProgress(bool download, bool shaders, bool update = false, int threads = 24)
+  public BuildProgress(bool download, bool shaders, bool update = false, int threads = BuildForecast.ReferenceThreads)
   {
     // Only the download and shaders stages can be left off; the rest always stay, in Titles order.
     var stages = Titles.Where(t => (download || t.Id != "download") && (shaders || t.Id != "shaders")).ToList();
