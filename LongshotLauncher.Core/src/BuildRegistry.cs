@@ -319,7 +319,7 @@ public sealed class BuildRegistry
         return InstanceFolders.InLayout(replaces.Folder, buildsFolder) && !InstanceFolders.NamedFor(replaces.Folder, channel, version)
             ? LauncherSettings.FolderFor(buildsFolder, channel, version,
                 p => !SameFolder(p, replaces.Folder) && (Path.Exists(p) || FindByFolder(p) is not null),
-                t => NotTrack(t, platform))
+                t => TrackTaken(t, platform))
             : replaces.Folder;
     }
 
@@ -334,10 +334,10 @@ public sealed class BuildRegistry
                 // A folder no build is registered at is taken only when it holds something other than a build.
                 return other is null ? HoldsOtherThings(p, platform) : other.Id != replaces?.Id;
             },
-            t => NotTrack(t, platform));
+            t => TrackTaken(t, platform));
 
     /// <summary>Whether a track's folder is taken: a file, a folder another build is registered at, or a game folder.</summary>
-    bool NotTrack(string track, Platform platform)
+    bool TrackTaken(string track, Platform platform)
         => File.Exists(track) || FindByFolder(track) is not null || Directory.Exists(track) && GameFolder.IsGameFolder(track, platform);
 
     /// <summary>Whether a folder holds something the launcher should not unpack a game over: a file in its place, or a
@@ -450,7 +450,7 @@ public sealed class BuildRegistry
         {
             // Every exception is logged here, not only I/O ones, and is then rethrown unchanged.
             var why = $"build folder not deleted: {folder}: {e.GetType().Name}: {e.Message}"
-                + (e is FolderNotDeleted we && we.Backup is { } taken ? "; the save it held is backed up in " + taken : "");
+                + (e is FolderNotDeleted notDeleted && notDeleted.Backup is { } taken ? "; the save it held is backed up in " + taken : "");
             LauncherLog.Add(why);
             throw;
         }

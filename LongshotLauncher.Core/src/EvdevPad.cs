@@ -96,7 +96,7 @@ public sealed class EvdevPad
     /// </summary>
     private static PadButtons? Button(ushort code) => code switch
     {
-        0x130 => PadButtons.A,
+        BtnSouth => PadButtons.A,
         0x131 => PadButtons.B,
         0x133 => PadButtons.Y,
         0x134 => PadButtons.X,
