@@ -60,9 +60,9 @@ public static class InstanceFolders
     /// </summary>
     public static bool TrackName(string name)
     {
-        string? name2 = Base(name);
+        string? unnumbered = Base(name);
         // == is an ordinal, case-sensitive match, so "longshot" is not Longshot's name.
-        return Versions.IsTrack(name2) || name2 == "Longshot";
+        return Versions.IsTrack(unnumbered) || unnumbered == "Longshot";
     }
 
     /// <summary>
@@ -294,8 +294,7 @@ public static class InstanceFolders
             throw new IOException("This folder is a link to another one, so the launcher leaves it as it is: " + move.From);
         }
 
-        string longshot = from;
-        if (BuildRegistry.Holds(longshot, LauncherHome.Home(getenv ?? Environment.GetEnvironmentVariable)))
+        if (BuildRegistry.Holds(from, LauncherHome.Home(getenv ?? Environment.GetEnvironmentVariable)))
         {
             throw new IOException("This folder holds your home folder, so the launcher leaves it as it is: " + move.From);
         }
@@ -355,24 +354,24 @@ public static class InstanceFolders
         to = Path.TrimEndingDirectorySeparator(Path.GetFullPath(to));
         // The invariant culture keeps the stamp in plain digits. The stamp keeps two spares apart
         // unless both are made in the same millisecond.
-        string bat = from + ".moving-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff", System.Globalization.CultureInfo.InvariantCulture);
+        string aside = from + ".moving-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff", System.Globalization.CultureInfo.InvariantCulture);
         string? emptied = Parent(from);
         // Into a folder of its own: the folder moves away, then its name goes where it has to be.
         if (BuildRegistry.Holds(from, to))
         {
             // Directory.Move cannot put a folder inside itself. Instead, "stable" goes to
             // "stable.moving-…", a new "stable" is made, and the spare becomes "stable\1.2".
-            Directory.Move(from, bat);
+            Directory.Move(from, aside);
             try
             {
                 Directory.CreateDirectory(Parent(to)!);
-                Directory.Move(bat, to);
+                Directory.Move(aside, to);
             }
-            catch (Exception) when (Directory.Exists(bat))
+            catch (Exception) when (Directory.Exists(aside))
             {
                 // Back under its old name.
                 TryDeleteEmpty(Parent(to)!, Parent(from)!);
-                Directory.Move(bat, from);
+                Directory.Move(aside, from);
                 throw;
             }
             return;
@@ -383,7 +382,7 @@ public static class InstanceFolders
         {
             // The spare sits beside to. For example, "stable\1.2" going to "stable" uses
             // "stable.moving-…", because the suffix after from's length is ".moving-…".
-            string spare = to + bat.Substring(from.Length);
+            string spare = to + aside.Substring(from.Length);
             Directory.Move(from, spare);
             try
             {
