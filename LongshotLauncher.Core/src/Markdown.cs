@@ -141,14 +141,14 @@ public static class Markdown
             }
 
             // The line goes with the paragraph in hand; a quote loses its mark.
-            string line_text = raw.TrimStart();
-            if (line_text.StartsWith('>'))
-                line_text = line_text[1..].TrimStart();
+            string lineText = raw.TrimStart();
+            if (lineText.StartsWith('>'))
+                lineText = lineText[1..].TrimStart();
             // A plain line after an item continues that item, joined by a space and keeping its
             // level and number. It starts a paragraph only when nothing is open.
             if (kind is null) { kind = MdKind.Paragraph; level = 0; number = null; }
             else open.Append(' ');
-            open.Append(line_text.TrimEnd());
+            open.Append(lineText.TrimEnd());
         }
 
         Close();
@@ -267,11 +267,11 @@ public static class Markdown
             // A URL is not linked inside a link already open, nor where it runs on from a word.
             if (c == 'h' && style.Link is null
                 && (at == 0 || !char.IsLetterOrDigit(text[at - 1]))
-                && BareUrl.Match(text, at) is { Success: true } address0
-                && address0.Index == at)
+                && BareUrl.Match(text, at) is { Success: true } url
+                && url.Index == at)
             {
                 Flush();
-                string address = address0.Value.TrimEnd('.', ',', ';', ':', '!', '?', ')');
+                string address = url.Value.TrimEnd('.', ',', ';', ':', '!', '?', ')');
                 into.Add(style with { Text = address, Link = address });
                 at += address.Length;
                 continue;
