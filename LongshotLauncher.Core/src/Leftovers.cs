@@ -13,12 +13,12 @@ public static class Leftovers
     /// </summary>
     public static IReadOnlyList<Leftover> Find(
         string buildsFolder, IEnumerable<string> builds, Platform platform,
-        IEnumerable<string>? kept = null, IEnumerable<string>? keep = null,
+        IEnumerable<string>? kept = null, IEnumerable<string>? homes = null,
         SaveEnvironment? saves = null)
     {
         // Materialized once because the filter below walks it again for every folder.
         var listed = builds.ToList();
-        return Unlisted(buildsFolder, listed, (keep ?? []).ToList(), platform, (kept ?? []).ToList(),
+        return Unlisted(buildsFolder, listed, (homes ?? []).ToList(), platform, (kept ?? []).ToList(),
                 dir => GameFolder.IsGameFolder(dir, platform) && PlayerLeftNothing(dir, saves) &&
                     !NewestOfItsChannel(dir, GameFolder.Version(dir),
                         listed, platform))
@@ -75,7 +75,7 @@ public static class Leftovers
     /// For a build that is not built, the newest unlisted built folder on its
     /// channel with a newer version than it has.
     public static Leftover? LostUpdate(string buildsFolder, BuildEntry row,
-        IEnumerable<string> listed, Platform platform, IEnumerable<string>? keep = null)
+        IEnumerable<string> listed, Platform platform, IEnumerable<string>? homes = null)
     {
         // Only a build that is not built can have a lost update.
         if (GameFolder.IsBuilt(row.Folder, platform)) return null;
@@ -83,7 +83,7 @@ public static class Leftovers
         var channel = UpdatePolicy.ChannelOf(row.Channel, row.Version);
         Leftover? found = null;
         // The kept list is empty here, so only listing, homes and links exclude a folder.
-        foreach (var f in Unlisted(buildsFolder, listed.ToList(), (keep ?? []).ToList(),
+        foreach (var f in Unlisted(buildsFolder, listed.ToList(), (homes ?? []).ToList(),
                      platform, [], dir => GameFolder.IsBuilt(dir, platform)))
         {
             if (f.Version is not { } version) continue;
@@ -95,12 +95,12 @@ public static class Leftovers
     }
 
     public static IReadOnlyList<BuildEntry> Relist(BuildRegistry registry, string buildsFolder,
-        Platform platform, IEnumerable<string>? keep = null, IEnumerable<string>? kept = null)
+        Platform platform, IEnumerable<string>? homes = null, IEnumerable<string>? kept = null)
     {
         // Only release and nightly versions are relisted; the sort puts each channel's newest
         // folder first, with ties broken by folder name.
         var entries = Unlisted(buildsFolder, registry.Builds.Select(b => b.Folder).ToList(),
-                keep?.ToList() ?? [], platform, (kept ?? []).ToList(), d => GameFolder.IsBuilt(d, platform))
+                homes?.ToList() ?? [], platform, (kept ?? []).ToList(), d => GameFolder.IsBuilt(d, platform))
             .Where(f => f.Version is { } v && (Versions.IsRelease(v) || Versions.TrackOf(v) == "nightly"))
             .Select(f => (f.Folder, Version: f.Version!, Channel: ChannelOf(f.Folder, f.Version!, buildsFolder)))
             .OrderBy(f => Rank(f.Channel))
