@@ -261,12 +261,12 @@ public static class Installer
 		// Nothing to keep inside it: it goes whole - a link by itself only, never what it points to.
 		if (!keep.Any(k => Holds(here, k)))
 		{
-			var link = new DirectoryInfo(here);
+			var dir = new DirectoryInfo(here);
 			// LinkTarget is set for a symbolic link or junction.
-			if (link.LinkTarget is not null)
-				link.Delete();
+			if (dir.LinkTarget is not null)
+				dir.Delete();
 			else
-				link.Delete(recursive: true);
+				dir.Delete(recursive: true);
 			return;
 		}
 		// What is kept is somewhere inside this, so what is in the way of it goes and this stays; a linked folder goes by the link itself, never by what is in it.
