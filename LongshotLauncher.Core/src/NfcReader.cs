@@ -106,14 +106,14 @@ public static class NfcReader
         var type = data[0];
         // Any other type reports error 0, and so does a type 7 answer with nothing after its type
         // byte.
-        var error = type is 0x07 && data.Length > 1 ? (int)data[1] : 0;
+        var error = type is 0x07 && data.Length > 1 ? data[1] : 0;
         // The 7 bytes are taken only when the data holds at least 16 bytes and its bytes 4, 5 and
         // 8 are 1, 1 and 7. Otherwise the third value is null.
-        byte[]? file = type is 0x04 or 0x09 && data.Length >= 16 && data[4] == 0x01 && data[5] == 0x01 && data[8] == 0x07
+        byte[]? uid = type is 0x04 or 0x09 && data.Length >= 16 && data[4] == 0x01 && data[5] == 0x01 && data[8] == 0x07
             ? data.Slice(9, 7).ToArray()
             : null;
 
-        return new((int)type, error, file);
+        return new(type, error, uid);
     }
 
     /// <summary>Reads one answer to SubBuffer: the part, and whether it is the last.</summary>
@@ -181,9 +181,9 @@ public static class NfcReader
             {
                 Pause(LookEvery);
                 var seen = ParseState(exchange.Invoke(State()));
-                if (seen.State is 9) return true;
+                if (seen.State is NfcReaderState.Found) return true;
 
-                if (seen.State is 0 or 7)
+                if (seen.State is NfcReaderState.Idle or NfcReaderState.Failed)
                 {
                     Look();
                     // A restart's Settle counts toward the limit, so restarts cannot stretch the
@@ -200,13 +200,13 @@ public static class NfcReader
             exchange.Invoke(Read(password));
             // State 1 is neither done nor failed, so a loop that never ran counts as an unfinished
             // read.
-            var read = new NfcReaderState(1, 0, null);
+            var read = new NfcReaderState(NfcReaderState.Looking, 0, null);
             // ReadFor at ReadEvery allows up to 40 state checks.
             for (int waited = 0; waited < ReadFor; waited += ReadEvery)
             {
                 Pause(ReadEvery);
                 read = ParseState(exchange.Invoke(State()));
-                if (read.State is 4 or 7) break;
+                if (read.State is NfcReaderState.ReadDone or NfcReaderState.Failed) break;
             }
             return read;
         }
@@ -224,7 +224,7 @@ public static class NfcReader
             var read = ReadTag(password: true);
 
             // A refused read is tried once more, without the password, after finding the tag again.
-            if (read.State is 7)
+            if (read.State is NfcReaderState.Failed)
             {
                 Look();
                 // The second search gets only LookAgainFor. Not finding the tag here is a failure,
@@ -235,9 +235,9 @@ public static class NfcReader
 
             // This catches a retry that failed again, and a read that ran out of time, which is
             // never retried.
-            if (read.State is not 4)
+            if (read.State is not NfcReaderState.ReadDone)
             {
-                var reason = read.State is 7
+                var reason = read.State is NfcReaderState.Failed
                     ? $"the controller could not read the tag (error 0x{read.Error:X2}). Hold it still on the logo"
                     : "the controller did not finish reading the tag. Hold it still on the logo";
                 return new(NfcScanOutcome.Failed, null, reason);
@@ -246,10 +246,10 @@ public static class NfcReader
             var dump = ReadBuffer(exchange);
             // A full read is Described + 540 = 600 bytes. 500 bytes is reported as 440 of 540, and
             // Math.Max turns anything under 60 into 0. Bytes past 600 are dropped.
-            if (dump.Length < Described + 540) return new(NfcScanOutcome.Failed, null, $"the controller read {Math.Max(0, dump.Length - Described)} of the tag's {540} bytes");
+            if (dump.Length < Described + NfcTags.TagBytes) return new(NfcScanOutcome.Failed, null, $"the controller read {Math.Max(0, dump.Length - Described)} of the tag's {NfcTags.TagBytes} bytes");
 
             // The tag's dump is the 540 bytes after the first Described.
-            return new(NfcScanOutcome.Read, dump.AsSpan(Described, 540).ToArray(), null);
+            return new(NfcScanOutcome.Read, dump.AsSpan(Described, NfcTags.TagBytes).ToArray(), null);
         }
         catch (OperationCanceledException) { return new(NfcScanOutcome.Cancelled, null, null); }
         catch (IOException problem) { return new(NfcScanOutcome.Failed, null, problem.Message); }
@@ -282,7 +282,7 @@ public static class NfcReader
     public static NfcTagAdded Save(string folder, byte[] tag)
     {
         // Any other length is refused with an empty path and never reaches AddBytes.
-        if (tag.Length is not 540) return new(string.Empty, NfcTagOutcome.Refused, null, "it is not an NTAG215 dump");
+        if (tag.Length is not NfcTags.TagBytes) return new(string.Empty, NfcTagOutcome.Refused, null, "it is not an NTAG215 dump");
         return NfcTags.AddBytes(folder, FileName(tag), tag);
     }
 }
