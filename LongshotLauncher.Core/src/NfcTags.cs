@@ -259,7 +259,7 @@ public static class NfcTags
 
         try
         {
-            var file = Load(path, out var tag, out var problem);
+            _ = Load(path, out var tag, out var problem);
             return tag is not null
                 ? new NfcTagFile(path, name, format, Model(tag), Uid(tag), null)
                 : new NfcTagFile(path, name, format, null, null, problem);
