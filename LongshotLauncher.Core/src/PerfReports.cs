@@ -73,7 +73,7 @@ public static class PerfReports
     /// <summary>What a launch must write and send before it starts the game; null when the file is as it should be.</summary>
     public static (bool? Set, bool Send) Plan(bool on, bool keep, bool ticked, bool kept, bool waiting)
     {
-        bool? set = on == ticked && (!on || keep == kept) ? null : (bool?)on;
+        bool? set = on == ticked && (!on || keep == kept) ? null : on;
         return (set, on && waiting);
     }
 
