@@ -198,11 +198,11 @@ public static partial class Problems
         // Backslashes become slashes so the file name comes out on Linux too, where GetFileName
         // splits only at '/'. For example, code 0x1f, module C:\Game\longshot.exe and a lost
         // device give "0x1f longshot.exe device lost".
-        var module_ = module == null
+        var moduleFile = module == null
             ? "" : Path.GetFileName(module.Replace('\\', '/'));
         // Empty parts are dropped, so a lost device with no crash line reads just "device lost".
         // Lowercasing keeps one crash on one signature whatever case the log used.
-        return string.Join(" ", new[] { code, module_.Length > 0 ? module_ : null, what }
+        return string.Join(" ", new[] { code, moduleFile.Length > 0 ? moduleFile : null, what }
             .Where(p => !string.IsNullOrEmpty(p))).Trim().ToLower(System.Globalization.CultureInfo.InvariantCulture);
     }
 

@@ -164,8 +164,8 @@ public static class ReleaseManifest
                 Files(p => LauncherFile(r.Tag, p), LauncherKeys), none, none);
         }
         var tools = new Dictionary<string, FileRef>(StringComparer.Ordinal);
-        if (assets.TryGetValue(ToolsLock, out var lk) && sums.TryGetValue(ToolsLock, out var lkh))
-            tools["windows-x64"] = new FileRef(lk.Url, lkh, lk.Size);
+        if (assets.TryGetValue(ToolsLock, out var lockAsset) && sums.TryGetValue(ToolsLock, out var lockSum))
+            tools["windows-x64"] = new FileRef(lockAsset.Url, lockSum, lockAsset.Size);
         return new ReleaseInfo(product.Name, r.Tag, r.Commit, r.Published, r.Body ?? "",
             none,
             tools,

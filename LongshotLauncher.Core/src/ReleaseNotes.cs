@@ -86,8 +86,8 @@ public static class ReleaseNotes
             .Split('\n');
         // Only the first rule counts. In "bot\n---\nnotes\n---\nmore" the text is
         // "notes\n---\nmore".
-        int floor = Array.FindIndex(lines, l => l.Trim() is "---");
+        int rule = Array.FindIndex(lines, l => l.Trim() is "---");
         // A body ending in its rule gives "", because the range after the last line is empty.
-        return string.Join("\n", (floor >= 0 ? lines[(floor + 1)..] : lines)).Trim();
+        return string.Join("\n", (rule >= 0 ? lines[(rule + 1)..] : lines)).Trim();
     }
 }
