@@ -100,7 +100,7 @@ public static class SaveArchive
         DateTime date = now?.Invoke() ?? DateTime.Now;
         // When the profile folder is there, only its slots are named in the comment. Otherwise the
         // slots of every profile Find returns are named.
-        string longshot = Path.Combine(saveFolder, "5a3c9e1f0b7d24680000000000000001");
+        string longshot = Path.Combine(saveFolder, Saves.LongshotId);
         IReadOnlyList<SaveSlot> slots = Directory.Exists(longshot)
             ? Saves.Describe(longshot)
             : Saves.Find(saveFolder).SelectMany(p => Saves.Describe(p.Path)).ToList();
@@ -141,9 +141,9 @@ public static class SaveArchive
     {
         NotRunning(running);
         // A relative path, or one with ".." parts, is compared as the place it actually names.
-        string n = Path.GetFullPath(zip);
-        string g = Saves.Real(folder);
-        if (Saves.Inside(g, Saves.Real(n)))
+        string target = Path.GetFullPath(zip);
+        string source = Saves.Real(folder);
+        if (Saves.Inside(source, Saves.Real(target)))
         {
             throw new SaveFailure("Choose a place outside the save folder (" + folder + ") for the .zip.", SaveRefusal.Other);
         }
@@ -189,7 +189,7 @@ public static class SaveArchive
                 foldersIn.Add(name + "/");
             }
         }
-        Walk(g, top);
+        Walk(source, top);
         if (files.Count + foldersIn.Count > MaxEntries)
         {
             throw new SaveFailure($"{folder} holds {files.Count + foldersIn.Count} files and folders, more than a .zip of saves may ({MaxEntries}), so nothing was written.", SaveRefusal.Other);
@@ -199,12 +199,12 @@ public static class SaveArchive
             throw new SaveFailure($"{folder} is larger than a .zip of saves may hold ({MaxUnpacked >> 20} MB), so nothing was written.", SaveRefusal.Other);
         }
 
-        // The .zip is written beside its place and then moved over it. A .zip already at n is
+        // The .zip is written beside its place and then moved over it. A .zip already at target is
         // replaced only by a complete one, and on failure only the part is deleted.
-        string part = n + ".longshot-part";
+        string part = target + ".longshot-part";
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(n)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // FileShare.None keeps others from opening the part file while it is written.
             using (FileStream s = new(part, FileMode.Create, FileAccess.Write, FileShare.None))
             using (ZipArchive z = new(s, ZipArchiveMode.Create))
@@ -220,15 +220,15 @@ public static class SaveArchive
                 }
             }
             Saves.Fault?.Invoke("swap");
-            // true overwrites a .zip already at n.
-            File.Move(part, n, true);
+            // true overwrites a .zip already at target.
+            File.Move(part, target, true);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             DeleteQuietly(part);
             throw new SaveFailure("The .zip could not be written (" + e.Message + "). Nothing was changed.", SaveRefusal.Other);
         }
-        return new ZipWritten(n, files.Count, slots, skipped);
+        return new ZipWritten(target, files.Count, slots, skipped);
     }
 
     // The zip, checked. Two shapes are taken: a whole save folder
@@ -280,9 +280,9 @@ public static class SaveArchive
         // A whole save folder: everything under save/, and Longshot's profile
         // in it holding its account or a slot's file.
         bool whole = named.Count > 0 && named.All(n => n.Name.StartsWith(Top + "/", StringComparison.Ordinal))
-            && named.Any(e => e.Name.StartsWith(Top + "/5a3c9e1f0b7d24680000000000000001/", StringComparison.Ordinal)
+            && named.Any(e => e.Name.StartsWith(Top + "/" + Saves.LongshotId + "/", StringComparison.Ordinal)
                 && !e.Name.EndsWith('/')
-                && (e.Name == Top + "/5a3c9e1f0b7d24680000000000000001/account.sav"
+                && (e.Name == Top + "/" + Saves.LongshotId + "/account.sav"
                     || e.Name.Split('/') is { Length: 4 } p && SlotFolder.IsMatch(p[2])));
         List<Entry> kept = whole ? Whole(named, problems) : Files(named, problems);
         if (kept.Sum(p => p.Zip.Length) > MaxUnpacked)
@@ -323,7 +323,7 @@ public static class SaveArchive
             kept.Add(new Entry(e, rel));
         }
         if (!kept.Any(p => p.Name.Split('/') is { Length: 3 } b
-            && b[0] == "5a3c9e1f0b7d24680000000000000001" && SlotFolder.IsMatch(b[1]) && b[2] == "progress.sav"))
+            && b[0] == Saves.LongshotId && SlotFolder.IsMatch(b[1]) && b[2] == "progress.sav"))
         {
             problems.Add("Longshot's profile in it holds no save");
         }
@@ -395,7 +395,7 @@ public static class SaveArchive
             {
                 problems.Add(rel + " is empty");
             }
-            else if (e.Length > 4 << 20)
+            else if (e.Length > HookshotSaves.MaxSaveFile)
             {
                 problems.Add(rel + " is too large to be a save");
             }
@@ -474,7 +474,7 @@ public static class SaveArchive
             problems.AddRange(plan.Problems);
             // In the whole shape the names are relative to save/, and the slots are under the
             // profile folder.
-            string under = plan.Whole ? "5a3c9e1f0b7d24680000000000000001/" : "";
+            string under = plan.Whole ? Saves.LongshotId + "/" : "";
             var slots = plan.Entries
                 .Where(f => f.Name.StartsWith(under, StringComparison.Ordinal))
                 .Select(f => f.Name[under.Length..].Split('/'))
@@ -517,7 +517,7 @@ public static class SaveArchive
                 return new UnpackedSaves(folder, saveFolder, whole, problems);
             }
             // The sizes a .zip claims are checked again against the bytes it unpacks to.
-            long cap = whole ? MaxFile : 4 << 20;
+            long cap = whole ? MaxFile : HookshotSaves.MaxSaveFile;
             try
             {
                 Directory.CreateDirectory(saveFolder);
@@ -576,7 +576,7 @@ public static class SaveArchive
             }
 
             IReadOnlyList<string> findings = whole
-                ? (Saves.Describe(Path.Combine(saveFolder, "5a3c9e1f0b7d24680000000000000001")).Any(s => s.Saved is not null)
+                ? (Saves.Describe(Path.Combine(saveFolder, Saves.LongshotId)).Any(s => s.Saved is not null)
                     ? Array.Empty<string>() : new[] { "Longshot's profile in it holds no save" })
                 : HookshotSaves.Validate(saveFolder);
             if (findings.Count > 0)
@@ -615,7 +615,7 @@ public static class SaveArchive
             backup = Path.Combine(root, $"import-zip-{stamp}-{i}");
         }
 
-        IReadOnlyList<string> names = Saves.SlotNames(Path.Combine(unpacked.Folder, "5a3c9e1f0b7d24680000000000000001"));
+        IReadOnlyList<string> names = Saves.SlotNames(Path.Combine(unpacked.Folder, Saves.LongshotId));
         // A backup is named only when there is a folder there to back up.
         SaveCopy copy = new(
             unpacked.Folder, longshot, holds ? backup : null, names, Array.Empty<string>(), keepSettings, dryRun);
