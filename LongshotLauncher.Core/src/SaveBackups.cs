@@ -93,17 +93,17 @@ public static class SaveBackups
             var named = parsed.Success && parsed.Groups["name"].Success
                 ? parsed.Groups["name"].Value : null;
 
-            var found1 = new List<(SaveProfile Profile, string? Name)>();
+            var profiles = new List<(SaveProfile Profile, string? Name)>();
             try
             {
-                found1.AddRange(Saves.Find(dir).Select(p => (p, (string?)null)));
+                profiles.AddRange(Saves.Find(dir).Select(p => (p, (string?)null)));
                 // Sub-folders are searched only when the top holds no save, and only one level
                 // down, in ordinal order so repeated listings match.
-                if (found1.Count == 0)
+                if (profiles.Count == 0)
                 {
                     foreach (var sub in Directory.EnumerateDirectories(dir).Order(StringComparer.Ordinal))
                         foreach (var profile in Saves.Find(sub))
-                            found1.Add((profile, Path.GetFileName(sub)));
+                            profiles.Add((profile, Path.GetFileName(sub)));
                 }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or SaveFailure)
@@ -116,13 +116,13 @@ public static class SaveBackups
             // The same account recorded twice — a rescue taken once under each of two spellings
             // of its id would hold it twice over, and neither is a thing it has to choose
             // between; when one is there under the id it is meant to have, that is the one.
-            foreach (var group in found1.GroupBy(f => f.Name))
+            foreach (var group in profiles.GroupBy(f => f.Name))
             {
                 var options = group.ToList();
                 if (options.Count > 1)
                 {
                     var canonical = options.FirstOrDefault(
-                        f => string.Equals(f.Profile.Id, "5a3c9e1f0b7d24680000000000000001", StringComparison.OrdinalIgnoreCase));
+                        f => string.Equals(f.Profile.Id, Saves.LongshotId, StringComparison.OrdinalIgnoreCase));
                     // When no option carries that id, the default tuple has a null Profile and
                     // every option is kept.
                     if (canonical.Profile is not null) options = [canonical];
