@@ -67,14 +67,13 @@ public sealed record SaveEditPlan(SaveEditKind Kind, string Slot, System.Collect
     /// <summary>Copy a save onto another slot, overwriting it only when told to.</summary>
     public static SaveEditPlan Copy(string slot, string to, bool overwrite, string what)
     {
-        const SaveEditKind kind = SaveEditKind.Copy;
         var from = CheckSlot(slot);
         // The destination must be a slot name too, and "--overwrite" is passed only when the
         // caller asked for it.
         System.Collections.Generic.IReadOnlyList<string> args = overwrite
             ? new[] { CheckSlot(to), "--overwrite" }
             : new[] { CheckSlot(to) };
-        return new(kind, from, args, what);
+        return new(SaveEditKind.Copy, from, args, what);
     }
 
     /// <summary>
