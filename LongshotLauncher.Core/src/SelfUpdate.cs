@@ -74,13 +74,13 @@ public static class SelfUpdate
         var track = Versions.TrackOf(own);
         // Only a release tag or a nightly build is offered updates; every other own tag gets
         // nothing.
-        if (!(Versions.IsRelease(own, 1) || track == "nightly"))
+        if (!(Versions.IsRelease(own, Versions.LauncherFirstMajor) || track == "nightly"))
             return null;
         // Switching channel offers the release even when its number is lower, so a channel change
         // can step down.
         if (channel is not null && channel != track)
             return newest.Version;
-        return Versions.Newer(newest.Version, own, 1) ? newest.Version : null;
+        return Versions.Newer(newest.Version, own, Versions.LauncherFirstMajor) ? newest.Version : null;
     }
 
     /// <summary>
@@ -88,8 +88,8 @@ public static class SelfUpdate
     /// older, 0 otherwise.
     /// </summary>
     public static int Compare(string offered, string own) =>
-        Versions.Newer(offered, own, 1) ? 1 :
-        Versions.Newer(own, offered, 1) ? -1 :
+        Versions.Newer(offered, own, Versions.LauncherFirstMajor) ? 1 :
+        Versions.Newer(own, offered, Versions.LauncherFirstMajor) ? -1 :
         0;
 
     /// <summary>
@@ -180,8 +180,7 @@ public static class SelfUpdate
             return null;
         }
         // Both suffixes are four characters, e.g. "Launcher.exe.new" gives "Launcher.exe".
-        var beside = file[..^4];
-        return beside;
+        return file[..^4];
     }
 
     public static string Staged(string current) => current + ".new";
@@ -221,13 +220,13 @@ public static class SelfUpdate
             }
             // Size and SHA-256 are checked on the file as read back from disk, not on what was
             // received.
-            using (var part2 = File.OpenRead(part))
+            using (var written = File.OpenRead(part))
             {
-                if (part2.Length != file.Size)
+                if (written.Length != file.Size)
                 {
                     throw new InvalidDataException("The new launcher is not the size its release says.");
                 }
-                if (Convert.ToHexStringLower(await SHA256.HashDataAsync(part2, cancel).ConfigureAwait(false)) != file.Sha256)
+                if (Convert.ToHexStringLower(await SHA256.HashDataAsync(written, cancel).ConfigureAwait(false)) != file.Sha256)
                 {
                     throw new InvalidDataException("The new launcher is not the file its release names (SHA-256).");
                 }
@@ -315,11 +314,11 @@ public static class SelfUpdate
             // Both reads start before the wait, so a full output pipe cannot stall the child short
             // of exiting.
             var read = process.StandardOutput.ReadToEndAsync(source.Token);
-            var die = process.StandardError.ReadToEndAsync(source.Token);
+            var error = process.StandardError.ReadToEndAsync(source.Token);
             var done = process.WaitForExitAsync(source.Token);
             await done.ConfigureAwait(false);
             await read.ConfigureAwait(false);
-            await die.ConfigureAwait(false);
+            await error.ConfigureAwait(false);
             // A pass needs exit code 0 and one output line that, trimmed, equals the check line
             // exactly.
             return process.ExitCode == 0 && (await read.ConfigureAwait(false)).Split(['\r', '\n']).Any(l => l.Trim() == CheckLine(tag));
