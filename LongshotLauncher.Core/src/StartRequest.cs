@@ -18,32 +18,32 @@ public sealed record StartRequest(StartKind Kind, string? Folder,
         var kind = StartKind.Window;
         string? folder = null;
         string? problem = null;
-        void Want(StartKind k, string? h)
+        void Want(StartKind k, string? given)
         {
             // Launch and Play do different things; asking for both at once is refused.
             if (kind != StartKind.Window && kind != k) problem ??= "--launch and --play go one at a time.";
             else kind = k;
-            folder = h ?? folder;
+            folder = given ?? folder;
         }
         var ignored = new List<string>();
         for (var i = 0; i < args.Count; i++)
         {
             var a = args[i];
             // An argument starting with "--" is never taken as a folder.
-            static bool IsFolder(string? h) => h != null && !h.StartsWith("--", StringComparison.Ordinal);
-            var h = i + 1 < args.Count ? args[i + 1] : null;
+            static bool IsFolder(string? arg) => arg != null && !arg.StartsWith("--", StringComparison.Ordinal);
+            var next = i + 1 < args.Count ? args[i + 1] : null;
             switch (a)
             {
                 case "--launch":
                     // The next argument is not consumed, so "--launch --play" still reads --play.
-                    if (!IsFolder(h)) { problem ??= a + " needs a game folder."; continue; }
-                    Want(StartKind.Launch, h);
+                    if (!IsFolder(next)) { problem ??= a + " needs a game folder."; continue; }
+                    Want(StartKind.Launch, next);
                     i++;
                     continue;
                 case "--play":
-                    var follows = IsFolder(h);
+                    var follows = IsFolder(next);
                     // --play without a folder keeps any folder given earlier.
-                    Want(StartKind.Play, follows ? h : null);
+                    Want(StartKind.Play, follows ? next : null);
                     if (!follows) continue;
                     i++;
                     continue;
