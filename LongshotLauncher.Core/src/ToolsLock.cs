@@ -48,7 +48,7 @@ public static class ToolsLock
             // The trimmed line is non-empty, so f[0] always exists; nine fields reach up to the
             // first url.
             if (f[0] != "tool" || f.Length < 9) throw new FormatException("Not a tools.lock line: " + line);
-            var name = f[1]; var s = f[3]; var sha = f[4]; var dest = f[6]; var from = f[7];
+            var name = f[1]; var forSystem = f[3]; var sha = f[4]; var dest = f[6]; var from = f[7];
             // Every line is checked before the system filter below, so a bad line for another
             // system still throws. Backslashes pass NameOk but are refused here. NumberStyles.None
             // refuses signs, spaces and separators, and an overflowing size fails TryParse and
@@ -58,16 +58,16 @@ public static class ToolsLock
                 || !long.TryParse(f[5], NumberStyles.None, CultureInfo.InvariantCulture, out var size) || size <= 0
                 || f.Skip(8).Any(u => !u.StartsWith("https://", StringComparison.Ordinal)))
                 throw new FormatException("A tools.lock line the builder does not accept: " + line);
-            if (s != system) continue;
+            if (forSystem != system) continue;
             // A dest of "bin/gcc/cc.exe" gives the folder "bin/gcc" and the name "cc.exe"; with no
             // slash the folder is ".".
             var slash = dest.LastIndexOf('/');
-            var d = slash < 0 ? "." : dest[..slash];
+            var folder = slash < 0 ? "." : dest[..slash];
             var rest = dest[(slash + 1)..];
             var mirrors = f.Skip(9).ToList();
             parts.Add(from == "-"
                 ? new Part(sha, size, dest, null, null, f[8], mirrors)
-                : new Part(sha, size, d, from, rest, f[8], mirrors));
+                : new Part(sha, size, folder, from, rest, f[8], mirrors));
         }
         return parts;
     }
