@@ -662,13 +662,13 @@ public static class SaveArchive
             Saves.CopyTree(unpacked.Folder, staged);
             if (keepSettings && holds)
             {
-                foreach (string slot in Directory.EnumerateDirectories(staged))
+                foreach (string profile in Directory.EnumerateDirectories(staged))
                 {
-                    string name = Path.GetFileName(slot);
+                    string name = Path.GetFileName(profile);
                     string old = Path.Combine(target, name, "option.sav");
                     if (File.Exists(old))
                     {
-                        File.Copy(old, Path.Combine(slot, "option.sav"), true);
+                        File.Copy(old, Path.Combine(profile, "option.sav"), true);
                     }
                 }
             }
