@@ -217,7 +217,9 @@ public sealed class SaveJobsTests : IDisposable
         var ask = Assert.IsType<DeleteViewModel>(main.Modal);
         Assert.Contains(Versions.Shown("nightly-41-0000abcd"), ask.DefaultText);
         ask.DeleteCommand.Execute(null);
-        await Until(() => main.Service.Registry.FindByFolder(first) is null);
+        // The delete runs on: the build leaves the list, then the new default is written.
+        await Until(() => main.Service.Registry.Default?.Folder == nightly);
+        Assert.Null(main.Service.Registry.FindByFolder(first));
         Assert.Equal(nightly, main.Service.Registry.Default?.Folder);
     }
 

@@ -7,9 +7,11 @@ using Avalonia.VisualTree;
 using LongshotLauncher.Core;
 using LongshotLauncher.ViewModels;
 
-// Every headless test shares the one session this starts: the real App, so App.axaml's resources,
-// styles and ViewLocator are the ones in play, drawn by Skia with the launcher's own fonts.
+// Every headless test shares the one session this starts, with one App and one UI thread for the whole run: the
+// real App, so App.axaml's resources, styles and ViewLocator are the ones in play, drawn by Skia with the launcher's
+// own fonts.
 [assembly: AvaloniaTestApplication(typeof(LongshotLauncher.Tests.HeadlessApp))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace LongshotLauncher.Tests;
 
