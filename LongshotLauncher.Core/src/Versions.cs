@@ -79,7 +79,7 @@ public static class Versions
     }
 
     /// <summary>The number and the eight-digit commit a pull request build's version names, or null for anything else.</summary>
-    public static (int Number, string Branch)? PullRequestOf(string? version)
+    public static (int Number, string Commit)? PullRequestOf(string? version)
     {
         if (version is null) return null;
         var match = PullRequestName.Match(version);
@@ -117,7 +117,7 @@ public static class Versions
             return $"Nightly {nightly.Groups[1].Value} · {nightly.Groups[2].Value}{nightly.Groups[3].Value}";
         var pull = PullRequestOf(version);
         if (pull is not null)
-            return $"PR #{pull.Value.Number.ToString(CultureInfo.InvariantCulture)} · {pull.Value.Branch}";
+            return $"PR #{pull.Value.Number.ToString(CultureInfo.InvariantCulture)} · {pull.Value.Commit}";
         return version;  // A release tag reads as itself.
     }
 

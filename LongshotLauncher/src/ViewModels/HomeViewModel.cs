@@ -413,7 +413,7 @@ public sealed class HomeViewModel : ViewModelBase
         TrackUpdateItem?.Update is not { } update
             ? ""
             : Versions.PullRequestOf(update) is { } pr
-                ? Tr.F("#{0} has a newer push: {1}", pr.Number, pr.Branch)
+                ? Tr.F("#{0} has a newer push: {1}", pr.Number, pr.Commit)
                 : Tr.F("{0} is out", Versions.Shown(update));
 
     public bool TrackUpdateIsPullRequest => TrackUpdateItem?.IsPullRequest ?? false;
