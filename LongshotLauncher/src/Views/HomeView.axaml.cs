@@ -12,7 +12,7 @@ namespace LongshotLauncher.Views;
 
 /// <summary>
 /// The home page: HomeView.axaml lays it out, and the code builds the parts it repeats: the
-/// builds list's rows (BuildVersionRow, in MorePanel.axaml.cs) and the version picker's items.
+/// builds list's rows (BuildVersionRow, in HomeView.VersionRow.cs) and the version picker's items.
 /// </summary>
 public sealed partial class HomeView : UserControl
 {
