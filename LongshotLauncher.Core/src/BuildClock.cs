@@ -195,20 +195,19 @@ public sealed class BuildClock
 			// Linking is given the least compile share of the reference time, scaled by this
 			// build's pace.
 			var remaining = BuildForecast.Seconds("compile", threads) * LeastCompile * PaceOf(p, stage);
-			if (linkingAt is { } at) { var idle = last - at; return CountDown(remaining, idle.TotalSeconds); }
+			if (linkingAt is { } at) return CountDown(remaining, (last - at).TotalSeconds);
 			if (p.Eta is { } eta)
 			{
 				var idle = last - etaAt;
 				// While the build's own estimate hasn't run out, linking is added on top of it.
 				if (idle.TotalSeconds <= eta) return eta - idle.TotalSeconds + remaining;
-				if (Moving() is { } pace) { var since = last - sampledAt; return CountDown(pace + remaining, since.TotalSeconds); }
+				if (Moving() is { } pace) return CountDown(pace + remaining, (last - sampledAt).TotalSeconds);
 				return CountDown(remaining, idle.TotalSeconds - eta);
 			}
 		}
 		// Otherwise by the stage's own pace, or its expected time while that is unknown.
 		if (Moving() is not { } rate) return CountDown(reference, RunningSeconds);
-		var since2 = last - sampledAt;
-		return CountDown(rate, since2.TotalSeconds);
+		return CountDown(rate, (last - sampledAt).TotalSeconds);
 	}
 
 	// Counts a figure down, never below three seconds; once it is overdue by more than

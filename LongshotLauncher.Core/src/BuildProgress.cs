@@ -200,13 +200,13 @@ public sealed class BuildProgress
   // The download's own fraction, handed over instead of read off the build's lines.
   public void Download(double fraction)
   {
-    var s = stages.FirstOrDefault(s => s.Id == "download");
-    if (s is null) return; // no download stage in this build
+    var download = stages.FirstOrDefault(s => s.Id == "download");
+    if (download is null) return; // no download stage in this build
     // Fractions that arrive before the stage line begin the stage themselves.
-    if (!ReferenceEquals(current, s)) Begin("download");
-    Report(s, fraction);
+    if (!ReferenceEquals(current, download)) Begin("download");
+    Report(download, fraction);
     // A fraction of 1 or more ends the stage without waiting for the next one.
-    if (fraction >= 1) End(s, Now());
+    if (fraction >= 1) End(download, Now());
   }
 
   // The fraction only ever grows.
@@ -384,12 +384,12 @@ public sealed class BuildProgress
 
   private void Note()
   {
-    var c = stages.FirstOrDefault(s => s.Id == "compile");
+    var compile = stages.FirstOrDefault(s => s.Id == "compile");
     // Nothing is noted until a plan line has given both counts.
-    if (c is null || FilesChanged is not int changed || FilesTotal is not int total) return;
+    if (compile is null || FilesChanged is not int changed || FilesTotal is not int total) return;
     // Example: "12 of 40 changed files" when 40 of 100 files need a compile; plain "files" when
     // all of them do.
-    c.Note = changed == 0 ? "Everything is already built"
+    compile.Note = changed == 0 ? "Everything is already built"
       : changed >= total ? $"{FilesCompiled} of {changed} files"
       : $"{FilesCompiled} of {changed} changed files";
   }

@@ -129,11 +129,11 @@ public sealed class BuildRegistry
                 // name is carried along. With was = /old/Longshot and here = /new/Longshot,
                 // /old/Longshot/builds/a becomes /new/Longshot/builds/a, but only when the new
                 // place exists and the old one does not.
-                string? rb(string? p) => Rebased(p, Path.GetDirectoryName(was), Path.GetDirectoryName(here));
-                if (rb(b.Folder) is { } f) { b.Folder = f; changed = true; }
-                if (rb(b.Nup) is { } n) { b.Nup = n; changed = true; }
-                if (rb(b.Romfs) is { } r) { b.Romfs = r; changed = true; }
-                if (rb(b.Exefs) is { } e) { b.Exefs = e; changed = true; }
+                string? Rehomed(string? p) => Rebased(p, Path.GetDirectoryName(was), Path.GetDirectoryName(here));
+                if (Rehomed(b.Folder) is { } f) { b.Folder = f; changed = true; }
+                if (Rehomed(b.Nup) is { } n) { b.Nup = n; changed = true; }
+                if (Rehomed(b.Romfs) is { } r) { b.Romfs = r; changed = true; }
+                if (Rehomed(b.Exefs) is { } e) { b.Exefs = e; changed = true; }
             }
         }
         // Records are only changed in memory; Save must be called to keep them.
@@ -222,12 +222,12 @@ public sealed class BuildRegistry
     {
         try
         {
-            var track = Path.Combine(folder, ".longshot_romfs");
-            // All three marks must be present, and the track file's text, trimmed, must equal the
+            var romfsMark = Path.Combine(folder, ".longshot_romfs");
+            // All three marks must be present, and the romfs mark's text, trimmed, must equal the
             // stamp exactly.
             return Directory.Exists(Path.Combine(folder, "romfs"))
                 && Directory.Exists(Path.Combine(folder, ".longshot_exefs"))
-                && File.Exists(track) && File.ReadAllText(track).Trim() == stamp;
+                && File.Exists(romfsMark) && File.ReadAllText(romfsMark).Trim() == stamp;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { return false; }
     }

@@ -118,16 +118,16 @@ public sealed class CdnFetcher(IFetcher inner, bool enabled = true): IFetcher
             return urls.Where(u => !u.StartsWith(Cdn + "/", StringComparison.Ordinal)
                                    || !urls.Contains(Origin + u[Cdn.Length..]))
                 .Select(Direct).ToList();
-        var o = new List<string>();
+        var tries = new List<string>();
         foreach (var u in urls)
         {
-            var c = CdnOf(u);
+            var edge = CdnOf(u);
             // The edge URL comes just before its origin URL. It is skipped when the caller already
             // lists it, so the caller's place for it is kept.
-            if (c != null && !o.Contains(c) && !urls.Contains(c)) o.Add(c);
-            if (!o.Contains(Direct(u))) o.Add(Direct(u));
+            if (edge != null && !tries.Contains(edge) && !urls.Contains(edge)) tries.Add(edge);
+            if (!tries.Contains(Direct(u))) tries.Add(Direct(u));
         }
-        return o;
+        return tries;
     }
 
     /// <summary>The fetcher underneath this one, for peeling seams off again.</summary>

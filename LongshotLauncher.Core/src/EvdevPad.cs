@@ -126,6 +126,6 @@ public sealed class EvdevPad
         if (high < 0) return false;
 
         // A word that fails to parse as hex counts as not a gamepad.
-        return ulong.TryParse(words[high], NumberStyles.HexNumber, null, out var a) && (a >> 48 & 1) == 1;
+        return ulong.TryParse(words[high], NumberStyles.HexNumber, null, out var word) && (word >> 48 & 1) == 1;
     }
 }

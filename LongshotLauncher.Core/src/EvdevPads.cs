@@ -121,15 +121,15 @@ public sealed partial class EvdevPads : IPadSource, IDisposable
             if (devices.ContainsKey(node) || skipped.Contains(node)) continue;
 
             // sysfs describes each node, so a node is judged before it is opened.
-            var device = Path.Combine(sysfs, Path.GetFileName(node), "device");
+            var sysfsDevice = Path.Combine(sysfs, Path.GetFileName(node), "device");
 
             try
             {
-                if (!EvdevPad.IsGamepad(File.ReadAllText(Path.Combine(device, "capabilities", "key")))) { skipped.Add(node); continue; }
+                if (!EvdevPad.IsGamepad(File.ReadAllText(Path.Combine(sysfsDevice, "capabilities", "key")))) { skipped.Add(node); continue; }
 
                 // A vendor or product file that is not hex throws FormatException, and the node is
                 // skipped.
-                if (!filter.Allows(Hex(Path.Combine(device, "id", "vendor")), Hex(Path.Combine(device, "id", "product")))) { skipped.Add(node); continue; }
+                if (!filter.Allows(Hex(Path.Combine(sysfsDevice, "id", "vendor")), Hex(Path.Combine(sysfsDevice, "id", "product")))) { skipped.Add(node); continue; }
 
                 // FileShare.ReadWrite: games and other programs hold this node open too.
                 var stream = new FileStream(node, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 0);
@@ -143,12 +143,12 @@ public sealed partial class EvdevPads : IPadSource, IDisposable
                 foreach (ushort code in new ushort[] { EvdevPad.AbsX, EvdevPad.AbsY, EvdevPad.AbsRy })
                     ranges[code] = AbsRange(fd, code);
 
-                var dev = new Device { Stream = stream, Pad = new EvdevPad(a => ranges.TryGetValue(a, out var r) ? r : (-1, 1)) };
+                var device = new Device { Stream = stream, Pad = new EvdevPad(a => ranges.TryGetValue(a, out var r) ? r : (-1, 1)) };
 
                 // The device is registered before its thread starts, so it is part of the next
                 // Read.
-                devices[node] = dev;
-                new Thread(() => Pump(dev)) { IsBackground = true, Name = $"controller {Path.GetFileName(node)}" }.Start();
+                devices[node] = device;
+                new Thread(() => Pump(device)) { IsBackground = true, Name = $"controller {Path.GetFileName(node)}" }.Start();
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or FormatException)
             {

@@ -60,7 +60,7 @@ public static class GameFiles
     {
         Func<string, string?> getenv = Environment.GetEnvironmentVariable;
         string home = LauncherHome.Home(getenv);
-        (string, string)[] places = platform == Platform.Windows
+        (string Folder, string Where)[] places = platform == Platform.Windows
             ?
             [
                 (Path.Combine(home, "Downloads"), "Downloads"),
@@ -76,8 +76,8 @@ public static class GameFiles
                 (Path.Combine(home, "Documents"), "Documents"),
                 (Path.Combine(new SaveEnvironment(platform, getenv).Data, "nx2navi"), Saves.Nx2navi.Display),
             ];
-        return [.. places.Where(p => p.Item1.Length > 0 && Directory.Exists(p.Item1))
-            .DistinctBy(p => Path.GetFullPath(p.Item1))];
+        return [.. places.Where(p => p.Folder.Length > 0 && Directory.Exists(p.Folder))
+            .DistinctBy(p => Path.GetFullPath(p.Folder))];
     }
 
     /// <summary>The game files in the places and the folders below them, each once, in the places' order. A folder

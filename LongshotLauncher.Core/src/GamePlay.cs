@@ -13,7 +13,7 @@ public static class GamePlay
     /// without the ones the launcher doesn't want; never an update check when run from the launcher
     /// </summary>
     public static Dictionary<string, string> Environment(Platform platform, IReadOnlyDictionary<string, string> current,
-                                                          int intelCompiles = 0, bool intelLongerLimits = false)
+                                                          int intelCompiles = IntelCompilesAuto, bool intelLongerLimits = false)
     {
         // names are matched ignoring case on Windows and exactly elsewhere; off Windows
         // LONGSHOT_NFC_DIR is kept although it has a dropped prefix, and LD_LIBRARY_PATH always
@@ -61,7 +61,7 @@ public static class GamePlay
     /// </summary>
     public static ProcessStartInfo StartInfo(string folder, Platform platform,
                                              IReadOnlyDictionary<string, string>? current = null,
-                                             string? user = null, int intelCompiles = 0, bool intelLongerLimits = false)
+                                             string? user = null, int intelCompiles = IntelCompilesAuto, bool intelLongerLimits = false)
     {
         // a variable with no value comes through as ""
         current ??= System.Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()

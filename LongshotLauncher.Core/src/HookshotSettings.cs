@@ -256,8 +256,8 @@ public static class HookshotSettings
         // A custom options path changes only where the file is written. Its backup is still named
         // longshot_options.ini.
         if (optionsFile is not null) paths["longshot_options.ini"] = Path.GetFullPath(optionsFile);
-        var previous = TargetFiles.Select(n => (Name: n, bytes: ReadFile(paths[n], true)))
-            .Where(f => f.bytes is not null).ToDictionary(f => f.Name, f => f.bytes!, StringComparer.Ordinal);
+        var previous = TargetFiles.Select(n => (Name: n, Bytes: ReadFile(paths[n], true)))
+            .Where(f => f.Bytes is not null).ToDictionary(f => f.Name, f => f.Bytes!, StringComparer.Ordinal);
         Dictionary<string, byte[]> writes = new(StringComparer.Ordinal);
         if (found.Options is not null)
         {

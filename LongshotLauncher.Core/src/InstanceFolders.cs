@@ -58,7 +58,7 @@ public static class InstanceFolders
     /// <summary>
     /// Whether <paramref name="name"/>, without a number in brackets after it, is a build track's name or Longshot's.
     /// </summary>
-    public static bool TrackName(string name)
+    public static bool IsTrackName(string name)
     {
         string? unnumbered = Base(name);
         // == is an ordinal, case-sensitive match, so "longshot" is not Longshot's name.
@@ -95,7 +95,7 @@ public static class InstanceFolders
         string? track = Parent(folder);
         // A folder straight under a root has the root as its track, and the root's name is empty,
         // so it is never a track's.
-        if (track is null || !TrackName(Name(track)!))
+        if (track is null || !IsTrackName(Name(track)!))
         {
             return false;
         }
@@ -158,7 +158,7 @@ public static class InstanceFolders
                 // The walk goes only one level down, and only into track-named folders. It skips a
                 // track-named folder that is itself a game's, and one that is a link, which would
                 // list folders from somewhere else.
-                if (TrackName(Name(top)!) && !GameFolder.IsGameFolder(top, platform) && new DirectoryInfo(top).LinkTarget is null)
+                if (IsTrackName(Name(top)!) && !GameFolder.IsGameFolder(top, platform) && new DirectoryInfo(top).LinkTarget is null)
                 {
                     try
                     {
@@ -188,7 +188,7 @@ public static class InstanceFolders
         List<string> keep = (kept ?? []).ToList();
         List<BuildEntry> old = registry.Builds
             .Where(b => Directory.Exists(b.Folder) && Parent(b.Folder) is { } f && BuildRegistry.SameFolder(f, buildsFolder) && !keep.Any(k => BuildRegistry.SameFolder(k, b.Folder)))
-            .OrderBy(b => !TrackName(Name(b.Folder)!) ? 1 : 0)
+            .OrderBy(b => !IsTrackName(Name(b.Folder)!) ? 1 : 0)
             .ThenBy(b => b.Folder, StringComparer.Ordinal)
             .ToList();
         List<string> planned = new();
@@ -420,7 +420,7 @@ public static class InstanceFolders
         }
 
         // A track's folder left empty by the move goes too; any other folder stays.
-        if (emptied is not null && TrackName(Name(emptied)!))
+        if (emptied is not null && IsTrackName(Name(emptied)!))
         {
             TryDeleteEmpty(emptied, Parent(emptied)!);
         }

@@ -12,7 +12,7 @@ namespace LongshotLauncher.Core;
 public sealed class LauncherSettings
 {
     /// <summary>What a track or version folder is called when its channel or version is none a folder can be named
-    /// by; <see cref="InstanceFolders.TrackName"/> takes it for a track's.</summary>
+    /// by; <see cref="InstanceFolders.IsTrackName"/> takes it for a track's.</summary>
     private const string Unnamed = "Longshot";
 
     // --- Where things go ---------------------------------------------

@@ -70,7 +70,7 @@ public static class NfcReader
         var command = new byte[Header + data.Length];
         command[0] = 0x01;
         command[1] = 0x91;
-        command[2] = (byte)(sub == 0x15 ? 0x01 : 0x00);
+        command[2] = (byte)(sub == SubBuffer ? 0x01 : 0x00);
         command[3] = sub;
         // The length takes one byte, so data must stay under 256 bytes. The longest data sent here
         // is the read's 19 bytes, which makes a 27-byte command.
@@ -106,10 +106,10 @@ public static class NfcReader
         var type = data[0];
         // Any other type reports error 0, and so does a type 7 answer with nothing after its type
         // byte.
-        var error = type is 0x07 && data.Length > 1 ? data[1] : 0;
+        var error = type is NfcReaderState.Failed && data.Length > 1 ? data[1] : 0;
         // The 7 bytes are taken only when the data holds at least 16 bytes and its bytes 4, 5 and
         // 8 are 1, 1 and 7. Otherwise the third value is null.
-        byte[]? uid = type is 0x04 or 0x09 && data.Length >= 16 && data[4] == 0x01 && data[5] == 0x01 && data[8] == 0x07
+        byte[]? uid = type is NfcReaderState.ReadDone or NfcReaderState.Found && data.Length >= 16 && data[4] == 0x01 && data[5] == 0x01 && data[8] == 0x07
             ? data.Slice(9, 7).ToArray()
             : null;
 

@@ -148,18 +148,18 @@ public sealed record OtherLauncher(string Home, bool Installed,
 
         try
         {
-            string f = System.IO.Path.GetFullPath(folder);
-            if (!System.IO.Directory.Exists(f))
+            string full = System.IO.Path.GetFullPath(folder);
+            if (!System.IO.Directory.Exists(full))
             {
                 return [];
             }
 
-            if (GameFolder.IsGameFolder(f, platform))
+            if (GameFolder.IsGameFolder(full, platform))
             {
-                return Built(f) ? [f] : [];
+                return Built(full) ? [full] : [];
             }
 
-            return InstanceFolders.Folders(f, platform)
+            return InstanceFolders.Folders(full, platform)
                 .Where(d => new System.IO.DirectoryInfo(d).LinkTarget is null && Built(d))
                 .ToList();
         }

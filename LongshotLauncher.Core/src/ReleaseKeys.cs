@@ -100,9 +100,9 @@ public static class SignedSums
         if (keys.Count == 0)
             throw new InvalidDataException("This launcher trusts no release key yet, so it takes no release.");
 
-        byte[] s;
+        byte[] signature;
         // Trimming lets a .sig file end in a newline.
-        try { s = Convert.FromBase64String(sig.Trim()); }
+        try { signature = Convert.FromBase64String(sig.Trim()); }
         catch (FormatException e) { throw new InvalidDataException("SHA256SUMS.sig cannot be read.", e); }
 
         bool signed = false;
@@ -112,7 +112,7 @@ public static class SignedSums
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportSubjectPublicKeyInfo(key.Spki, out _);
             // Only a DER-sequence signature is accepted. A raw r||s signature does not verify.
-            if (ecdsa.VerifyData(sums, s, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
+            if (ecdsa.VerifyData(sums, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
             { signed = true; break; }
         }
         if (signed is false)

@@ -187,7 +187,7 @@ public sealed class Releases(
 
         // These caps match SignedSums.Open's own limits of 1 MiB and 4096. The bytes are only
         // believed once the signature over them checks out.
-        byte[] sumBytes = await ReleaseManifest.FetchUncheckedAsync(Fetcher, sums.Url, 1 << 20, cancel).ConfigureAwait(false);
+        byte[] sumBytes = await ReleaseManifest.FetchUncheckedAsync(Fetcher, sums.Url, SignedSums.MaxBytes, cancel).ConfigureAwait(false);
         byte[] sigBytes = await ReleaseManifest.FetchUncheckedAsync(Fetcher, sig.Url, 4096, cancel).ConfigureAwait(false);
         // The signature file is base64, so ASCII is enough.
         string sigText = System.Text.Encoding.ASCII.GetString(sigBytes);

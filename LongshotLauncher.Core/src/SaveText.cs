@@ -40,17 +40,17 @@ public static class SaveText
         // Brought in: slots neither already in the shared set nor left out of it. Left slots split
         // into those with no free slot and older differing copies.
         var brought = g.Slots.Where(s => !s.Shared && !s.Left).ToList();
-        var moved = g.Slots.Where(s => s.Left && !s.Older).ToList();
+        var noFreeSlot = g.Slots.Where(s => s.Left && !s.Older).ToList();
         var older = g.Slots.Where(s => s.Left && s.Older).ToList();
         // The plain case: nothing was shared before, nothing was left behind, and every slot came
         // unrenumbered from the save played last, so one sentence tells it all.
-        if (!g.WasShared && moved.Count == 0 && older.Count == 0 && brought.All(s => s.From == g.From && s.MovedTo == null))
+        if (!g.WasShared && noFreeSlot.Count == 0 && older.Count == 0 && brought.All(s => s.From == g.From && s.MovedTo == null))
             return Tr.F("Every Longshot version now uses the same saves: the newest, from {0}. All of them are backed up in {1}.", Path(g.From), g.Backup);
         // Nothing brought and nothing left out means the shared set already held everything.
-        if (brought.Count == 0 && moved.Count == 0 && older.Count == 0)
+        if (brought.Count == 0 && noFreeSlot.Count == 0 && older.Count == 0)
             return Tr.F("Every Longshot version now uses the same saves: the shared ones, which already held everything the other folders had. All of them are backed up in {0}.", g.Backup);
         // Profiles are named only when the slots named come from more than one of them.
-        var profiles = brought.Concat(moved).Concat(older).Select(s => s.Profile).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1;
+        var manyProfiles = brought.Concat(noFreeSlot).Concat(older).Select(s => s.Profile).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1;
         // Aggregate without a seed throws on an empty list; each list is joined only after its
         // count was checked. Three names give "a, b, c" through the translatable "{0}, {1}".
         static string List(IEnumerable<string> items) => items.Aggregate((h, i) => Tr.F("{0}, {1}", h, i));
@@ -60,8 +60,8 @@ public static class SaveText
                 ? Tr.F("Every Longshot version now uses the same saves, and these were brought in: {0}. All of them, as they were before, are backed up in {1}.", List(brought.Select(Name)), g.Backup)
                 : Tr.F("Every Longshot version now uses the shared saves. All of them, as they were before, are backed up in {0}.", g.Backup),
         };
-        if (moved.Count > 0)
-            notes.Add(Tr.F("No slot was free for {0}, so it is only in that backup.", List(moved.Select(Name))));
+        if (noFreeSlot.Count > 0)
+            notes.Add(Tr.F("No slot was free for {0}, so it is only in that backup.", List(noFreeSlot.Select(Name))));
         if (older.Count > 0)
             notes.Add(Tr.F("Older copies that differ from the slot kept are only in that backup: {0}.", List(older.Select(Name))));
         if (!g.WasShared)
@@ -75,7 +75,7 @@ public static class SaveText
             var slot = s.MovedTo is { } to
                 ? Tr.F("slot {0} from {1} as slot {2}", Number(s.Slot), Path(s.From), Number(to))
                 : Tr.F("slot {0} from {1}", Number(s.Slot), Path(s.From));
-            return profiles ? Tr.F("{0} (profile {1})", slot, s.Profile) : slot;
+            return manyProfiles ? Tr.F("{0} (profile {1})", slot, s.Profile) : slot;
         }
     }
 

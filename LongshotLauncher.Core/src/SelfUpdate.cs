@@ -315,8 +315,7 @@ public static class SelfUpdate
             // of exiting.
             var read = process.StandardOutput.ReadToEndAsync(source.Token);
             var error = process.StandardError.ReadToEndAsync(source.Token);
-            var done = process.WaitForExitAsync(source.Token);
-            await done.ConfigureAwait(false);
+            await process.WaitForExitAsync(source.Token).ConfigureAwait(false);
             await read.ConfigureAwait(false);
             await error.ConfigureAwait(false);
             // A pass needs exit code 0 and one output line that, trimmed, equals the check line

@@ -34,8 +34,8 @@ public static class ToolsSource
 
         var list = await releases.ToolsListAsync(tag, cancel).ConfigureAwait(false);
         // Parts of 3 and 5 bytes give a total of 8; an empty list gives 0, which reads as unknown.
-        var t = list.Parts.Sum(p => p.Size);
-        progress?.Invoke(new(0, t));
-        return await chains.InstallAsync(list, p => progress?.Invoke(new(p.Fraction, t)), cancel).ConfigureAwait(false);
+        var total = list.Parts.Sum(p => p.Size);
+        progress?.Invoke(new(0, total));
+        return await chains.InstallAsync(list, p => progress?.Invoke(new(p.Fraction, total)), cancel).ConfigureAwait(false);
     }
 }

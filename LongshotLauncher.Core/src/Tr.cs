@@ -180,12 +180,12 @@ public static class Tr
 		// catalog in the chain supplies the forms.
 		var category = PluralOf(current, count);
 		foreach (var cat in chain)
-			if (cat is { Plurals: var forms } && forms.TryGetValue(other, out var of))
+			if (cat is { Plurals: var plurals } && plurals.TryGetValue(other, out var forms))
 			{
 				// Plurals are keyed by the English "other" form. The first catalog holding that
 				// key answers. If it has neither the category nor "other", the English forms are
 				// used, not a less specific catalog.
-				if ((of.GetValueOrDefault(category) ?? of.GetValueOrDefault("other")) is not { } template) break;
+				if ((forms.GetValueOrDefault(category) ?? forms.GetValueOrDefault("other")) is not { } template) break;
 				try { return string.Format(CultureInfo.InvariantCulture, template, values); }
 				catch (FormatException) { break; } // the English form below still renders
 			}
