@@ -64,10 +64,10 @@ namespace LongshotLauncher
             var vm = new MainViewModel(launcher, Program.Start);
             if (Program.Recovered is { } recovered)
                 vm.Home.Notice = vm.Home.Notice is null ? recovered : vm.Home.Notice + "\n" + recovered;
-            var saved = LauncherService.GatherSaid(launcher.GatherSaves());
-            if (saved is not null)
+            var said = LauncherService.GatherSaid(launcher.GatherSaves());
+            if (said is not null)
             {
-                vm.Home.Notice = vm.Home.Notice is null ? saved : vm.Home.Notice + "\n" + saved;
+                vm.Home.Notice = vm.Home.Notice is null ? said : vm.Home.Notice + "\n" + said;
                 vm.Home.Refresh();
             }
             var window = new MainWindow { DataContext = vm };

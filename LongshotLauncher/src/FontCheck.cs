@@ -56,7 +56,7 @@ namespace LongshotLauncher
                 int length = SearchPathW(null, "DWriteCore.dll", null, buffer.Capacity, buffer, IntPtr.Zero);
                 // SearchPathW returns 0 when nothing is found and the needed size when the buffer
                 // is too small, so only a length under the capacity holds a whole path.
-                if (length > 0 && length < 1024)
+                if (length > 0 && length < buffer.Capacity)
                     strayDWriteCore = buffer.ToString();
             }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)

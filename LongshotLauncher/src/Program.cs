@@ -380,7 +380,7 @@ internal static class Program
     /// </summary>
     static void OpenLog(bool roll = true, string file = "launcher.log")
     {
-        string side = Layout.Kind switch
+        string kind = Layout.Kind switch
         {
             LauncherKind.Installed => "installed",
             LauncherKind.Portable => "portable",
@@ -388,7 +388,7 @@ internal static class Program
         };
         LauncherLog.OpenFile(
             Home.Logs,
-            $"Longshot Launcher {SelfUpdate.OwnTag()} ({side}) started; {BugReport.System()}; home {Home.Root}"
+            $"Longshot Launcher {SelfUpdate.OwnTag()} ({kind}) started; {BugReport.System()}; home {Home.Root}"
             + (Args.Count > 0 ? $"; arguments: {string.Join(" ", Args)}" : ""),
             file: file,
             roll: roll);

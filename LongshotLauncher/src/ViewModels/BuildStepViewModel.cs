@@ -127,11 +127,9 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
             // Saving the cache has no estimate of its own.
             if (progress.Current == "shaders" && progress.ShaderTiming is { Saving: true })
                 return Tr.T("Saving the pipeline cache");
-            double? left = clock.SecondsLeft(progress);
-            if (left is double seconds)
+            if (clock.SecondsLeft(progress) is double seconds)
                 return Tr.F("{0} left", Durations.About(seconds));
-            double? before = clock.SecondsBeforeShaders(progress);
-            return before is double soon
+            return clock.SecondsBeforeShaders(progress) is double soon
                 ? Tr.F("{0} left before shaders", Durations.About(soon))
                 : Tr.T("Working out the time left");
         }
@@ -606,8 +604,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
                         : stage.Id == "shaders" && fraction == 0 ? ""
                         : $"{(int)(fraction * 100)}%");
                     row.Time = spent is { } took ? Durations.Clock(took) : "";
-                    var estimate = clock.Estimate(progress, stage);
-                    row.TimeFaint = estimate is { } e ? " / " + Durations.Roughly(e) : "";
+                    row.TimeFaint = clock.Estimate(progress, stage) is { } estimate ? " / " + Durations.Roughly(estimate) : "";
                     break;
                 case StageState.Skipped:
                     row.State = "skip";
@@ -619,8 +616,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
                     row.State = progress.Error is not null && progress.Current == stage.Id ? "fail" : "wait";
                     row.Detail = "";
                     row.Time = "";
-                    var est = clock.Estimate(progress, stage);
-                    row.TimeFaint = est is { } e2 ? Durations.Roughly(e2) : "";
+                    row.TimeFaint = clock.Estimate(progress, stage) is { } expected ? Durations.Roughly(expected) : "";
                     break;
             }
         }
@@ -700,9 +696,9 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
         { saveError = Tr.F("The list of builds could not be saved: {0}", e.Message); }
 
         // On Linux the user's copy goes in beside the game's files.
-        if (fsr && job.Main.Linux && settings.FsrLibraryPath is { } fslib)
+        if (fsr && job.Main.Linux && settings.FsrLibraryPath is { } library)
         {
-            try { log.Add("AMD FSR 4: your library copied to " + FsrLibrary.Install(fslib, job.InstallDir)); }
+            try { log.Add("AMD FSR 4: your library copied to " + FsrLibrary.Install(library, job.InstallDir)); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
             {
                 log.Add("AMD FSR 4: your library was not copied: " + e.Message);

@@ -17,24 +17,24 @@ namespace LongshotLauncher.ViewModels;
 /// </summary>
 public sealed class StopBuildViewModel : ViewModelBase
 {
-    private readonly BuildStepViewModel Step;
+    private readonly BuildStepViewModel build;
 
     public StopBuildViewModel(BuildStepViewModel build)
     {
-        Step = build;
+        this.build = build;
         // The build keeps running while the question shows; Keep only closes the question.
-        KeepCommand = new Command(() => Step.Job.Main.Modal = null);
+        KeepCommand = new Command(() => build.Job.Main.Modal = null);
         StopCommand = new Command(() =>
         {
             // The question is closed before Stop is called.
-            Step.Job.Main.Modal = null;
-            Step.Stop();
+            build.Job.Main.Modal = null;
+            build.Stop();
         });
     }
 
     public string Sub => Tr.F(
         "The tools and the files read so far are kept, so building {0} again starts faster.",
-        Step.Job.Shown);
+        build.Job.Shown);
 
     public Command KeepCommand { get; }
 
@@ -365,8 +365,7 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
     {
         get
         {
-            var lines = build.Log.Tail(LogLevel.Info, null, 6);
-            return string.Join("\n", lines);
+            return string.Join("\n", build.Log.Tail(LogLevel.Info, null, 6));
         }
     }
 

@@ -84,7 +84,7 @@ public sealed class ChannelPickerViewModel : ViewModelBase
         {
             this.owner = owner;
             Id = id;
-            nameStored = name;
+            this.name = name;
             About = about;
             this.version = version;
             Have = have;
@@ -94,9 +94,9 @@ public sealed class ChannelPickerViewModel : ViewModelBase
         /// <summary>
         /// The untranslated text is kept and translated on each read.
         /// </summary>
-        public string Name => Tr.T(nameStored);
+        public string Name => Tr.T(name);
 
-        private readonly string nameStored;
+        private readonly string name;
 
         public string About { get; }
         public string Version => version == null ? Tr.T("Not found") : Versions.Shown(version);

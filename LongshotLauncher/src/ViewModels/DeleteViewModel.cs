@@ -79,7 +79,6 @@ public sealed class DeleteViewModel : ViewModelBase
                 // The deleting mark is cleared in the finally block, even when DeleteGame throws.
                 Main.Home.Deleting(entry, true);
                 DeletedGame removed;
-                string? said;
                 try
                 {
                     // The delete runs off the UI thread.
@@ -89,7 +88,7 @@ public sealed class DeleteViewModel : ViewModelBase
                 {
                     Main.Home.Deleting(entry, false);
                 }
-                if ((said = removed.Said()) != null) Main.Home.Notice = said;
+                if (removed.Said() is { } said) Main.Home.Notice = said;
                 // When nothing was deleted, the entry stays registered.
                 if (!removed.Deleted)
                 {

@@ -66,9 +66,9 @@ public sealed class FreeSpaceViewModel : ViewModelBase {
     /// <summary>The build groups that take space, with their sizes.</summary>
     public IReadOnlyList<Part> Parts => groups == null
         ? []
-        : Disk.WorkGroups.Select((g, i) => (g, groups[i])).Where(p => p.Item2 > 0)
+        : Disk.WorkGroups.Select((g, i) => (g, Bytes: groups[i])).Where(p => p.Bytes > 0)
             .Select(p => new Part(Tr.T(p.g.Name), Tr.T(p.g.About),
-                Durations.Size(p.Item2))).ToList();
+                Durations.Size(p.Bytes))).ToList();
 
     /// <summary>False when every build folder is empty.</summary>
     public bool HasParts => WorkTotal > 0;

@@ -332,14 +332,14 @@ public sealed class HomeViewModel : ViewModelBase
         { Action: PickAction.Replace, Build: { } replaceBuild } p when IsPullRequestTrack =>
             Tr.F(
                 "{0} is built from its source on this PC, in place of {1}, in its folder.",
-                Versions.Shown(p.Version), replaceBuild.Version is { } pv ? Versions.Shown(pv) : replaceBuild.Name),
+                Versions.Shown(p.Version), replaceBuild.Version is { } version ? Versions.Shown(version) : replaceBuild.Name),
         { Action: PickAction.Replace, Build: { } replaceBuild } p =>
             Tr.F(
                 p.Older
                     ? "{0} is built in place of {1}, in its folder. Update brings the newest back whenever you want it."
                     : "{0} is built in place of {1}, in its folder.",
                 Versions.Shown(p.Version),
-                replaceBuild.Version is { } rv ? Versions.Shown(rv) : replaceBuild.Name),
+                replaceBuild.Version is { } version ? Versions.Shown(version) : replaceBuild.Name),
         { Action: PickAction.Build } when IsPullRequestTrack =>
             Tr.T("Built from its source on this PC, in about 15 to 30 minutes, with the newest nightly's tools."),
         { Action: PickAction.Build } =>

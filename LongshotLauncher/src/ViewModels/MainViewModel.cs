@@ -69,15 +69,15 @@ public sealed class MainViewModel : ViewModelBase
         foreach (var b in Service.Registry.Builds)
         {
             // A build folder with no entry counts as 0, so none of its logs has been seen yet.
-            var f = CrashCheck.Find(b.Folder, s.SeenCrashLogs.GetValueOrDefault(b.Folder, 0), wanted, gpu);
-            if (f is null) continue;
+            var crash = CrashCheck.Find(b.Folder, s.SeenCrashLogs.GetValueOrDefault(b.Folder, 0), wanted, gpu);
+            if (crash is null) continue;
             // The crash log's write time is remembered so the same crash is not offered again, and
             // it is saved before the page is shown.
-            s.SeenCrashLogs[b.Folder] = f.WriteTicks;
+            s.SeenCrashLogs[b.Folder] = crash.WriteTicks;
             SaveSettingsQuietly();
             // This sets the field rather than Page, so no change is raised. Its only caller here
             // is the constructor.
-            page = new ProblemPageViewModel(this, f.Problem, ShowHome, crashed: true);
+            page = new ProblemPageViewModel(this, crash.Problem, ShowHome, crashed: true);
             // Only the first build with a new crash is offered. The others keep their seen times
             // and can be offered on a later check.
             return;

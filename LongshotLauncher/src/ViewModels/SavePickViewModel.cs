@@ -310,10 +310,10 @@ public sealed class SavesConfirmViewModel : ViewModelBase
                     To.Slots.Count == 0 ? T("nothing saved yet") : SaveText.Long(To.Slots, DateTime.Now));
             // Keeping the settings means option.sav is never named as replaced, whatever the
             // source holds.
-            bool a = FromHas("account.sav"), o = !Op.KeepSettings && FromHas("option.sav");
-            return a && o ? F("Replaced in {0}: {1}, its account.sav, and its game settings (option.sav).", To.Name, ToSaves)
-                 : a ? F("Replaced in {0}: {1} and its account.sav. Its game settings (option.sav) stay as they are.", To.Name, ToSaves)
-                 : o ? F("Replaced in {0}: {1} and its game settings (option.sav). Its account.sav stays as it is.", To.Name, ToSaves)
+            bool account = FromHas("account.sav"), option = !Op.KeepSettings && FromHas("option.sav");
+            return account && option ? F("Replaced in {0}: {1}, its account.sav, and its game settings (option.sav).", To.Name, ToSaves)
+                 : account ? F("Replaced in {0}: {1} and its account.sav. Its game settings (option.sav) stay as they are.", To.Name, ToSaves)
+                 : option ? F("Replaced in {0}: {1} and its game settings (option.sav). Its account.sav stays as it is.", To.Name, ToSaves)
                  :     F("Replaced in {0}: {1}. Its account.sav and its game settings (option.sav) stay as they are.", To.Name, ToSaves);
         }
     }

@@ -13,9 +13,8 @@ public static class ShownPath {
         if (string.IsNullOrEmpty(path) || OperatingSystem.IsWindows()) return path ?? "";
         // GetFolderPath is what GUI programs use on every platform, so a $HOME that differs
         // from the account's home directory still shortens.
-        var raw = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // A trailing slash is dropped, so "/home/ann/" and "/home/ann" match alike.
-        var home = raw.TrimEnd('/');
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd('/');
         // Root, or a HOME that is not absolute, is no prefix worth matching on: the check
         // below would shorten every path on the machine to "~/...".
         if (home.Length <= 1) return path;

@@ -65,7 +65,7 @@ public sealed partial class BuildStepView : UserControl
         Avalonia.Controls.Documents.InlineCollection inlines = [];
         var first = true;
         
-        foreach ((Core.LogLevel Level, string Text) in vm.LogLines)
+        foreach ((Core.LogLevel level, string text) in vm.LogLines)
         {
             // Breaks go only between lines, so the text never ends in an empty line.
             if (!first)
@@ -73,13 +73,13 @@ public sealed partial class BuildStepView : UserControl
             
             first = false;
             
-            inlines.Add(new Avalonia.Controls.Documents.Run(Core.LogLevels.Prefix(Level) + "  ")
+            inlines.Add(new Avalonia.Controls.Documents.Run(Core.LogLevels.Prefix(level) + "  ")
             {
-                Foreground = Controls.LogColors.Of(Level),
+                Foreground = Controls.LogColors.Of(level),
                 FontWeight = Avalonia.Media.FontWeight.SemiBold
             });
             
-            inlines.Add(new Avalonia.Controls.Documents.Run(Text));
+            inlines.Add(new Avalonia.Controls.Documents.Run(text));
         }
         
         LogBlock.Inlines = inlines;

@@ -25,14 +25,14 @@ public sealed partial class HomeView : UserControl
 
         // The templates are the code's own, so they are handed over here rather than named in XAML.
         BuildList.ItemTemplate = RowTemplate;
-        TrackBox.ItemTemplate = HeaderTemplate;
+        TrackBox.ItemTemplate = TrackTemplate;
         VersionBox.ItemTemplate = UpdatableItemTemplate;
         // The closed box shows the pick without its chip: the card's update line says it instead.
         VersionBox.SelectionBoxItemTemplate = ItemTemplate;
     }
 
     /// <summary>A track's name (TrackChoice), in the track picker.</summary>
-    private static readonly FuncDataTemplate<object> HeaderTemplate = new((_, _) => BuildHeader());
+    private static readonly FuncDataTemplate<object> TrackTemplate = new((_, _) => BuildTrackItem());
     /// <summary>
     /// Each template builds new controls for every row; the two item templates differ only in
     /// whether the update chip is added. They show a VersionChoice.
@@ -40,15 +40,15 @@ public sealed partial class HomeView : UserControl
     private static readonly FuncDataTemplate<object> ItemTemplate = new((_, _) => BuildItem(false));
     private static readonly FuncDataTemplate<object> UpdatableItemTemplate = new((_, _) => BuildItem(true));
 
-    private static Control BuildHeader()
+    private static Control BuildTrackItem()
     {
-        var header = new TextBlock
+        var name = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        header.Bind(TextBlock.TextProperty, new Binding("Name"));
-        return header;
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        return name;
     }
 
     private static Control BuildItem(bool showUpdateChip)
